@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using TorteDex.Gis.GoogleEarth;
+using TorteDex.Maths.LinearAlgebra;
+using TorteDex.Maths.Navigation;
+using TorteDex.SensorExplorer.Model.Plot;
+using TorteDex.SensorExplorer.Model.ProgramSystem;
+using TorteDex.SensorExplorer.Model.Systems;
+
+namespace TorteDex.SensorExplorer.Model.Data.Export
+{
+    /// <summary>
+    /// Writes the track from the single "Position" stream as a Google Earth path.
+    /// </summary>
+    public class KmlFileDataExporter : DataExporter 
+    {
+        private const int MaxKnownNumberOfPointsWeCanExportForGoogleEarth = 30000;
+
+
+        #region Overrides of DataFileExporter
+
+        /// <summary>
+        /// True if the specified exporter supports generating data samples that can be used to
+        /// display a preview of the format of the export's contents.
+        /// </summary>
+        public override bool SupportsDataPreview
+        {
+            get { return false; }
+        }
+
+        public override void ExportDataToStream(IDataSet data, Dictionary<string, object> exportOptions, IProgram program,
+                                 ISensorSystem sensorSystem, Stream outputStream, Action<double> progressUpdate = null)
+        {
+            //Need to get the position stream
+            var positionStreams = from x in data.DataStreams
+                                  where x.Name == "Position"
+                                  select x;
+            // Exactly one stream must be named "Position"; zero or several are rejected.
+            if (positionStreams.Count() != 1) { throw new InvalidOperationException(); }
+
+            var exportPlaybackPath = (bool) exportOptions["ExportPlaybackPath"];
+
+            var positionStream = positionStreams.Single();
+            var locIndex = new List<DataStream>(data.DataStreams).IndexOf(positionStream);
+            // Every record's position value is cast to Location; a null or non-Location value
+            // throws here.
+            var locations = (from dr in data select (dr.Data[locIndex] as Location).Lla).ToList();
+
+            // Integer division gives the subsample step. 75000 points gives a step of 2 and 37500
+            // points kept, so the result can still exceed the limit by up to a factor of about
+            // two.
+            var dataSubsampleFactor = (locations.Count/MaxKnownNumberOfPointsWeCanExportForGoogleEarth);
+            // Under the limit the quotient is 0, which would break the modulo below, so every
+            // point is kept instead.
+            dataSubsampleFactor = (dataSubsampleFactor == 0) ? 1 : dataSubsampleFactor;
+            var subsampledLocations = new List<Vector3>();
+            for (var i = 0; i < locations.Count; i++)
+            {
+                // The first point is always kept, then every step-th point after it.
+                if (i % dataSubsampleFactor == 0)
+                { subsampledLocations.Add(locations[i]); }
+            }
+
+            //Write the path to the output stream
+            KmlGenerator.GenerateKmlPath(subsampledLocations, outputStream);
+        }
+        #endregion
+    }
+}

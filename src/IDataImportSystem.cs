@@ -1,0 +1,10 @@
+namespace TorteDex.SensorExplorer.Model
+{
+    public interface IDataImportSystem
+    {
+        /// <summary>
+        /// Tells this data import system to start importing data.
+        /// </summary>
+        void PerformDataImport();
+    }
+}

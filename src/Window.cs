@@ -1,0 +1,9 @@
+namespace TorteDex.SensorExplorer.Model
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class Window
+    {
+    }
+}
