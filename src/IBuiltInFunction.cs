@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using TorteDex.ComponentModel;
 
-namespace TorteDex.SensorExplorer.Model
+namespace TorteDex.SensorExplorer.Model.Data
 {
     /// <summary>
     /// A processing function that turns data from its input streams into output streams.

@@ -40,9 +40,9 @@ namespace TorteDex.SensorExplorer.Model.Data
             return result;
         }
 
-        private void LoadFromFile(Stream stream, Version versionOfFile, string hotSaveFolderFullPath)
+        private void LoadFromFile(Stream fileStream, Version versionOfFile, string hotSaveFolderFullPath)
         {
-            StreamReader reader = new StreamReader(stream);
+            StreamReader reader = new StreamReader(fileStream);
 
             string headersString = reader.ReadLine();
 

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.ComponentModel;
 
-using TorteDex.Common.Samples;
 using TorteDex.Devices;
 using TorteDex.Maths.Kinematics;
 using TorteDex.Maths.LinearAlgebra;

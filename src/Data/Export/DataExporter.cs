@@ -12,6 +12,7 @@ using TorteDex.Maths.LinearAlgebra;
 using TorteDex.SensorExplorer.Model.ProgramSystem;
 using TorteDex.SensorExplorer.Model.Systems;
 using Attitude = TorteDex.Maths.Kinematics.Attitude;
+using Navigation = TorteDex.Maths.Navigation;
 
 namespace TorteDex.SensorExplorer.Model.Data.Export
 {

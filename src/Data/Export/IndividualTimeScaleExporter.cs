@@ -66,7 +66,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     }
 
                     string units;
-                    var headerNames = GetHeaderNamesAndUnits(thisDataStream, out units, angularRateInDegree:angularRateInDegs);
+                    var headerNames = GetHeaderNamesAndUnits(thisDataStream, out units, angularRateInDegs: angularRateInDegs);
                     // Flattened streams get one column per header name; without flattening,
                     // GpsWeek is still expanded, and every other stream becomes a single column.
                     if (shouldFlattenData && headerNames != null)
@@ -188,7 +188,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                         {
                             // Passing null asks for the blank cells of this stream, so the padding
                             // has as many columns as a real row.
-                            var allStringsToOutput = DetermineOutputForDataStream(null, shouldFlattenData, numericValues, thisDataStream, angularRateInDegree: angularRateInDegs);
+                            var allStringsToOutput = DetermineOutputForDataStream(null, shouldFlattenData, numericValues, thisDataStream, angularRateInDegs: angularRateInDegs);
                             foreach(var thisStringToOutput in allStringsToOutput)
                             {
                                 sw.Write(thisStringToOutput);
@@ -353,7 +353,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     }
                     
                     string units;
-                    var headerNames = GetHeaderNamesAndUnits(thisDataStream, out units, angularRateInDegree:angularRateInDegs);
+                    var headerNames = GetHeaderNamesAndUnits(thisDataStream, out units, angularRateInDegs: angularRateInDegs);
                     if (shouldFlattenData && headerNames != null)
                     {
                         foreach (var headerName in headerNames)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ComponentFactory.Krypton.Toolkit;
-using TorteDex.Common.Map;
-using TorteDex.GpsUtilities;
 using TorteDex.SensorExplorer.Model.ProgramSystem;
 using TorteDex.SensorExplorer.Model.Systems;
 using Math = System.Math;

@@ -79,7 +79,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 }
 
                 string units;
-                var headerNames = GetHeaderNamesAndUnits(thisDataStream, out units, angularRateInDegree: angularRateInDegs);
+                var headerNames = GetHeaderNamesAndUnits(thisDataStream, out units, angularRateInDegs: angularRateInDegs);
                 if (shouldFlattenData && headerNames != null)
                 {
                     foreach (var headerName in headerNames)
@@ -133,7 +133,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 {
                     var thisDataEntry = measurementsToWrite[index];
                     var thisDataStream = dataStreamsInGroupedArrangement[index];
-                    var stringsToOutput = DetermineOutputForDataStream(thisDataEntry, shouldFlattenData, numericValues, thisDataStream, angularRateInDegree: angularRateInDegs);
+                    var stringsToOutput = DetermineOutputForDataStream(thisDataEntry, shouldFlattenData, numericValues, thisDataStream, angularRateInDegs: angularRateInDegs);
                     for (var i = 0; i < stringsToOutput.Length; i++)
                     {
                         sw.Write(stringsToOutput[i]);

@@ -5,7 +5,6 @@ using System.Linq;
 using TorteDex.Gis.GoogleEarth;
 using TorteDex.Maths.LinearAlgebra;
 using TorteDex.Maths.Navigation;
-using TorteDex.SensorExplorer.Model.Plot;
 using TorteDex.SensorExplorer.Model.ProgramSystem;
 using TorteDex.SensorExplorer.Model.Systems;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using csmatio.io;
 using TorteDex.Maths.LinearAlgebra;
-using TorteDex.SensorExplorer.Model.Plot;
 using TorteDex.SensorExplorer.Model.ProgramSystem;
 using TorteDex.SensorExplorer.Model.Systems;
 using csmatio.types;

@@ -1,5 +1,6 @@
 using System;
 using TorteDex.Devices;
+using TorteDex.Devices.CompositeData;
 
 namespace SensorExplorer.Domain
 {
