@@ -222,7 +222,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                 }
 
                 // Wait while the pre-fetcher catches up, if necessary...
-                while (queueLength == 0)
+                while (queueLength == 0 && !_allDataHasBeenPrefetched)
                 {
                     // Polls every 5 ms until the prefetcher enqueues a record; the count is read
                     // under the queue lock because the prefetcher thread changes it.
@@ -231,6 +231,11 @@ namespace TorteDex.SensorExplorer.Model.Data
                     {
                         queueLength = _prefetchedData.Count;
                     }
+                }
+
+                if (queueLength == 0)
+                {
+                    yield break;
                 }
 
                 // Retrieve a record.
@@ -1285,8 +1290,9 @@ namespace TorteDex.SensorExplorer.Model.Data
             catch (Exception)
             {
                 // Any failure to parse or read becomes a corruption event, and the remaining
-                // records are never queued, so _allDataHasBeenPrefetched may stay false.
+                // records are never queued, so reading stops as at the end of the file.
                 OnDataSetIsCorrupt();
+                _allDataHasBeenPrefetched = true;
             }
         }
 

@@ -623,6 +623,7 @@ namespace TorteDex.SensorExplorer.Model.Data
             catch (Exception)
             {
                 OnDataSetIsCorrupt();
+                _allDataHasBeenPrefetched = true;
             }
         }
         
@@ -687,15 +688,18 @@ namespace TorteDex.SensorExplorer.Model.Data
                 }
 
                 // If there isn't any data here yet, keep waiting.
-                while (numberOfPrefetchedRecordsToRead == 0)
+                while (numberOfPrefetchedRecordsToRead == 0 && !_allDataHasBeenPrefetched)
                 {
-                    // NOTE: A race condition exists here. If the program died, this value will never get set to
-                    // a non-zero value, and this would be stuck in an infinite loop.
                     Thread.Sleep(5);
                     lock (_prefetchedData)
                     {
                         numberOfPrefetchedRecordsToRead = _prefetchedData.Count;
                     }
+                }
+
+                if (numberOfPrefetchedRecordsToRead == 0)
+                {
+                    break;
                 }
 
                 DataRecord outputDataRecord;

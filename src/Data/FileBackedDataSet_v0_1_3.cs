@@ -134,12 +134,14 @@ namespace TorteDex.SensorExplorer.Model.Data
 				}
 
 				// wait for data to be available
-				while (numInQueue == 0)
+				while (numInQueue == 0 && !_allDataHasBeenPrefetched)
 				{
 					Thread.Sleep(5);
 					lock (_prefetchedData)
 						numInQueue = _prefetchedData.Count;
 				}
+				if (numInQueue == 0)
+					yield break;
 
 				// yield return DataRecord!
 				DataRecord returnRecord;
@@ -1009,8 +1011,8 @@ namespace TorteDex.SensorExplorer.Model.Data
 
 		/// <summary>
 		/// Reads and parses lines until the queue reaches MaximumNumberOfRecordsToPrefetch or the
-		/// file ends. A parse error or unknown type raises DataSetIsCorrupt, and reading stops
-		/// without setting _allDataHasBeenPrefetched.
+		/// file ends. A parse error or unknown type raises DataSetIsCorrupt, and reading stops as
+		/// at the end of the file.
 		/// </summary>
 		private void PrefetchMoreData(StreamReader sr)
 		{
@@ -1170,6 +1172,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 			catch (Exception)
 			{
 				OnDataSetIsCorrupt();
+				_allDataHasBeenPrefetched = true;
 			}
 		}
 

@@ -1,0 +1,303 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using TorteDex.Devices;
+using TorteDex.Maths.Kinematics;
+using TorteDex.Maths.LinearAlgebra;
+using TorteDex.Maths.Navigation;
+using TorteDex.SensorExplorer.Model.Data;
+using Xunit;
+
+namespace TorteDex.SensorExplorer.Model.Tests
+{
+    public class DataSetTests
+    {
+        private static readonly DateTime Start = new DateTime(2026, 3, 2, 14, 5, 9, 123);
+
+        private static DataStream[] AllKindsOfStreams()
+        {
+            Func<string, Type, string, DataStream> s = (name, type, units) => new DataStream(name, type, units, "Vn200.0100", 0);
+            return new[]
+            {
+                s("Attitude", typeof(Attitude), "degs"), s("YawPitchRoll", typeof(YawPitchRoll), "degs"),
+                s("Quaternion", typeof(Quaternion), "n/a"), s("DirectionCosineMatrix", typeof(Dcm), "n/a"),
+                s("Acceleration", typeof(Vector3), "m/s^2"), s("Position", typeof(Location), "lla"),
+                s("InsStatus", typeof(InsStatus), "n/a"), s("GpsFix", typeof(GpsFixType), "n/a"),
+                s("SensorSaturation", typeof(SensorSaturation), "n/a"), s("Temperature", typeof(double), "K"),
+                s("DeltaTime", typeof(float), "s"), s("GpsWeek", typeof(ushort), "week"),
+                s("NumberOfSatellites", typeof(byte), "n/a"), s("OnBoardTimer", typeof(int), "n/a"),
+                s("SyncInCount", typeof(uint), "n/a"), s("TimeStartup", typeof(ulong), "ns"),
+                s("TimeUtc", typeof(DateTime), "n/a"), s("Pressure", typeof(double), "kPa"),
+            };
+        }
+
+        private static object[] AllKindsOfValues()
+        {
+            return new object[]
+            {
+                new Attitude(YawPitchRoll.CreateFromDegs(10.5, -20.25, 30)), YawPitchRoll.CreateFromDegs(-170, 45.125, 0.3),
+                new Quaternion(0.1, 0.2, 0.3, Math.Sqrt(1 - 0.14)), new Dcm(1, 0, 0, 0, 0.6, -0.8, 0, 0.8, 0.6),
+                new Vector3(0.125, -9.80665, 1e-7), Location.CreateFromLla(37.422, -122.084, 12.5),
+                new InsStatus { Mode = (InsStatus.InsMode)2, GpsFix = true, Error = (InsStatus.InsError)0 }, (GpsFixType)3,
+                (SensorSaturation)3, 298.15, 0.01f, (ushort)2400, (byte)9, 123456, 77u, 9876543210UL,
+                new DateTime(2026, 3, 2, 14, 5, 9, 500), null,
+            };
+        }
+
+        private static string Text(object value)
+        {
+            var location = value as Location;
+            return location != null ? location.Lla.ToString() : value?.ToString();
+        }
+
+        [Fact]
+        public void RecordedSetIsReadBackWithItsStreamsValuesAndHeader()
+        {
+            using (var folder = new TempFolder())
+            {
+                var file = folder.File("run.dat");
+                var streams = AllKindsOfStreams();
+                var values = AllKindsOfValues();
+                var recording = FileBackedDataSet_v0_1_3.CreateNew(streams, file);
+                recording.AppendRecord(new DataRecord(Start, values));
+                recording.AppendRecord(new DataRecord(Start.AddSeconds(1), new object[streams.Length]));
+                recording.Name = "Flight 7";
+                recording.StartTime = Start;
+                recording.Duration = TimeSpan.FromSeconds(1);
+                recording.FinalizeRecording();
+
+                var loaded = FileBackedDataSet_v0_1_3.Load(file);
+                try
+                {
+                    Assert.Equal("Flight 7", loaded.Name);
+                    Assert.Equal(Start, loaded.StartTime);
+                    Assert.Equal(TimeSpan.FromSeconds(1), loaded.Duration);
+                    Assert.Equal(2UL, loaded.RecordCount);
+                    Assert.Equal(streams.Select(x => x.ToString()), loaded.DataStreams.Select(x => x.ToString()));
+                    Assert.Equal(streams.Select(x => x.Type), loaded.DataStreams.Select(x => x.Type));
+
+                    var records = loaded.ToList();
+                    Assert.Equal(new[] { Start, Start.AddSeconds(1) }, records.Select(x => x.Timestamp));
+                    Assert.Equal(values.Select(x => x?.GetType()), records[0].Data.Select(x => x?.GetType()));
+                    Assert.Equal(values.Select(Text), records[0].Data.Select(Text));
+                    Assert.All(records[1].Data, Assert.Null);
+                    // A second enumeration starts again at the first record.
+                    Assert.Equal(2, loaded.Count());
+                }
+                finally
+                {
+                    loaded.Delete();
+                }
+                Assert.False(File.Exists(file));
+            }
+        }
+
+        [Fact]
+        public void AppendRecordRefusesAWrongValueCountAndAStepBackInTime()
+        {
+            using (var folder = new TempFolder())
+            {
+                var streams = new[] { new DataStream("Temperature", typeof(double), "K", "DataImport", 0) };
+                var fileBacked = FileBackedDataSet_v0_1_3.CreateNew(streams, folder.File("checks.dat"));
+                foreach (IDataSet set in new IDataSet[] { fileBacked, new MemoryBackedDataSet(streams) })
+                {
+                    set.AppendRecord(new DataRecord(Start, new object[] { 1.0 }));
+                    set.AppendRecord(new DataRecord(Start, new object[] { 2.0 }));
+                    Assert.Throws<ArgumentException>(() => set.AppendRecord(new DataRecord(Start.AddSeconds(1), new object[] { 1.0, 2.0 })));
+                    Assert.Throws<ArgumentException>(() => set.AppendRecord(new DataRecord(Start.AddSeconds(-1), new object[] { 3.0 })));
+                    Assert.Equal(2UL, set.RecordCount);
+                }
+                fileBacked.FinalizeRecording();
+            }
+        }
+
+        [Fact]
+        public void HeaderFieldsKeepToTheirBlock()
+        {
+            using (var folder = new TempFolder())
+            {
+                var file = folder.File("empty.dat");
+                var recording = FileBackedDataSet_v0_1_3.CreateNew(new DataStream[0], file);
+                Assert.Equal(DateTime.MinValue, recording.StartTime);
+                Assert.Equal(TimeSpan.MinValue, recording.Duration);
+                recording.Name = new string('n', 199);
+                Assert.Throws<ArgumentException>(() => recording.Name = new string('m', 200));
+                recording.FinalizeRecording();
+                Assert.Equal(1024, new FileInfo(file).Length);
+
+                var loaded = FileBackedDataSet_v0_1_3.Load(file);
+                try
+                {
+                    Assert.Equal(new string('n', 199), loaded.Name);
+                    Assert.Empty(loaded.DataStreams);
+                    Assert.Equal(0UL, loaded.RecordCount);
+                    Assert.Empty(loaded);
+                }
+                finally
+                {
+                    loaded.ProgramIsExiting();
+                }
+
+                File.WriteAllText(folder.File("other.dat"), new string('x', 1024));
+                Assert.Throws<ArgumentException>(() => FileBackedDataSet_v0_1_3.Load(folder.File("other.dat")));
+            }
+        }
+
+        [Fact]
+        public void CorruptLineRaisesTheEventAndEndsTheEnumeration()
+        {
+            using (var folder = new TempFolder())
+            {
+                var file = folder.File("corrupt.dat");
+                var streams = new[] { new DataStream("Acceleration", typeof(Vector3), "m/s^2", "DataImport", 0) };
+                var recording = FileBackedDataSet_v0_1_3.CreateNew(streams, file);
+                recording.AppendRecord(new DataRecord(Start, new object[] { new Vector3(1, 2, 3) }));
+                recording.AppendRecord(new DataRecord(Start.AddSeconds(1), new object[] { new Vector3(4, 5, 6) }));
+                recording.FinalizeRecording();
+                File.AppendAllText(file, Start.AddSeconds(2).ToString("yyyy-MM-ddTHH:mm:ss.fff") + "\tnot a vector\n");
+
+                var loaded = FileBackedDataSet_v0_1_3.Load(file);
+                var corruptions = 0;
+                loaded.DataSetIsCorreupt += (sender, args) => corruptions++;
+                try
+                {
+                    Assert.Equal(2, loaded.Count());
+                    Assert.Equal(1, corruptions);
+                }
+                finally
+                {
+                    loaded.ProgramIsExiting();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes a set in the layout the older versions share: the 1024-byte header block of
+        /// FileBackedDataSet_v0_1_1 (identifier, version, name, start time, duration, record
+        /// count), then the column line and the record lines.
+        /// </summary>
+        private static void WriteOldSet(string file, Version version, string startTime, params string[] lines)
+        {
+            var header = new byte[1024];
+            Encoding.ASCII.GetBytes("FileBackedDataSet").CopyTo(header, 0);
+            new[] { version.Major, version.Minor, version.Build, version.Revision }
+                .SelectMany(BitConverter.GetBytes).ToArray().CopyTo(header, 100);
+            Encoding.ASCII.GetBytes("Old run").CopyTo(header, 116);
+            Encoding.ASCII.GetBytes(startTime).CopyTo(header, 316);
+            Encoding.ASCII.GetBytes("00:00:01").CopyTo(header, 356);
+            BitConverter.GetBytes((ulong)(lines.Length - 1)).CopyTo(header, 396);
+            File.WriteAllBytes(file, header);
+            File.AppendAllText(file, string.Join("\n", lines) + "\n");
+        }
+
+        private static DataRecord[] LoadOldSet(IDataSet set, params string[] expectedStreams)
+        {
+            Assert.Equal("Old run", set.Name);
+            Assert.Equal(TimeSpan.FromSeconds(1), set.Duration);
+            Assert.Equal(expectedStreams, set.DataStreams.Select(x => x.Name));
+            return set.ToArray();
+        }
+
+        [Fact]
+        public void Version0_1SetIsReadInTheOldVectorForm()
+        {
+            using (var folder = new TempFolder())
+            {
+                var file = folder.File("v01.dat");
+                var status = new InsStatus { Mode = (InsStatus.InsMode)1, GpsFix = true, Error = (InsStatus.InsError)0 };
+                WriteOldSet(file, new Version(0, 1, 0, 0), Start.AddMilliseconds(-123).ToString(),
+                    "Timestamp\tLocation{Location, lla, 0, DataImport}\tAttitude{Attitude, degs, 0, DataImport}\tGpsTime{Double, s, 0, DataImport}\tInsFilterStatus{InsStatus, n/a, 0, DataImport}\tGpsWeek{UInt16, week, 0, DataImport}",
+                    "2026-03-02T14:05:09.123\t(37.5, -122.25, 12)\t(10, 20, 30)\t1234.5\t" + status + "\t2400",
+                    "2026-03-02T14:05:10.123\t\t(11, 21, 31)\t1235.5\t\t2400");
+                var set = FileBackedDataSet_v0_1.Load(file);
+                try
+                {
+                    Assert.Equal(Start.AddMilliseconds(-123), set.StartTime);
+                    var records = LoadOldSet(set, "Position", "Attitude", "GpsTow", "InsStatus", "GpsWeek");
+                    Assert.Equal(2, records.Length);
+                    Assert.Equal(new[] { 37.5, -122.25, 12 }, ((Location)records[0].Data[0]).Lla.ToArray().Select(x => Math.Round(x, 9)));
+                    Assert.Equal(11, ((Attitude)records[1].Data[1]).AsYpr.YawInDegs, 9);
+                    Assert.Equal(1234.5, records[0].Data[2]);
+                    Assert.Equal(status.ToString(), records[0].Data[3].ToString());
+                    Assert.Equal((ushort)2400, records[0].Data[4]);
+                    Assert.Null(records[1].Data[0]);
+                }
+                finally
+                {
+                    set.ProgramIsExiting();
+                }
+            }
+        }
+
+        [Fact]
+        public void Version0_1_1SetIsRead()
+        {
+            using (var folder = new TempFolder())
+            {
+                var file = folder.File("v011.dat");
+                var ypr = YawPitchRoll.CreateFromDegs(10, 20, 30);
+                var dcm = new Dcm(1, 0, 0, 0, 0.6, -0.8, 0, 0.8, 0.6);
+                WriteOldSet(file, new Version(0, 1, 1, 0), "2026-03-02T14:05:09.123",
+                    "Timestamp\tAttitude{Attitude, degs, 0, DataImport}\tDirectionCosineMatrix{Dcm, n/a, 0, DataImport}\tGpsFix{GpsFixType, n/a, 0, DataImport}\tOnBoardTimer{Int32, n/a, 0, DataImport}",
+                    "2026-03-02T14:05:09.123\t" + ypr + "\t" + dcm + "\t" + (GpsFixType)3 + "\t42");
+                var set = FileBackedDataSet_v0_1_1.Load(file);
+                try
+                {
+                    Assert.Equal(Start, set.StartTime);
+                    var record = LoadOldSet(set, "Attitude", "DirectionCosineMatrix", "GpsFix", "OnBoardTimer").Single();
+                    Assert.Equal(ypr.ToString(), ((Attitude)record.Data[0]).AsYpr.ToString());
+                    Assert.Equal(dcm.ToString(), record.Data[1].ToString());
+                    Assert.Equal((GpsFixType)3, record.Data[2]);
+                    Assert.Equal(42, record.Data[3]);
+                }
+                finally
+                {
+                    set.ProgramIsExiting();
+                }
+            }
+        }
+
+        [Fact]
+        public void Version0_1_2SetIsRead()
+        {
+            using (var folder = new TempFolder())
+            {
+                var file = folder.File("v012.dat");
+                var lla = new Vector3(37.5, -122.25, 12);
+                WriteOldSet(file, new Version(0, 1, 2, 0), "2026-03-02T14:05:09.123",
+                    "Timestamp\tLocation{Location, lla, 0, DataImport}\tTemperature{Double, K, 0, DataImport}\tLocalTimeAlignedToGps{DateTime, n/a, 0, DataImport}",
+                    "2026-03-02T14:05:09.123\t" + lla + "\t298.15\t2026-03-02T14:05:09.500");
+                var set = FileBackedDataSet_v0_1_2.Load(file);
+                try
+                {
+                    var record = LoadOldSet(set, "Position", "Temperature", "LocalTimeAlignedToGps").Single();
+                    Assert.Equal(lla.ToString(), ((Location)record.Data[0]).Lla.ToString());
+                    Assert.Equal(298.15, record.Data[1]);
+                    Assert.Equal(Start.AddMilliseconds(377), record.Data[2]);
+                }
+                finally
+                {
+                    set.ProgramIsExiting();
+                }
+            }
+        }
+
+        [Fact]
+        public void MemorySetKeepsItsRecordsInOrderAndTimesThem()
+        {
+            var streams = new[] { new DataStream("Temperature", typeof(double), "K", "DataImport", 0) };
+            var set = new MemoryBackedDataSet(streams);
+            var records = Enumerable.Range(0, 3).Select(i => new DataRecord(Start.AddSeconds(i), new object[] { 290.0 + i })).ToList();
+            set.AppendRecord(records[0]);
+            Assert.Equal(Start, set.StartTime);
+            Assert.Equal(TimeSpan.MinValue, set.Duration);
+            set.AppendRecord(records[1]);
+            set.AppendRecord(records[2]);
+
+            Assert.Equal(records, set.ToList());
+            Assert.Equal(3UL, set.RecordCount);
+            Assert.Equal(TimeSpan.FromSeconds(2), set.Duration);
+        }
+    }
+}
