@@ -201,7 +201,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
                 // Branch order decides overlaps. "Attitude.YawPitchRoll " also contains
                 // "YawPitchRoll ", so the GPS attitude test must come first. Likewise
-                // "UncompensatedAngularRate " contains "AngularRate ", so it is caught by the
+                // "UncompensatedAngularRate " contains "AngularRate ", so it is tested before the
                 // AngularRate branch.
                 if (gpsYPRMatch.Success || gpsAttitudeMatch.Success || gpsYawInYPRMatch.Success)
                 {                    
@@ -227,13 +227,13 @@ namespace TorteDex.SensorExplorer.Model.Data
                 {                    
                     stream = new DataStream("Magnetic", typeof(Vector3), "n/a", "DataImport", 0);
                 }
-                else if (angularRateMatch.Success|| angularRateXMatch.Success)
-                {                    
-                    stream = new DataStream("AngularRate", typeof(Vector3), "deg/s", "DataImport", 0);
-                }
                 else if (uncompensatedAngularRateMatch.Success || uncompensatedAngularRateXMatch.Success)
                 {                    
                     stream = new DataStream("UncompensatedAngularRate", typeof(Vector3), "degs/s", "DataImport", 0);
+                }
+                else if (angularRateMatch.Success|| angularRateXMatch.Success)
+                {                    
+                    stream = new DataStream("AngularRate", typeof(Vector3), "deg/s", "DataImport", 0);
                 }
                 else if (temperatureMatch.Success)
                 {                    
@@ -253,7 +253,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                 }
                 else if(timeAccuracyMatch.Success)
                 {                    
-                    stream = new DataStream("GpsTimeUncertainty", typeof(double), "s", "DataImport", 0);
+                    stream = new DataStream("GpsTimeUncertainty", typeof(float), "s", "DataImport", 0);
                 }
                 else if (gpsTowMatch.Success)
                 {                    
@@ -476,8 +476,10 @@ namespace TorteDex.SensorExplorer.Model.Data
                             case "GpsTow":
                             case "Temperature":
                             case "Pressure":
-                            case "GpsTimeUncertainty":
                                 parseResult = Double.Parse(value);
+                                break;
+                            case "GpsTimeUncertainty":
+                                parseResult = Single.Parse(value);
                                 break;
                             case "GpsWeek":
                                 parseResult = UInt16.Parse(value);
@@ -487,7 +489,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 {
                                     parseResult = new InsStatus() { 
                                         Mode = (InsStatus.InsMode)Enum.Parse(typeof (InsStatus.InsMode), value), 
-                                        GpsFix = (int.Parse(lineValues[i + 1]) == 1 ? false : true),
+                                        GpsFix = int.Parse(lineValues[i + 1]) == 1,
                                         Error = (InsStatus.InsError)Enum.Parse(typeof(InsStatus.InsError), lineValues[i + 2]) };
                                 }
                                 else

@@ -141,10 +141,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             _dataStreamTypes.Add("GpsTow", new DataStreamType(null, new[] {"GpsTow"},
                                                               x => new[] {(double) x}));
 
-            // Two headers but one converted value: the second column, the local time, is produced
-            // only by the string output paths, which work it out from the latest time of week.
+            // Two headers, two values: the local time has no numeric form here (NaN); the string
+            // output paths work it out from the latest time of week.
             _dataStreamTypes.Add("GpsWeek", new DataStreamType(null, new[] { "GpsWeek", "GpsTimestampLocalTime" },
-                                                               x => new[] { (double)x }));
+                                                               x => new[] { (double)(ushort)x, double.NaN }));
 
             _dataStreamTypes.Add("InsStatus", new DataStreamType(null, new[] {"InsFilterStatus.Mode", "InsFilterStatus.GpsFix", "InsFilterStatus.Error"},
                                                                  x =>
@@ -174,6 +174,11 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
             _dataStreamTypes.Add("Position", new DataStreamType(null, new[] {"Position.Latitude", "Position.Longitude", "Position.Altitude"},
                                                                 x => (x as Navigation.Location).Lla.ToArray()));
+
+            _dataStreamTypes.Add("OnBoardTimer", new DataStreamType(null, new[] { "OnBoardTimer" },
+                                                                    x => new[] { (double)(int)x }));
+
+            _dataStreamTypes.Add("LocalTimeAlignedToGps", new DataStreamType(null, new[] { "LocalTimeAlignedToGps" }, null));
 
             _dataStreamTypes.Add("TimeStartup", new DataStreamType(null, new[] { "TimeStartup" },
                                                                    x => { return null; }));
@@ -413,8 +418,6 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 case "GpsFix":
                 case "GpsTimeUncertainty":
                 case "NumberOfSatellites":
-                // OnBoardTimer and LocalTimeAlignedToGps have cells here and in the output
-                // switches but no table entry, so header and column-count lookups throw for them.
                 case "OnBoardTimer":
                 case "LocalTimeAlignedToGps":
                 case "TimeStartup":
@@ -1012,13 +1015,8 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             var enumerator = data.GetEnumerator();
 
             //We only need the first 200 records
-            for (var i = 0; i < 200; i++)
+            for (var i = 0; i < 200 && enumerator.MoveNext(); i++)
             {
-                // The result of MoveNext is not checked; a null Current is what ends the loop
-                // early.
-                enumerator.MoveNext();
-                if (enumerator.Current == null)
-                    break;
                 // Up to 200 records are copied, so the preview export is quick and short.
                 previewDataSet.AppendRecord(enumerator.Current);
             }

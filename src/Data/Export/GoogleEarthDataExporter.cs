@@ -292,8 +292,8 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             {
                 // Colours repeat once there are more than 13 paths.
                 var color = _pathColors[i % _pathColors.Length];
-                // ToArgb includes alpha, so a colour formats as eight hex digits.
-                var pathColor = string.Format("{0:x6}", color.ToArgb());
+                // KML reads a colour as aabbggrr.
+                var pathColor = string.Format("{0:x2}{1:x2}{2:x2}{3:x2}", color.A, color.B, color.G, color.R);
 
                 sw.Write("\t<Style id=\"lineStyle{0}\">\r\n" +
                          "\t\t<LineStyle>\r\n" +

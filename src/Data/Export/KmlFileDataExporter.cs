@@ -37,15 +37,14 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                                   where x.Name == "Position"
                                   select x;
             // Exactly one stream must be named "Position"; zero or several are rejected.
-            if (positionStreams.Count() != 1) { throw new InvalidOperationException(); }
+            if (positionStreams.Count() != 1) { throw new InvalidDataException(); }
 
             var exportPlaybackPath = (bool) exportOptions["ExportPlaybackPath"];
 
             var positionStream = positionStreams.Single();
             var locIndex = new List<DataStream>(data.DataStreams).IndexOf(positionStream);
-            // Every record's position value is cast to Location; a null or non-Location value
-            // throws here.
-            var locations = (from dr in data select (dr.Data[locIndex] as Location).Lla).ToList();
+            // Records that carry no position (another sensor's records) are skipped.
+            var locations = (from dr in data where dr.Data[locIndex] is Location select (dr.Data[locIndex] as Location).Lla).ToList();
 
             // Integer division gives the subsample step. 75000 points gives a step of 2 and 37500
             // points kept, so the result can still exceed the limit by up to a factor of about
