@@ -479,9 +479,6 @@ namespace TorteDex.SensorExplorer.Model.SensorConfigs
             // Serial ports.
             WriteOutComPort(sw, vn200);
             WriteOutComBaudrateAllPorts(sw, vn200);
-            // Because of the repeated call below, the two per-port output type lines appear twice
-            // in the file, and each repetition also queries the device again.
-            WriteOutAsyncDataOutputTypeAllPorts(sw, vn200);
             WriteOutAsyncDataOutputTypeAllPorts(sw, vn200);
             WriteOutAsyncDataOutputFrequencyAllPorts(sw, vn200);
 
