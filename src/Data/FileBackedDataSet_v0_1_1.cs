@@ -222,20 +222,20 @@ namespace TorteDex.SensorExplorer.Model.Data
                 }
 
                 // Wait while the pre-fetcher catches up, if necessary...
-                while (queueLength == 0 && !_allDataHasBeenPrefetched)
+                while (queueLength == 0)
                 {
                     // Polls every 5 ms until the prefetcher enqueues a record; the count is read
                     // under the queue lock because the prefetcher thread changes it.
+                    var allPrefetched = _allDataHasBeenPrefetched;
                     Thread.Sleep(5);
                     lock (_prefetchedData)
                     {
                         queueLength = _prefetchedData.Count;
                     }
-                }
-
-                if (queueLength == 0)
-                {
-                    yield break;
+                    if (queueLength == 0 && allPrefetched)
+                    {
+                        yield break;
+                    }
                 }
 
                 // Retrieve a record.

@@ -688,18 +688,18 @@ namespace TorteDex.SensorExplorer.Model.Data
                 }
 
                 // If there isn't any data here yet, keep waiting.
-                while (numberOfPrefetchedRecordsToRead == 0 && !_allDataHasBeenPrefetched)
+                while (numberOfPrefetchedRecordsToRead == 0)
                 {
+                    var allPrefetched = _allDataHasBeenPrefetched;
                     Thread.Sleep(5);
                     lock (_prefetchedData)
                     {
                         numberOfPrefetchedRecordsToRead = _prefetchedData.Count;
                     }
-                }
-
-                if (numberOfPrefetchedRecordsToRead == 0)
-                {
-                    break;
+                    if (numberOfPrefetchedRecordsToRead == 0 && allPrefetched)
+                    {
+                        yield break;
+                    }
                 }
 
                 DataRecord outputDataRecord;

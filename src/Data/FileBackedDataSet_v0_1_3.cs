@@ -134,14 +134,15 @@ namespace TorteDex.SensorExplorer.Model.Data
 				}
 
 				// wait for data to be available
-				while (numInQueue == 0 && !_allDataHasBeenPrefetched)
+				while (numInQueue == 0)
 				{
+					bool allPrefetched = _allDataHasBeenPrefetched;
 					Thread.Sleep(5);
 					lock (_prefetchedData)
 						numInQueue = _prefetchedData.Count;
+					if (numInQueue == 0 && allPrefetched)
+						yield break;
 				}
-				if (numInQueue == 0)
-					yield break;
 
 				// yield return DataRecord!
 				DataRecord returnRecord;

@@ -139,7 +139,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
                     loaded.ProgramIsExiting();
                 }
 
-                File.WriteAllText(folder.File("other.dat"), new string('x', 1024));
+                File.WriteAllText(folder.File("other.dat"), "OtherFileType\0" + new string('x', 1010));
                 Assert.Throws<ArgumentException>(() => FileBackedDataSet_v0_1_3.Load(folder.File("other.dat")));
             }
         }

@@ -15,7 +15,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
 {
     public class SensorConfigTests
     {
-        private static readonly Matrix Rotation = new Matrix();
+        private static readonly Matrix Rotation = new Matrix(new double[,] { { 1, 0, 0 }, { 0, 0, -1 }, { 0, 1, 0 } });
 
         private static Vector3 V(double n) => new Vector3(n, n + 0.25, -n);
 
