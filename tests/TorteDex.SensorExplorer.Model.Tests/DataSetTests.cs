@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using TorteDex.Communication;
 using TorteDex.Devices;
 using TorteDex.Maths.Kinematics;
 using TorteDex.Maths.LinearAlgebra;
@@ -280,6 +282,62 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 {
                     set.ProgramIsExiting();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Logs bytes from a stand-in device's port beside the set, and returns the side file's
+        /// bytes once the set has closed it (about a second after the stop).
+        /// </summary>
+        private static byte[] LogRawBytes(IDataSet set, string serialNumber, params byte[][] arrivals)
+        {
+            var port = new VnSerialPort("COM3");
+            var device = new Vn200(port);
+            device.SetRegister("SerialNumber", serialNumber);
+            set.StartLoggingRawSensorData(new VnDevice[] { device });
+            foreach (var bytes in arrivals)
+                port.Receive(bytes);
+            set.StopLoggingRawSensorData();
+            port.Receive(new byte[] { 0x21 });
+
+            var sideFile = set.GetFileLocationForSensorRawData(serialNumber);
+            var expectedLength = arrivals.Sum(x => x.Length);
+            for (var wait = 0; wait < 100 && new FileInfo(sideFile).Length < expectedLength; wait++)
+                Thread.Sleep(50);
+            Thread.Sleep(100);
+            return File.ReadAllBytes(sideFile);
+        }
+
+        [Fact]
+        public void RawSensorBytesAreLoggedBesideTheRecording()
+        {
+            using (var folder = new TempFolder())
+            {
+                var set = FileBackedDataSet_v0_1_3.CreateNew(new DataStream[0], folder.File("run.dat"));
+                var logged = LogRawBytes(set, "0100123456", new byte[] { 0xFA, 0x00, 0x01 }, Encoding.ASCII.GetBytes("$VNYPR,1,2,3*55\r\n"));
+
+                Assert.Equal(new byte[] { 0xFA, 0x00, 0x01 }.Concat(Encoding.ASCII.GetBytes("$VNYPR,1,2,3*55\r\n")), logged);
+                Assert.Equal(new[] { "0100123456" }, set.GetRawDataSensorSerialNumbers());
+                Assert.Equal(folder.File("run.0100123456.dat"), set.GetFileLocationForSensorRawData("0100123456"));
+                set.Delete();
+                Assert.Empty(Directory.GetFiles(folder.Path));
+            }
+        }
+
+        [Fact]
+        public void Version0_1_2SetLogsRawSensorTextBesideIt()
+        {
+            using (var folder = new TempFolder())
+            {
+                var file = folder.File("old.dat");
+                WriteOldSet(file, new Version(0, 1, 2, 0), "2026-03-02T14:05:09.123", "Timestamp\tTemperature{Double, K, 0, DataImport}");
+                var set = FileBackedDataSet_v0_1_2.Load(file);
+                var logged = LogRawBytes(set, "0100123457", Encoding.ASCII.GetBytes("$VNYPR,1,2,3*55\r\n"));
+
+                Assert.Equal("$VNYPR,1,2,3*55\r\n", Encoding.ASCII.GetString(logged));
+                Assert.Equal(new[] { "0100123457" }, set.GetRawDataSensorSerialNumbers());
+                set.Delete();
+                Assert.Empty(Directory.GetFiles(folder.Path));
             }
         }
 
