@@ -189,10 +189,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                             // Passing null asks for the blank cells of this stream, so the padding
                             // has as many columns as a real row.
                             var allStringsToOutput = DetermineOutputForDataStream(null, shouldFlattenData, numericValues, thisDataStream, angularRateInDegs: angularRateInDegs);
-                            foreach(var thisStringToOutput in allStringsToOutput)
+                            for (var i = 0; i < allStringsToOutput.Length; i++)
                             {
-                                sw.Write(thisStringToOutput);
-                                if (allStringsToOutput.Last() != thisStringToOutput || groupedDataStreams.Last().Key != dataStreamGroup.Key || dataStreamGroup.Last() != thisDataStream)
+                                sw.Write(allStringsToOutput[i]);
+                                if (i != allStringsToOutput.Length - 1 || groupedDataStreams.Last().Key != dataStreamGroup.Key || dataStreamGroup.Last() != thisDataStream)
                                 {
                                     sw.Write("\t");
                                 }
