@@ -256,7 +256,9 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 }
             }
 
-            sw.Write("\r\n\t\t\t\t</coordinates>\r\n\t\t\t</LineString>\r\n\t\t</Placemark>\r\n\t</Folder>\r\n");
+            // A path with no points opened no placemark, so only its folder is closed.
+            sw.Write(splitCount == 1 ? "\t</Folder>\r\n"
+                                     : "\r\n\t\t\t\t</coordinates>\r\n\t\t\t</LineString>\r\n\t\t</Placemark>\r\n\t</Folder>\r\n");
         }
 
         private void WriteOutEnd(StreamWriter sw)
