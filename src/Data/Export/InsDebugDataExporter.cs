@@ -554,6 +554,9 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             foreach (var sourceId in sourceIdOrdering)
             {
                 sensorIdToEnumerator.Add(sourceId, backingFiles[sourceId].GetEnumerator());
+                // Each enumerator stays one record ahead, so a sensor is done once its last
+                // record is written.
+                sensorIdToEnumerator[sourceId].MoveNext();
             }
             var doneWritingDataset = new bool[sourceIdOrdering.Length];
             var hasScopeErrorBeenDetected = false;
@@ -584,11 +587,11 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     }
                     else
                     {
-                        doneWritingDataset[datasetIdx] = !curEnumerator.MoveNext();
                         var dr = curEnumerator.Current;
-                        // When MoveNext reports the end, Current can be null. This is treated as
-                        // the sign that the expected output was not configured, and the user is
-                        // warned.
+                        doneWritingDataset[datasetIdx] = !curEnumerator.MoveNext();
+                        // Current is null only when this sensor has no record at all. This is
+                        // treated as the sign that the expected output was not configured, and
+                        // the user is warned.
                         if(dr == null)
                         {
                             doneWritingDataset[datasetIdx] = true;
@@ -700,6 +703,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 if (scopeErrorDetected)
                     break;
             }
+            streamWriters.SelectMany(x => x.Values).ToList().ForEach(x => x.Delete());
 
             // The writers are flushed but not closed. The caller closes the extra streams, and the
             // main output stream is left open.

@@ -51,6 +51,9 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
         public override void ExportDataToStream(IDataSet data, Dictionary<string, object> exportOptions,
             IProgram program, ISensorSystem sensorSystem, Stream outputStream, Action<double> progressUpdate = null)
         {
+            // These tables always give angular rates one way, so the option is not offered here.
+            exportOptions["AngularRateInDegsSec"] = true;
+
             // A MemoryStream request is treated as a preview and gets a single merged IMU/INS
             // table. Any other stream receives the IMU file, while the INS state and GPE files are
             // created at the paths given in the options.
@@ -851,6 +854,9 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             foreach (var sourceId in sourceIdOrdering)
             {
                 backingFileEnumerators.Add(sourceId, backingFiles[sourceId].GetEnumerator());
+                // Each enumerator stays one record ahead, so a source is finished once its last
+                // record is written.
+                backingFileEnumerators[sourceId].MoveNext();
             }
 
             var finishedDueToAFile = new bool[sourceIdOrdering.Length];
@@ -888,12 +894,11 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     }
                     else
                     {
+                        var currentDataRecord = backingFileEnumerator.Current;
                         finishedDueToAFile[i] = !backingFileEnumerator.MoveNext();
 
-                        var currentDataRecord = backingFileEnumerator.Current;
-                        // A null Current is taken to mean this sensor gave no packets of this
-                        // kind. The source is marked finished and the user is told once per
-                        // occurrence.
+                        // Current is null only when this sensor gave no packets of this kind. The
+                        // source is marked finished and the user is told once per occurrence.
                         if (currentDataRecord == null)
                         {
                             finishedDueToAFile[i] = true;
@@ -1038,6 +1043,8 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     break;
                 }
             }
+
+            backingFilesList.SelectMany(x => x.Values).ToList().ForEach(x => x.Delete());
 
             // The writers buffer. They must be flushed before the caller closes the INS state and
             // GPE file streams. They are not disposed, so imuStream stays open for its owner.
