@@ -217,11 +217,17 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 var stateSet = Record(folder.File("state.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, InsState(975000)), (A, Imu(25000)));
                 try
                 {
-                    AssertRow(Preview(new InsDebugDataExporter(folder.Path), debugSet, folder), 1, 0, ("Timestamp", Time(T0)),
+                    // Each motion record gives a row, the last one too.
+                    var debugPreview = Preview(new InsDebugDataExporter(folder.Path), debugSet, folder);
+                    var statePreview = Preview(new InsStateImuGpeDataExporter(folder.Path), stateSet, folder);
+                    Assert.Equal(new[] { 3, 3 }, new[] { debugPreview.Length, statePreview.Length });
+                    AssertRow(debugPreview, 2, 0, ("Timestamp", Time(T0.AddMilliseconds(300))), ("OnBoardTimer", "25000"));
+                    AssertRow(statePreview, 2, 0, ("Timestamp", Time(T0.AddMilliseconds(300))), ("OnBoardTimer", "25000"));
+                    AssertRow(debugPreview, 1, 0, ("Timestamp", Time(T0)),
                         ("Acceleration.X", "+1.250000E-01"), ("UncompensatedAngularRate.X", "+4.500000E+01"), ("GpsTow", "396000.275000"),
                         ("InsFilterStatus.Mode", "2"), ("InsFilterStatus.GpsFix", "1"), ("GpsFix", ""), ("OnBoardTimer", "900000"));
                     // The options given leave out AngularRateInDegsSec, as for the debug preview.
-                    AssertRow(Preview(new InsStateImuGpeDataExporter(folder.Path), stateSet, folder), 1, 0, ("Timestamp", Time(T0)),
+                    AssertRow(statePreview, 1, 0, ("Timestamp", Time(T0)),
                         ("Acceleration.X", "+1.250000E-01"), ("AngularRate.X", "+9.000000E+01"), ("Attitude.YawPitchRoll.Yaw", "+1.050000E+01"),
                         ("GpsFix", ""), ("OnBoardTimer", "900000"));
                 }

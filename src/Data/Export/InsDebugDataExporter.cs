@@ -79,7 +79,6 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             var dataEnumerator = data.GetEnumerator();
             dataEnumerator.MoveNext();
             imuInsDataRecords.Add(dataEnumerator.Current);
-            dataEnumerator.MoveNext();
 
             var dataStreams = new List<DataStream>(data.DataStreams);
 
@@ -87,8 +86,8 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             var recordCount = 0;
             var lastUpdate = 0.0;
             // hasMoreData actually becomes true when the enumerator is exhausted. The loop then
-            // stops, and records still buffered are not written.
-            while (!hasMoreData && imuInsDataRecords.Count > 0)
+            // writes the records still buffered.
+            while (imuInsDataRecords.Count > 0)
             {
                 var packetToCheck = imuInsDataRecords[0];
                 imuInsDataRecords.RemoveAt(0);

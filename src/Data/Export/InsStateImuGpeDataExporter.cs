@@ -187,13 +187,11 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             backingFile.StartTime = DateTime.MinValue;
             backingFile.Name = "ExportBackingFile";
 
-            // Primes the lookahead with the first record and positions the enumerator on the
-            // second.
+            // Primes the lookahead with the first record.
             var buffer = new List<DataRecord>();
             var enumerator = data.GetEnumerator();
             enumerator.MoveNext();
             buffer.Add(enumerator.Current);
-            enumerator.MoveNext();
 
             var dataStreamsCopy = new List<DataStream>(data.DataStreams);
 
@@ -201,7 +199,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             var numRecordsProcessed = 0;
             var lastProgressUpdate = 0.0;
 
-            while (!reachedEndOfData && buffer.Count > 0)
+            while (buffer.Count > 0)
             {
                 var recordToWrite = buffer[0];
                 buffer.RemoveAt(0);
