@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using TorteDex.Communication;
 using TorteDex.Devices;
 using TorteDex.Maths.Kinematics;
@@ -301,10 +300,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
             port.Receive(new byte[] { 0x21 });
 
             var sideFile = set.GetFileLocationForSensorRawData(serialNumber);
-            var expectedLength = arrivals.Sum(x => x.Length);
-            for (var wait = 0; wait < 100 && new FileInfo(sideFile).Length < expectedLength; wait++)
-                Thread.Sleep(50);
-            Thread.Sleep(100);
+            TempFolder.WaitUntilWritten(sideFile, arrivals.Sum(x => x.Length));
             return File.ReadAllBytes(sideFile);
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 
 namespace TorteDex.SensorExplorer.Model.Tests
 {
@@ -18,6 +19,28 @@ namespace TorteDex.SensorExplorer.Model.Tests
         public string File(string name)
         {
             return System.IO.Path.Combine(Path, name);
+        }
+
+        /// <summary>
+        /// Waits until the file is closed and holds length bytes: StopLoggingRawSensorData flushes and
+        /// closes the raw side files about a second later on the thread pool.
+        /// </summary>
+        public static void WaitUntilWritten(string file, int length)
+        {
+            for (var tries = 0; tries < 200; tries++)
+            {
+                try
+                {
+                    using (var stream = System.IO.File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None))
+                        if (stream.Length == length)
+                            return;
+                }
+                catch (IOException)
+                {
+                }
+                Thread.Sleep(25);
+            }
+            throw new TimeoutException(file);
         }
 
         public void Dispose()
