@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using TorteDex.Devices;
 using TorteDex.Devices.CompositeData;
+using TorteDex.Maths;
 using TorteDex.Maths.Kinematics;
 using TorteDex.Maths.LinearAlgebra;
 using TorteDex.Maths.Navigation;
@@ -76,13 +77,13 @@ namespace TorteDex.SensorExplorer.Model.Data
 
                 string sensorName = null;
 
-                Regex timestampRegex = new Regex("Timestamp");
+                Regex timestampRegex = new Regex("^Timestamp");
                 Regex sensorNameRegex = new Regex("(.+) - .+");
 
                 var timestampMatch = timestampRegex.Match(header);
                 var sensorNameMatch = sensorNameRegex.Match(header);
 
-                // A header containing "Timestamp" starts a new row group. Each Timestamp column
+                // A header beginning with "Timestamp" starts a new row group. Each Timestamp column
                 // opens a new DataRecord in every data row.
                 if (timestampMatch.Success)
                 {
@@ -461,6 +462,11 @@ namespace TorteDex.SensorExplorer.Model.Data
                                         parseResult = new Vector3(ParseOldVector(value));
                                     }
                                 }
+                                // Angular rates are read in deg/s and kept in rad/s.
+                                if (stream.Name.EndsWith("AngularRate"))
+                                {
+                                    parseResult = new Vector3(((Vector3)parseResult).ToArray().Select(MConv.DegsToRads).ToArray());
+                                }
                                 break;
                             case "Position":
                                 if(hasGpsAttitude)
@@ -474,9 +480,12 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 }
                                 break;
                             case "GpsTow":
-                            case "Temperature":
                             case "Pressure":
                                 parseResult = Double.Parse(value);
+                                break;
+                            case "Temperature":
+                                // Read in Celsius, kept in kelvin.
+                                parseResult = MConv.CelsiusToKelvin(Double.Parse(value));
                                 break;
                             case "GpsTimeUncertainty":
                                 parseResult = Single.Parse(value);

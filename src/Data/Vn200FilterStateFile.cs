@@ -54,9 +54,12 @@ namespace TorteDex.SensorExplorer.Model.Data
             dataStreams.ForEach(ds => ds.Source = dataSet);
 
             // Timestamps are synthesised from the given frequency, starting at the current time;
-            // the file holds no time column. 50 Hz gives a 0.02 s step.
+            // the file holds no time column. 50 Hz gives a 0.02 s step. Each record's time is
+            // worked out from the first in ticks, so no rounding adds up.
             var dt = 1 / frequency;
-            var timestamp = DateTime.Now;
+            var startTime = DateTime.Now;
+            var timestamp = startTime;
+            var recordCount = 0;
 
             while (!reader.EndOfStream)
             {
@@ -75,11 +78,13 @@ namespace TorteDex.SensorExplorer.Model.Data
 
                 var attitude = new Attitude(quaternion);
 
+                timestamp = startTime.AddTicks((long)Math.Round(recordCount++ * dt * TimeSpan.TicksPerSecond));
                 var dr = new DataRecord(timestamp, new object[] {attitude, positionLla, quaternion});
                 dataSet.AppendRecord(dr);
-
-                timestamp = timestamp.AddSeconds(dt);
             }
+
+            dataSet.StartTime = startTime;
+            dataSet.Duration = timestamp - startTime;
 
             // The data set is exposed before recording is finalized.
             this.Data = dataSet;
@@ -103,7 +108,8 @@ namespace TorteDex.SensorExplorer.Model.Data
             dataStreams.ForEach(ds => ds.Source = dataSet);
 
             var dt = 1 / frequency;
-            var timestamp = DateTime.Now;
+            var startTime = DateTime.Now;
+            var timestamp = startTime;
 
             var reader = new csmatio.io.MatFileReader(filename);
             // The matrix stores one sample per column: rows 0-3 are the quaternion and rows 23-25
@@ -122,11 +128,13 @@ namespace TorteDex.SensorExplorer.Model.Data
 
                 var attitude = new Attitude(quaternion);
 
+                timestamp = startTime.AddTicks((long)Math.Round(i * dt * TimeSpan.TicksPerSecond));
                 var dr = new DataRecord(timestamp, new object[] { attitude, location, quaternion });
                 dataSet.AppendRecord(dr);
-
-                timestamp = timestamp.AddSeconds(dt);
             }
+
+            dataSet.StartTime = startTime;
+            dataSet.Duration = timestamp - startTime;
 
             this.Data = dataSet;
             dataSet.FinalizeRecording();
@@ -152,7 +160,8 @@ namespace TorteDex.SensorExplorer.Model.Data
             var dataSet = FileBackedDataSet_v0_1_3.CreateNew(dataStreams.ToArray(), vnpdfPath);
 
             var dt = 1 / frequency;
-            var timestamp = DateTime.Now;
+            var startTime = DateTime.Now;
+            var timestamp = startTime;
 
             var reader = new csmatio.io.MatFileReader(filename);
             // Rows 0-2 are acceleration, 3-5 are magnetic and 6-8 are angular rate; a missing
@@ -163,14 +172,16 @@ namespace TorteDex.SensorExplorer.Model.Data
                 LongOperationPercentStatus = 100 * ((double)i)/y.N;
                 var acceleration = new Vector3(y.Get(0, i), y.Get(1, i), y.Get(2, i));
                 var magnetic = new Vector3(y.Get(3, i), y.Get(4, i), y.Get(5, i));
-                // Angular rates are converted from radians to degrees to match the stream's
-                // "degs/s" units.
-                var angularRates = new Vector3(MConv.RadsToDegs(y.Get(6, i)), MConv.RadsToDegs(y.Get(7, i)), MConv.RadsToDegs(y.Get(8, i)));
+                // Angular rates are kept in rad/s, as the file gives them; the exporters write
+                // them in the stream's "degs/s" units.
+                var angularRates = new Vector3(y.Get(6, i), y.Get(7, i), y.Get(8, i));
+                timestamp = startTime.AddTicks((long)Math.Round(i * dt * TimeSpan.TicksPerSecond));
                 var dr = new DataRecord(timestamp, new object[] { acceleration, magnetic, angularRates });
                 dataSet.AppendRecord(dr);
-
-                timestamp = timestamp.AddSeconds(dt);
             }
+
+            dataSet.StartTime = startTime;
+            dataSet.Duration = timestamp - startTime;
 
             this.Data = dataSet;
             dataSet.FinalizeRecording();

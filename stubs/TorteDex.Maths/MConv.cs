@@ -10,9 +10,19 @@ namespace TorteDex.Maths
             return radians * 180.0 / Math.PI;
         }
 
+        public static double DegsToRads(double degrees)
+        {
+            return degrees * Math.PI / 180.0;
+        }
+
         public static double KelvinToCelsius(double kelvin)
         {
             return kelvin - 273.15;
+        }
+
+        public static double CelsiusToKelvin(double celsius)
+        {
+            return celsius + 273.15;
         }
     }
 }

@@ -17,7 +17,8 @@ namespace TorteDex.SensorExplorer.Model.Tests
     {
         private static readonly DateTime Start = new DateTime(2026, 3, 2, 10, 0, 0);
         private static readonly YawPitchRoll Ypr = YawPitchRoll.CreateFromDegs(10.5, -2.25, 3);
-        private static readonly Vector3 Rate = new Vector3(0.5, -0.25, 1);
+        private static readonly Vector3 Rate = new Vector3(90, -45, 180);
+        private static readonly Vector3 RateInRads = new Vector3(Math.PI / 2, -Math.PI / 4, Math.PI);
         private static readonly Location Place = Location.CreateFromLla(37.5, -122.25, 100.5);
 
         private static string Row(params object[] cells) => string.Join("\t", cells);
@@ -54,13 +55,13 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 var file = folder.File("log.txt");
                 File.WriteAllLines(file, new[]
                 {
-                    Row("Timestamp", "INS - YawPitchRoll (degs)", "INS - Acceleration (m/s^2)", "INS - UncompensatedAngularRate (rad/s)",
+                    Row("Timestamp", "INS - YawPitchRoll (degs)", "INS - Acceleration (m/s^2)", "INS - UncompensatedAngularRate (deg/s)",
                         "INS - Temperature (C)", "INS - InsFilterStatus (n/a)", "Timestamp", "GPS - Attitude.YawPitchRoll (degs)",
-                        "GPS - Position (lla)", "GPS - TimeAccuracy (s)", "GPS - GpsWeek (week)", "GPS - GpsFix (n/a)", "GPS - NumberOfSatellites (n/a)"),
+                        "GPS - Position (lla)", "GPS - TimeAccuracy (s)", "GPS - GpsWeek (week)", "GPS - GpsTimestampLocalTime (n/a)", "GPS - GpsFix (n/a)", "GPS - NumberOfSatellites (n/a)"),
                     Row(Time(1), Ypr, new Vector3(1, 2, 3), Rate, 25.5, "Tracking | True | None",
-                        Time(0.5), Ypr, Place.Lla, 0.125, 2400, "Fix3D", 9),
+                        Time(0.5), Ypr, Place.Lla, 0.125, 2400, Time(3 * 3600), "Fix3D", 9),
                     // The old "a, b, c" text, empty cells, and times that the import puts in order.
-                    Row(Time(0), "", "4, 5, 6", "", "", "", Time(2), "", "", "", "", "", ""),
+                    Row(Time(0), "", "4, 5, 6", "", "", "", Time(2), "", "", "", "", "", "", ""),
                 });
 
                 var result = DataLogFile.Load(file, folder.Path);
@@ -78,7 +79,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 Assert.Equal(new[] { 0, 0.5, 1, 2 }, records.Select(r => (r.Timestamp - Start).TotalSeconds));
 
                 var none = new object[5];
-                var insRow = new object[] { Ypr, new Vector3(1, 2, 3), Rate, 25.5, new InsStatus { Mode = InsStatus.InsMode.Tracking, GpsFix = true } };
+                var insRow = new object[] { Ypr, new Vector3(1, 2, 3), RateInRads, 25.5 + 273.15, new InsStatus { Mode = InsStatus.InsMode.Tracking, GpsFix = true } };
                 var gpsRow = new object[] { new Attitude(Ypr), Place, 0.125f, (ushort)2400, GpsFixType.Fix3D, (byte)9 };
                 Assert.Equal(new object[] { null, new Vector3(4, 5, 6), null, null, null }.Concat(new object[6]).Select(Describe), records[0].Data.Select(Describe));
                 Assert.Equal(none.Concat(gpsRow).Select(Describe), records[1].Data.Select(Describe));
@@ -98,8 +99,8 @@ namespace TorteDex.SensorExplorer.Model.Tests
                     Row("Timestamp", "GPS - Attitude.YawPitchRoll.Yaw (degs)", "GPS - Attitude.YawPitchRoll.Pitch (degs)", "GPS - Attitude.YawPitchRoll.Roll (degs)",
                         "GPS - Position.Latitude (deg)", "GPS - Position.Longitude (deg)", "GPS - Position.Altitude (m)",
                         "GPS - InsFilterStatus.Mode (n/a)", "GPS - InsFilterStatus.GpsFix (n/a)", "GPS - InsFilterStatus.Error (n/a)",
-                        "GPS - UncompensatedAngularRate.X (rad/s)", "GPS - UncompensatedAngularRate.Y (rad/s)", "GPS - UncompensatedAngularRate.Z (rad/s)"),
-                    Row(Time(0), 10.5, -2.25, 3, 37.5, -122.25, 100.5, 2, 1, 0, 0.5, -0.25, 1),
+                        "GPS - UncompensatedAngularRate.X (deg/s)", "GPS - UncompensatedAngularRate.Y (deg/s)", "GPS - UncompensatedAngularRate.Z (deg/s)"),
+                    Row(Time(0), 10.5, -2.25, 3, 37.5, -122.25, 100.5, 2, 1, 0, 90, -45, 180),
                 });
 
                 var result = DataLogFile.Load(file, folder.Path);
@@ -108,7 +109,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 Assert.Equal(Describe(new Attitude(Ypr)), Describe(Value(result.Data, record, "Attitude")));
                 Assert.Equal(Describe(Place), Describe(Value(result.Data, record, "Position")));
                 Assert.Equal("Tracking | True | None", Value(result.Data, record, "InsStatus").ToString());
-                Assert.Equal(Describe(Rate), Describe(Value(result.Data, record, "UncompensatedAngularRate")));
+                Assert.Equal(Describe(RateInRads), Describe(Value(result.Data, record, "UncompensatedAngularRate")));
             }
         }
 
@@ -128,6 +129,13 @@ namespace TorteDex.SensorExplorer.Model.Tests
             Assert.Equal(expected.Z, actual.Z, digits);
         }
 
+        /// <summary>The set starts at its first record, which the file keeps to the millisecond.</summary>
+        private static void AssertStartAndDuration(IDataSet data, List<DataRecord> records, TimeSpan duration)
+        {
+            Assert.InRange((data.StartTime - records[0].Timestamp).Ticks, 0, TimeSpan.TicksPerMillisecond - 1);
+            Assert.Equal(duration, data.Duration);
+        }
+
         [Fact]
         public void FilterStateTextFileGivesAttitudeAndPositionFromItsColumns()
         {
@@ -140,15 +148,18 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 {
                     Row(0, 0, s, s, 9, 9, 9, ecef[0], ecef[1], ecef[2]),
                     Row(0, 0, 0, 1, 9, 9, 9, ecef[0], ecef[1], -ecef[2]),
+                    Row(0, 0, 0, 1, 9, 9, 9, ecef[0], ecef[1], -ecef[2]),
                 });
 
                 var import = new Vn200FilterStateFile();
-                import.LoadFromTextFile(file, folder.Path, 4);
+                import.LoadFromTextFile(file, folder.Path, 400);
                 var records = ReadAndEnd(import.Data);
 
                 Assert.True(import.LongOperationPercentStatus > 0);
                 Assert.Equal(new[] { "Attitude", "Position", "Quaternion" }, import.Data.DataStreams.Select(x => x.Name));
-                Assert.Equal(0.25, (records[1].Timestamp - records[0].Timestamp).TotalSeconds, 6);
+                // 400 Hz: 2.5 ms apart, with no rounding that adds up.
+                Assert.Equal(TimeSpan.FromMilliseconds(5), records[2].Timestamp - records[0].Timestamp);
+                AssertStartAndDuration(import.Data, records, TimeSpan.FromMilliseconds(5));
                 AssertClose(new Vector3(90, 0, 0), ((Attitude)records[0].Data[0]).AsYpr.ToVector3InDegs(), 9);
                 AssertClose(new Vector3(0, 0, 0), ((Attitude)records[1].Data[0]).AsYpr.ToVector3InDegs(), 9);
                 AssertClose(Place.Lla, ((Location)records[0].Data[1]).Lla, 6);
@@ -179,6 +190,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 var records = ReadAndEnd(import.Data);
                 Assert.True(import.LongOperationPercentStatus > 0);
                 Assert.Equal(2, records.Count);
+                AssertStartAndDuration(import.Data, records, TimeSpan.FromSeconds(0.1));
                 AssertClose(new Vector3(90, 0, 0), ((Attitude)records[0].Data[0]).AsYpr.ToVector3InDegs(), 9);
                 Assert.Equal(Describe(Place), Describe(records[0].Data[1]));
                 Assert.Equal(Describe(new Quaternion(0, 0, 0, 1)), Describe(records[1].Data[2]));
@@ -188,9 +200,10 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 records = ReadAndEnd(rawImport.Data);
                 Assert.True(rawImport.LongOperationPercentStatus > 0);
                 Assert.Equal(3, records.Count);
-                Assert.Equal(new[] { new Vector3(1, 2, 3), new Vector3(0.5, 0.25, -1), new Vector3(90, -180, 0) }.Select(Describe),
+                Assert.Equal(new[] { new Vector3(1, 2, 3), new Vector3(0.5, 0.25, -1), new Vector3(Math.PI / 2, -Math.PI, 0) }.Select(Describe),
                              records[0].Data.Select(Describe));
                 Assert.Equal(0.1, (records[1].Timestamp - records[0].Timestamp).TotalSeconds, 6);
+                AssertStartAndDuration(rawImport.Data, records, TimeSpan.FromSeconds(0.2));
             }
         }
     }

@@ -128,10 +128,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                                                                 x => (x as Vector3).ToArray()));
 
             _dataStreamTypes.Add("AngularRate", new DataStreamType(null, new[] { "AngularRate.X", "AngularRate.Y", "AngularRate.Z" },
-                                                                   x => (x as Vector3).ToArray()));
+                                                                   x => (x as Vector3).ToArray().Select(MConv.RadsToDegs).ToArray()));
 
             _dataStreamTypes.Add("UncompensatedAngularRate", new DataStreamType(null, new[] { "UncompensatedAngularRate.X", "UncompensatedAngularRate.Y", "UncompensatedAngularRate.Z" },
-                                                                                x => (x as Vector3).ToArray()));
+                                                                                x => (x as Vector3).ToArray().Select(MConv.RadsToDegs).ToArray()));
 
             _dataStreamTypes.Add("Attitude", new DataStreamType("degs", new[] { "Attitude.YawPitchRoll.Yaw", "Attitude.YawPitchRoll.Pitch", "Attitude.YawPitchRoll.Roll" },
                                                                 x =>(x as Attitude).AsYpr.ToVector3InDegs().ToArray()));
@@ -158,19 +158,16 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                                                                      }));
 
             _dataStreamTypes.Add("Temperature", new DataStreamType(null, new[] { "Temperature" },
-                                                                   x => new[] { (double)x }));
+                                                                   x => new[] { MConv.KelvinToCelsius((double)x) }));
 
             _dataStreamTypes.Add("Pressure", new DataStreamType(null, new[] { "Pressure" },
                                                                 x => new[] { (double)x }));
 
-            // These entries give a header but no numeric conversion; their converter returns null,
-            // and entries with a null converter throw NullReferenceException if GetFlattenedValues
-            // is called for them.
             _dataStreamTypes.Add("GpsFix", new DataStreamType(null, new[] { "GpsFix" },
-                                                                x => { return null; }));
+                                                                x => new[] { (double)(byte)(GpsFixType)x }));
 
             _dataStreamTypes.Add("NumberOfSatellites", new DataStreamType(null, new[] { "NumberOfSatellites" },
-                                                                          x => { return null; }));
+                                                                          x => new[] { (double)(byte)x }));
 
             _dataStreamTypes.Add("Position", new DataStreamType(null, new[] {"Position.Latitude", "Position.Longitude", "Position.Altitude"},
                                                                 x => (x as Navigation.Location).Lla.ToArray()));
@@ -178,16 +175,16 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             _dataStreamTypes.Add("OnBoardTimer", new DataStreamType(null, new[] { "OnBoardTimer" },
                                                                     x => new[] { (double)(int)x }));
 
-            _dataStreamTypes.Add("LocalTimeAlignedToGps", new DataStreamType(null, new[] { "LocalTimeAlignedToGps" }, null));
+            _dataStreamTypes.Add("LocalTimeAlignedToGps", new DataStreamType(null, new[] { "LocalTimeAlignedToGps" }, x => new[] { double.NaN }));
 
             _dataStreamTypes.Add("TimeStartup", new DataStreamType(null, new[] { "TimeStartup" },
-                                                                   x => { return null; }));
+                                                                   x => new[] { (double)(ulong)x }));
 
             _dataStreamTypes.Add("TimeSyncIn", new DataStreamType(null, new[] { "TimeSyncIn" },
-                                                                  x => { return null; }));
+                                                                  x => new[] { (double)(ulong)x }));
 
             _dataStreamTypes.Add("DeltaTime", new DataStreamType(null, new[] { "DeltaTime" },
-                                                                 x => { return null; }));
+                                                                 x => new[] { (double)(float)x }));
 
             _dataStreamTypes.Add("DeltaTheta", new DataStreamType(null, new[] {"DeltaTheta.X", "DeltaTheta.Y", "DeltaTheta.Z"},
                                                                   x => (x as Vector3).ToArray()));
@@ -195,11 +192,11 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             _dataStreamTypes.Add("DeltaVelocity", new DataStreamType(null, new[] { "DeltaVelocity.X", "DeltaVelocity.Y", "DeltaVelocity.Z" },
                                                                      x => (x as Vector3).ToArray()));
 
-            _dataStreamTypes.Add("VpeStatus", new DataStreamType(null, new[] { "VpeStatus" }, null));
+            _dataStreamTypes.Add("VpeStatus", new DataStreamType(null, new[] { "VpeStatus" }, x => new[] { (double)(ushort)x }));
 
-            _dataStreamTypes.Add("SyncInCount", new DataStreamType(null, new[] { "SyncInCount" }, null));
+            _dataStreamTypes.Add("SyncInCount", new DataStreamType(null, new[] { "SyncInCount" }, x => new[] { (double)(uint)x }));
 
-            _dataStreamTypes.Add("ImuStatus", new DataStreamType(null, new[] { "ImuStatus" }, null));
+            _dataStreamTypes.Add("ImuStatus", new DataStreamType(null, new[] { "ImuStatus" }, x => new[] { (double)(ushort)x }));
 
             _dataStreamTypes.Add("UncompensatedAcceleration", new DataStreamType(null, new[] { "UncompensatedAcceleration.X", "UncompensatedAcceleration.Y", "UncompensatedAcceleration.Z" },
                                                                                  x => (x as Vector3).ToArray()));
@@ -207,7 +204,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             _dataStreamTypes.Add("UncompensatedMagnetic", new DataStreamType(null, new[] { "UncompensatedMagnetic.X", "UncompensatedMagnetic.Y", "UncompensatedMagnetic.Z" },
                                                                              x => (x as Vector3).ToArray()));
 
-            _dataStreamTypes.Add("SensorSaturation", new DataStreamType(null, new[] { "SensorSaturation" }, null));
+            _dataStreamTypes.Add("SensorSaturation", new DataStreamType(null, new[] { "SensorSaturation" }, x => new[] { (double)(SensorSaturation)x }));
 
             _dataStreamTypes.Add("AccelerationNed", new DataStreamType(null, new[] {"AccelerationNed.X", "AccelerationNed.Y", "AccelerationNed.Z"},
                                                                        x => (x as Vector3).ToArray()));
@@ -218,16 +215,16 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             _dataStreamTypes.Add("LinearAccelerationNed", new DataStreamType(null, new[] {"LinearAccelerationNed.X", "LinearAccelerationNed.Y", "LinearAccelerationNed.Z"},
                                                                              x => (x as Vector3).ToArray()));
 
-            _dataStreamTypes.Add("TimeGps", new DataStreamType(null, new[] { "TimeGps" }, null));
+            _dataStreamTypes.Add("TimeGps", new DataStreamType(null, new[] { "TimeGps" }, x => new[] { (double)(ulong)x }));
 
-            _dataStreamTypes.Add("TimeGpsPps", new DataStreamType(null, new[] { "TimeGpsPps" }, null));
+            _dataStreamTypes.Add("TimeGpsPps", new DataStreamType(null, new[] { "TimeGpsPps" }, x => new[] { (double)(ulong)x }));
 
-            _dataStreamTypes.Add("TimeUtc", new DataStreamType(null, new[] { "TimeUtc" }, null));
+            _dataStreamTypes.Add("TimeUtc", new DataStreamType(null, new[] { "TimeUtc" }, x => new[] { double.NaN }));
 
             _dataStreamTypes.Add("GpsPositionLla", new DataStreamType(null, new[] { "GpsPositionLla.Latitude", "GpsPositionLla.Longitude", "GpsPositionLla.Altitude" },
                                                                       x => (x as Vector3).ToArray()));
 
-            _dataStreamTypes.Add("GpsPositionEcef", new DataStreamType(null, new[] { "GpsPositionEcef.X", "GpsPositionEcef.Y", "GpsPosition.Z" },
+            _dataStreamTypes.Add("GpsPositionEcef", new DataStreamType(null, new[] { "GpsPositionEcef.X", "GpsPositionEcef.Y", "GpsPositionEcef.Z" },
                                                                        x => (x as Vector3).ToArray()));
 
             _dataStreamTypes.Add("GpsVelocityNed", new DataStreamType(null, new[] { "GpsVelocityNed.X", "GpsVelocityNed.Y", "GpsVelocityNed.Z" },
@@ -242,7 +239,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             _dataStreamTypes.Add("GpsVelocityUncertainty", new DataStreamType(null, new[] { "GpsVelocityUncertainty" },
                                                                               x => new double[] { (float) x}));
 
-            _dataStreamTypes.Add("GpsTimeUncertainty", new DataStreamType(null, new[] { "GpsTimeUncertainty" }, null));
+            _dataStreamTypes.Add("GpsTimeUncertainty", new DataStreamType(null, new[] { "GpsTimeUncertainty" }, x => new[] { (double)(float)x }));
 
             _dataStreamTypes.Add("YawPitchRollUncertainty", new DataStreamType(null, new[] { "YawPitchRollUncertainty.X", "YawPitchRollUncertainty.Y", "YawPitchRollUncertainty.Z" },
                                                                                x => (x as Vector3).ToArray()));
@@ -271,19 +268,19 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             _dataStreamTypes.Add("LinearAccelerationEcef", new DataStreamType(null, new[] { "LinearAccelerationEcef.X", "LinearAccelerationEcef.Y", "LinearAccelerationEcef.Z" },
                                                                               x => (x as Vector3).ToArray()));
 
-            _dataStreamTypes.Add("EstimatedPositionUncertainty", new DataStreamType(null, new[] { "EstimatedPositionUncertainty" }, null));
+            _dataStreamTypes.Add("EstimatedPositionUncertainty", new DataStreamType(null, new[] { "EstimatedPositionUncertainty" }, x => new[] { (double)(float)x }));
 
-            _dataStreamTypes.Add("EstimatedVelocityUncertainty", new DataStreamType(null, new[] { "EstimatedVelocityUncertainty" }, null));
+            _dataStreamTypes.Add("EstimatedVelocityUncertainty", new DataStreamType(null, new[] { "EstimatedVelocityUncertainty" }, x => new[] { (double)(float)x }));
 
             _dataStreamTypes.Add("GpsPositionAccuracyEcef", new DataStreamType(null, new[] { "GpsPositionAccuracyEcef.X", "GpsPositionAccuracyEcef.Y", "GpsPositionAccuracyEcef.Z" },
                                                                                x => (x as Vector3).ToArray()));
 
-            _dataStreamTypes.Add("GpsTowNs", new DataStreamType(null, new[] { "GpsTowNs" }, null));
+            _dataStreamTypes.Add("GpsTowNs", new DataStreamType(null, new[] { "GpsTowNs" }, x => new[] { (double)(ulong)x }));
 
             _dataStreamTypes.Add("MagneticEcef", new DataStreamType(null, new[] { "MagneticEcef.X", "MagneticEcef.Y", "MagneticEcef.Z" },
                                                                     x => (x as Vector3).ToArray()));
 
-            _dataStreamTypes.Add("EstimatedAttitudeUncertainty", new DataStreamType(null, new[] { "EstimatedAttitudeUncertainty" }, null));     
+            _dataStreamTypes.Add("EstimatedAttitudeUncertainty", new DataStreamType(null, new[] { "EstimatedAttitudeUncertainty" }, x => new[] { (double)(float)x }));     
         }
 
         /// <summary>
@@ -364,8 +361,8 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
             var dataStreamType = _dataStreamTypes[dataStream.Name];
 
-            // Returns whatever the entry's converter gives, which may be null for streams whose
-            // converter returns null.
+            // Temperature comes out in Celsius and angular rates in degrees per second, the units
+            // that the headers name.
             return dataStreamType.ConvertToFlattenedValues(obj);
         }
 
@@ -1135,9 +1132,6 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
         {
             public string FlattenedDataUnits { get; set; }
             public string[] FlattenedDataColumnHeaders { get; set; }
-            /// <summary>
-            /// May be null, or may return null, for streams that have headers but no numeric form.
-            /// </summary>
             public Func<object, double[]> ConvertToFlattenedValues { get; set; }
 
             public DataStreamType(string flattenedDataUnits, string[] flattenedDataColumnHeaders, Func<object, double[]> convertToFlattenedValues)
