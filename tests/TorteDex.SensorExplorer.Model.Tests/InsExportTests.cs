@@ -170,6 +170,8 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 var set = Record(folder.File("run.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, Ins(975000)), (A, Imu(25000)));
                 try
                 {
+                    // The longer flattened tables written first are replaced, not overwritten in place.
+                    Export(new InsDebugDataExporter(folder.Path), "InsSaveLocation", set, folder, true, true);
                     var tables = Export(new InsDebugDataExporter(folder.Path), "InsSaveLocation", set, folder, false, false);
                     AssertImuAndGpeTables(tables);
                     AssertRow(tables[1], 1, 0, ("Timestamp", Time(T0.AddMilliseconds(200))), ("GpsTow", "396000.275000"), ("GpsWeek", "2408"),
@@ -213,16 +215,17 @@ namespace TorteDex.SensorExplorer.Model.Tests
         {
             using (var folder = new TempFolder())
             {
-                var debugSet = Record(folder.File("debug.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, Ins(975000)), (A, Imu(25000)));
-                var stateSet = Record(folder.File("state.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, InsState(975000)), (A, Imu(25000)));
+                var debugSet = Record(folder.File("debug.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, Ins(975000)), (A, Imu(25000)), (A, Ins(50000)));
+                var stateSet = Record(folder.File("state.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, InsState(975000)), (A, Imu(25000)), (A, InsState(50000)));
                 try
                 {
                     // Each motion record gives a row, the last one too.
                     var debugPreview = Preview(new InsDebugDataExporter(folder.Path), debugSet, folder);
                     var statePreview = Preview(new InsStateImuGpeDataExporter(folder.Path), stateSet, folder);
                     Assert.Equal(new[] { 3, 3 }, new[] { debugPreview.Length, statePreview.Length });
-                    AssertRow(debugPreview, 2, 0, ("Timestamp", Time(T0.AddMilliseconds(300))), ("OnBoardTimer", "25000"));
-                    AssertRow(statePreview, 2, 0, ("Timestamp", Time(T0.AddMilliseconds(300))), ("OnBoardTimer", "25000"));
+                    // The second navigation record goes to the second motion record, not the first.
+                    AssertRow(debugPreview, 2, 0, ("Timestamp", Time(T0.AddMilliseconds(300))), ("GpsTow", "396000.275000"), ("OnBoardTimer", "25000"));
+                    AssertRow(statePreview, 2, 0, ("Timestamp", Time(T0.AddMilliseconds(300))), ("GpsTow", "396000.275000"), ("OnBoardTimer", "25000"));
                     AssertRow(debugPreview, 1, 0, ("Timestamp", Time(T0)),
                         ("Acceleration.X", "+1.250000E-01"), ("UncompensatedAngularRate.X", "+4.500000E+01"), ("GpsTow", "396000.275000"),
                         ("InsFilterStatus.Mode", "2"), ("InsFilterStatus.GpsFix", "1"), ("GpsFix", ""), ("OnBoardTimer", "900000"));

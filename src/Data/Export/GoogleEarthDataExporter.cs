@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Security;
 using TorteDex.Common;
 using TorteDex.Gis;
 using TorteDex.Maths.Navigation;
@@ -197,7 +198,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 sensorName = sensor.Name;
             }
             
-            sw.Write("\t<Folder>\r\n\t\t<name>{0}</name>\r\n\t\t<Snippet/>", sensorName);
+            sw.Write("\t<Folder>\r\n\t\t<name>{0}</name>\r\n\t\t<Snippet/>", SecurityElement.Escape(sensorName));
 
             int dropPacketCounter = 0;
 
@@ -287,7 +288,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             }
 
             // Placeholder {0} in KmlHeader is the document name and {1} is the snippet.
-            sw.Write(KmlHeader, data.Name + " (from Sensor Explorer)", logTimeString);
+            sw.Write(KmlHeader, SecurityElement.Escape(data.Name + " (from Sensor Explorer)"), logTimeString);
 
             //Styles
             for (int i = 0; i < numOfPaths; i++)

@@ -118,8 +118,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 if (CheckIfVnImuPacket(packetToCheck, dataStreams))
                 {
                     var packetId = DeterminePacketSensorSource(packetToCheck, dataStreams);
-                    // Removing inside this loop shifts later items down one place, so the item
-                    // after a removed one is not checked in that pass.
+                    // Only the next navigation record of the same sensor is merged.
                     for (var idx = 0; idx < imuInsDataRecords.Count; idx++)
                     {
                         var dr2 = imuInsDataRecords[idx];
@@ -129,6 +128,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                         {
                             packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, dr2);
                             imuInsDataRecords.RemoveAt(idx);
+                            break;
                         }
                         else if (CheckIfVnInsPacket(dr2, dataStreams))
                         {
@@ -720,10 +720,8 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             if (outputStream.GetType() != typeof(MemoryStream))
             {
                 var imuStream = outputStream;
-                // OpenWrite does not truncate, so a longer existing file keeps its old trailing
-                // bytes after the new content.
-                var insStream = File.OpenWrite(exportOptions["InsSaveLocation"] as string);
-                var gpeStream = File.OpenWrite(exportOptions["GpeSaveLocation"] as string);
+                var insStream = File.Create(exportOptions["InsSaveLocation"] as string);
+                var gpeStream = File.Create(exportOptions["GpeSaveLocation"] as string);
                 ExportImuInsGpeDataToStreams(data, imuStream, insStream, gpeStream, program, sensorSystem, progressUpdate, exportOptions);
                 insStream.Close();
                 gpeStream.Close();

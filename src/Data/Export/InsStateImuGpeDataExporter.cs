@@ -167,8 +167,8 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
         }
 
         /// <summary>
-        /// Builds the preview table. GPE records are dropped. Each IMU record absorbs the INS or
-        /// INS state records from the same sensor that fall within the next 100 buffered records.
+        /// Builds the preview table. GPE records are dropped. Each IMU record absorbs the first INS
+        /// or INS state record from the same sensor within the next 100 buffered records.
         /// The result goes to a uniquely named temp backing file, which is exported and then
         /// deleted.
         /// </summary>
@@ -251,7 +251,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                                 // Merged records leave the buffer so they are not written again as
                                 // rows of their own.
                                 buffer.RemoveAt(i);
-                                continue;
+                                break;
                             }
 
                             if (CheckIfVnInsStatePacket(candidateDataRecord, dataStreamsCopy))
@@ -259,6 +259,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                                 recordToWrite = MergeImuAndInsOrInsStateDataRecords(recordToWrite, candidateDataRecord);
 
                                 buffer.RemoveAt(i);
+                                break;
                             }
                         }
                     }
