@@ -317,12 +317,14 @@ namespace TorteDex.SensorExplorer.Model.Data
             string fileTypeIdentifier = GetFileTypeIdentifier();
             if (fileTypeIdentifier != FileTypeIdentifier)
             {
+                CloseFile();
                 throw new ArgumentException("The specified file does not appear to be a DataSet file.");
             }
 
             Version fileVersion = GetFileVersion();
             if (fileVersion != SupportedFileVersion)
             {
+                CloseFile();
                 throw new ArgumentException(string.Format("The specified file is an invalid version. Allowed version: v{0}. Found version: v{1}.", SupportedFileVersion, fileVersion));
             }
 
@@ -483,7 +485,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                     case "AttitudeAccuracy":
                         {
                             ds = new DataStream("EstimatedAttitudeUncertainty",
-                                                typeof(double),
+                                                typeof(float),
                                                 splat[2],
                                                 splat[4],
                                                 int.Parse(splat[3]));
@@ -492,7 +494,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                     case "PositionAccuracy":
                         {
                             ds = new DataStream("EstimatedPositionUncertainty",
-                                                typeof(double),
+                                                typeof(float),
                                                 splat[2],
                                                 splat[4],
                                                 int.Parse(splat[3]));
@@ -501,7 +503,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                     case "VelocityAccuracy":
                         {
                             ds = new DataStream("EstimatedVelocityUncertainty",
-                                                typeof(double),
+                                                typeof(float),
                                                 splat[2],
                                                 splat[4],
                                                 int.Parse(splat[3]));
@@ -1000,125 +1002,148 @@ namespace TorteDex.SensorExplorer.Model.Data
         /// </summary>
         private void PrefetchMoreData(StreamReader sr)
         {
-            // If we don't already have some cached the output file, lets cache some.
-            int dataQueueLength;
-
-            // lock the queue only long enough to check its length
-            do
+            // Once the end of the data is marked, nothing more is read until a Reset.
+            if (_allDataHasBeenPrefetched)
             {
-                string record;
-                // Reads share _fs with the header accessors and with AppendRecord, so every line
-                // read happens under the stream lock.
-                lock (_fs)
+                return;
+            }
+
+            try
+            {
+                // If we don't already have some cached the output file, lets cache some.
+                int dataQueueLength;
+
+                // lock the queue only long enough to check its length
+                do
                 {
-                    record = sr.ReadLine();
-                }
-
-                // if we are at the end of the stream, let the cache know we don't 
-                // have any more data to add to it
-                if (record == null)
-                {
-                    // A null line means end of file. The enumerator stops once this flag is set
-                    // and the queue is empty.
-                    _allDataHasBeenPrefetched = true;
-                    return;
-                }
-
-                // split the record and start parsing
-                var splat = record.Split('\t');
-
-                var dr = new DataRecord();
-                // The first column is the timestamp written with TimeStampOutputFormat. Column i
-                // (from 1) maps to DataStreams[i - 1].
-                dr.Timestamp = DateTime.Parse(splat[0]);
-
-                // place holder for the data tokens
-                var componentDatas = new List<object>();
-
-                // store expected types
-                for (int i = 1; i < splat.Length; ++i)
-                {
-                    string componentDataString = splat[i];
-
-                    // An empty field is the form AppendRecord writes for a null value, so it comes
-                    // back as null.
-                    if (string.IsNullOrEmpty(componentDataString))
+                    string record;
+                    // Reads share _fs with the header accessors and with AppendRecord, so every line
+                    // read happens under the stream lock.
+                    lock (_fs)
                     {
-                        componentDatas.Add(null);
+                        record = sr.ReadLine();
                     }
-                    else
+
+                    // if we are at the end of the stream, let the cache know we don't 
+                    // have any more data to add to it
+                    if (record == null)
                     {
-                        Type expectedType = DataStreams[i - 1].Type;
+                        // A null line means end of file. The enumerator stops once this flag is set
+                        // and the queue is empty.
+                        _allDataHasBeenPrefetched = true;
+                        return;
+                    }
 
-                        if (expectedType == typeof(Attitude))
-                        {
-                            componentDatas.Add(
-                                new Attitude(
-                                    new YawPitchRoll(
-                                        OldVectorParsing(componentDataString))));
-                        }
-                        else if (expectedType == typeof(YawPitchRoll))
-                        {
-                            componentDatas.Add(
-                                new YawPitchRoll(
-                                    OldVectorParsing(componentDataString)
-                                    ));
-                        }
-                        else if (expectedType == typeof(Quaternion))
-                        {
-                            componentDatas.Add(
-                                new Quaternion(
-                                    OldVectorParsing(componentDataString)
-                                    ));
-                        }
-                        else if (expectedType == typeof(Vector3))
-                        {
-                            componentDatas.Add(
-                                new Vector3(
-                                    OldVectorParsing(componentDataString)
-                                    ));
-                        }
-                        else if (expectedType == typeof(Location))
-                        {
-                            // A Location is stored as its Lla vector, so it is rebuilt from the
-                            // three components in that order.
-                            Vector3 lla = new Vector3(
-                                    OldVectorParsing(componentDataString));
+                    // split the record and start parsing
+                    var splat = record.Split('\t');
 
-                            componentDatas.Add(Location.CreateFromLla(lla[0], lla[1], lla[2]));
-                        }
-                        else if (expectedType == typeof(double))
+                    var dr = new DataRecord();
+                    // The first column is the timestamp written with TimeStampOutputFormat. Column i
+                    // (from 1) maps to DataStreams[i - 1].
+                    dr.Timestamp = DateTime.Parse(splat[0]);
+
+                    // place holder for the data tokens
+                    var componentDatas = new List<object>();
+
+                    // store expected types
+                    for (int i = 1; i < splat.Length; ++i)
+                    {
+                        string componentDataString = splat[i];
+
+                        // An empty field is the form AppendRecord writes for a null value, so it comes
+                        // back as null.
+                        if (string.IsNullOrEmpty(componentDataString))
                         {
-                            componentDatas.Add(double.Parse(componentDataString));
-                        }
-                        else if (expectedType == typeof (UInt16))
-                        {
-                            componentDatas.Add(UInt16.Parse(componentDataString));
-                        }
-                        else if (expectedType == typeof(InsStatus))
-                        {
-                            componentDatas.Add(InsStatus.Parse(componentDataString));
+                            componentDatas.Add(null);
                         }
                         else
                         {
-                            // Any stream type without a branch here cannot be read back, so a new
-                            // type must be added here as well as in DetermineDataStreamsInFile.
-                            throw new NotSupportedException();
+                            Type expectedType = DataStreams[i - 1].Type;
+
+                            if (expectedType == typeof(Attitude))
+                            {
+                                componentDatas.Add(
+                                    new Attitude(
+                                        new YawPitchRoll(
+                                            OldVectorParsing(componentDataString))));
+                            }
+                            else if (expectedType == typeof(YawPitchRoll))
+                            {
+                                componentDatas.Add(
+                                    new YawPitchRoll(
+                                        OldVectorParsing(componentDataString)
+                                        ));
+                            }
+                            else if (expectedType == typeof(Quaternion))
+                            {
+                                componentDatas.Add(
+                                    new Quaternion(
+                                        OldVectorParsing(componentDataString)
+                                        ));
+                            }
+                            else if (expectedType == typeof(Vector3))
+                            {
+                                componentDatas.Add(
+                                    new Vector3(
+                                        OldVectorParsing(componentDataString)
+                                        ));
+                            }
+                            else if (expectedType == typeof(Location))
+                            {
+                                // A Location is stored as its Lla vector, so it is rebuilt from the
+                                // three components in that order.
+                                Vector3 lla = new Vector3(
+                                        OldVectorParsing(componentDataString));
+
+                                componentDatas.Add(Location.CreateFromLla(lla[0], lla[1], lla[2]));
+                            }
+                            else if (expectedType == typeof(double))
+                            {
+                                componentDatas.Add(double.Parse(componentDataString));
+                            }
+                            else if (expectedType == typeof(float))
+                            {
+                                componentDatas.Add(float.Parse(componentDataString));
+                            }
+                            else if (expectedType == typeof (UInt16))
+                            {
+                                componentDatas.Add(UInt16.Parse(componentDataString));
+                            }
+                            else if (expectedType == typeof(InsStatus))
+                            {
+                                componentDatas.Add(InsStatus.Parse(componentDataString));
+                            }
+                            else
+                            {
+                                // Any stream type without a branch here cannot be read back, so a new
+                                // type must be added here as well as in DetermineDataStreamsInFile.
+                                throw new NotSupportedException();
+                            }
                         }
+
+
                     }
 
+                    // now that we are done processing the data, put it back into the record data for storage
+                    dr.Data = componentDatas.ToArray();
 
-                }
-
-                // now that we are done processing the data, put it back into the record data for storage
-                dr.Data = componentDatas.ToArray();
-
-                lock (_prefetchedData)
+                    lock (_prefetchedData)
+                    {
+                        _prefetchedData.Enqueue(dr);
+                        dataQueueLength = _prefetchedData.Count;
+                    }
+                } while (dataQueueLength < MaximumNumberOfRecordsToPrefetch);
+            }
+            catch (Exception)
+            {
+                // A line that cannot be parsed raises DataSetIsCorreupt and ends the reading there,
+                // as at the end of the file.
+                if (DataSetIsCorreupt != null)
                 {
-                    _prefetchedData.Enqueue(dr);
-                    dataQueueLength = _prefetchedData.Count;
+                    DataSetIsCorreupt(this, EventArgs.Empty);
                 }
-            } while (dataQueueLength < MaximumNumberOfRecordsToPrefetch);
+                _allDataHasBeenPrefetched = true;
+            }
         }
 
         private void DataPrefetcherThread()

@@ -633,16 +633,16 @@ namespace TorteDex.SensorExplorer.Model.Data
                         newDataStream = new DataStream("EstimatedVelocityNed", typeof(Vector3), headerComponents[2], headerComponents[4], int.Parse(headerComponents[3]));
                         break;
                     case "AttitudeAccuracy":
-                        newDataStream = new DataStream("EstimatedAttitudeUncertainty", typeof(double), headerComponents[2], headerComponents[4], int.Parse(headerComponents[3]));
+                        newDataStream = new DataStream("EstimatedAttitudeUncertainty", typeof(float), headerComponents[2], headerComponents[4], int.Parse(headerComponents[3]));
                         break;
                     case "PositionAccuracy":
-                        newDataStream = new DataStream("EstimatedPositionUncertainty", typeof(double), headerComponents[2], headerComponents[4], int.Parse(headerComponents[3]));
+                        newDataStream = new DataStream("EstimatedPositionUncertainty", typeof(float), headerComponents[2], headerComponents[4], int.Parse(headerComponents[3]));
                         break;
                     case "VelocityAccuracy":
-                        newDataStream = new DataStream("EstimatedVelocityUncertainty", typeof(double), headerComponents[2], headerComponents[4], int.Parse(headerComponents[3]));
+                        newDataStream = new DataStream("EstimatedVelocityUncertainty", typeof(float), headerComponents[2], headerComponents[4], int.Parse(headerComponents[3]));
                         break;
                     case "TimeAccuracy":
-                        newDataStream = new DataStream("GpsTimeUncertainty", typeof(double), headerComponents[2], headerComponents[4], int.Parse(headerComponents[3]));
+                        newDataStream = new DataStream("GpsTimeUncertainty", typeof(float), headerComponents[2], headerComponents[4], int.Parse(headerComponents[3]));
                         break;
                     case "GpsTime":
                         newDataStream = new DataStream("GpsTow", typeof(double), headerComponents[2], headerComponents[4], int.Parse(headerComponents[3]));
@@ -1162,10 +1162,16 @@ namespace TorteDex.SensorExplorer.Model.Data
 
         /// <summary>
         /// Prefetches more data, stopping once MaximumNumberOfRecordsToPrefetch records are queued or the file ends.
+        /// Once the end of the data is marked, nothing more is read until a Reset.
         /// </summary>
         /// <param name="sr">Stream reader</param>
         private void PrefetchMoreData(StreamReader sr)
         {
+            if (_allDataHasBeenPrefetched)
+            {
+                return;
+            }
+
             try
             {
                 // Pre-fetch data from the disk into the queue...
@@ -1234,6 +1240,10 @@ namespace TorteDex.SensorExplorer.Model.Data
                         else if (expectedDataType == typeof (double))
                         {
                             data.Add(double.Parse(rawData));
+                        }
+                        else if (expectedDataType == typeof (float))
+                        {
+                            data.Add(float.Parse(rawData));
                         }
                         else if (expectedDataType == typeof (ushort))
                         {

@@ -231,19 +231,19 @@ namespace TorteDex.SensorExplorer.Model.Data
                         break;
 
                     case "AttitudeAccuracy":
-                        newDataStream = new DataStream("EstimatedAttitudeUncertainty", typeof(Double), headerColumns[2], headerColumns[4], Int32.Parse(headerColumns[3]));
+                        newDataStream = new DataStream("EstimatedAttitudeUncertainty", typeof(Single), headerColumns[2], headerColumns[4], Int32.Parse(headerColumns[3]));
                         break;
 
                     case "PositionAccuracy":
-                        newDataStream = new DataStream("EstimatedPositionUncertainty", typeof(Double), headerColumns[2], headerColumns[4], Int32.Parse(headerColumns[3]));
+                        newDataStream = new DataStream("EstimatedPositionUncertainty", typeof(Single), headerColumns[2], headerColumns[4], Int32.Parse(headerColumns[3]));
                         break;
 
                     case "VelocityAccuracy":
-                        newDataStream = new DataStream("EstimatedVelocityUncertainty", typeof(Double), headerColumns[2], headerColumns[4], Int32.Parse(headerColumns[3]));
+                        newDataStream = new DataStream("EstimatedVelocityUncertainty", typeof(Single), headerColumns[2], headerColumns[4], Int32.Parse(headerColumns[3]));
                         break;
 
                     case "TimeAccuracy":
-                        newDataStream = new DataStream("GpsTimeUncertainty", typeof(Double), headerColumns[2], headerColumns[4], Int32.Parse(headerColumns[3]));
+                        newDataStream = new DataStream("GpsTimeUncertainty", typeof(Single), headerColumns[2], headerColumns[4], Int32.Parse(headerColumns[3]));
                         break;
 
                     case "GpsTime":
@@ -513,11 +513,16 @@ namespace TorteDex.SensorExplorer.Model.Data
         /// <summary>
         /// Reads and parses lines until the shared queue reaches MaximumNumberOfRecordsToPrefetch
         /// or the file ends. Only the ReadLine is done under the _fs lock so appends and header
-        /// access can interleave between lines. Any parse error raises DataSetIsCorrupt and stops
-        /// this batch without marking all data prefetched.
+        /// access can interleave between lines. Any parse error raises DataSetIsCorrupt and marks
+        /// all data prefetched; once it is marked, nothing more is read until a Reset.
         /// </summary>
         private void PrefetchMoreData(StreamReader sr)
         {
+            if (_allDataHasBeenPrefetched)
+            {
+                return;
+            }
+
             try
             {
                 Int32 numPrefetchedData;
@@ -576,6 +581,10 @@ namespace TorteDex.SensorExplorer.Model.Data
                             else if (type == typeof(Double))
                             {
                                 data.Add(Double.Parse(stringValue));
+                            }
+                            else if (type == typeof(Single))
+                            {
+                                data.Add(Single.Parse(stringValue));
                             }
                             else if (type == typeof(UInt16))
                             {

@@ -759,10 +759,9 @@ namespace TorteDex.SensorExplorer.Model.Data
 			foreach (string filename in filesInDirectory)
 			{
 				file = Path.GetFileNameWithoutExtension(filename);
-				// Every file in the directory whose name begins with the set's base name is
-				// deleted. This includes the raw side files and also any unrelated file that
-				// shares the prefix.
-				if (file.StartsWith(rawfile))
+				// Only the raw side files, whose names begin with the set's base name and a dot,
+				// are deleted.
+				if (file.StartsWith(rawfile + "."))
 				{
 					File.Delete(filename);
 				}
@@ -941,12 +940,12 @@ namespace TorteDex.SensorExplorer.Model.Data
 			foreach (string filename in filesInDirectory)
 			{
 				file = Path.GetFileNameWithoutExtension(filename);
-				if (file.StartsWith(rawfile))
+				if (file.StartsWith(rawfile + "."))
 				{
 					if (file.Contains("."))
 					{
 						// The token after the first dot of a name that begins with the base name
-						// is taken as the serial number. This matches the naming in
+						// and a dot is taken as the serial number. This matches the naming in
 						// StartLoggingRawSensorData.
 						fileSplit = file.Split(new[] { '.' });
 						list.Add(fileSplit[1]);
@@ -1013,10 +1012,13 @@ namespace TorteDex.SensorExplorer.Model.Data
 		/// <summary>
 		/// Reads and parses lines until the queue reaches MaximumNumberOfRecordsToPrefetch or the
 		/// file ends. A parse error or unknown type raises DataSetIsCorrupt, and reading stops as
-		/// at the end of the file.
+		/// at the end of the file. Once the end is marked, nothing more is read until a Reset.
 		/// </summary>
 		private void PrefetchMoreData(StreamReader sr)
 		{
+			if (_allDataHasBeenPrefetched)
+				return;
+
 			try
 			{
 				int numInQueue;

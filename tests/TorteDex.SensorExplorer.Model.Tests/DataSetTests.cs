@@ -156,15 +156,19 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 recording.AppendRecord(new DataRecord(Start, new object[] { new Vector3(1, 2, 3) }));
                 recording.AppendRecord(new DataRecord(Start.AddSeconds(1), new object[] { new Vector3(4, 5, 6) }));
                 recording.FinalizeRecording();
-                File.AppendAllText(file, Start.AddSeconds(2).ToString("yyyy-MM-ddTHH:mm:ss.fff") + "\tnot a vector\n");
+                // The good lines and the corrupt line follow again; no reading must reach them.
+                var corrupt = new[] { Start.AddSeconds(2).ToString("yyyy-MM-ddTHH:mm:ss.fff") + "\tnot a vector" };
+                File.AppendAllLines(file, corrupt.Concat(File.ReadAllLines(file).Skip(1)).Concat(corrupt));
 
                 var loaded = FileBackedDataSet_v0_1_3.Load(file);
                 var corruptions = 0;
-                loaded.DataSetIsCorreupt += (sender, args) => corruptions++;
+                // The handler's pause lets the enumeration ask for more before the end is marked.
+                loaded.DataSetIsCorreupt += (sender, args) => { corruptions++; System.Threading.Thread.Sleep(50); };
                 try
                 {
-                    Assert.Equal(2, loaded.Count());
-                    Assert.Equal(1, corruptions);
+                    for (var i = 0; i < 3; i++)
+                        Assert.Equal(2, loaded.Count());
+                    Assert.Equal(3, corruptions);
                 }
                 finally
                 {
@@ -176,7 +180,8 @@ namespace TorteDex.SensorExplorer.Model.Tests
         /// <summary>
         /// Writes a set in the layout the older versions share: the 1024-byte header block of
         /// FileBackedDataSet_v0_1_1 (identifier, version, name, start time, duration, record
-        /// count), then the column line and the record lines.
+        /// count), then the column line, the record lines, a corrupt line, the last line again and
+        /// another corrupt line.
         /// </summary>
         private static void WriteOldSet(string file, Version version, string startTime, params string[] lines)
         {
@@ -189,7 +194,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
             Encoding.ASCII.GetBytes("00:00:01").CopyTo(header, 356);
             BitConverter.GetBytes((ulong)(lines.Length - 1)).CopyTo(header, 396);
             File.WriteAllBytes(file, header);
-            File.AppendAllText(file, string.Join("\n", lines) + "\n");
+            File.AppendAllText(file, string.Join("\n", lines) + "\ncorrupt\n" + lines.Last() + "\ncorrupt\n");
         }
 
         private static DataRecord[] LoadOldSet(IDataSet set, params string[] expectedStreams)
@@ -197,7 +202,15 @@ namespace TorteDex.SensorExplorer.Model.Tests
             Assert.Equal("Old run", set.Name);
             Assert.Equal(TimeSpan.FromSeconds(1), set.Duration);
             Assert.Equal(expectedStreams, set.DataStreams.Select(x => x.Name));
-            return set.ToArray();
+            // Every reading raises the event once and stops at the first corrupt line. The handler's
+            // pause lets the enumeration ask for more before the end is marked.
+            var corruptions = 0;
+            set.DataSetIsCorreupt += (sender, args) => { corruptions++; System.Threading.Thread.Sleep(50); };
+            var records = set.ToArray();
+            for (var i = 1; i < 3; i++)
+                Assert.Equal(records.Length, set.Count());
+            Assert.Equal(3, corruptions);
+            return records;
         }
 
         [Fact]
@@ -206,22 +219,26 @@ namespace TorteDex.SensorExplorer.Model.Tests
             using (var folder = new TempFolder())
             {
                 var file = folder.File("v01.dat");
+                // A refused file is closed, so it can be written and loaded again.
+                WriteOldSet(file, new Version(0, 1, 1, 0), "", "Timestamp");
+                Assert.Throws<ArgumentException>(() => FileBackedDataSet_v0_1.Load(file));
                 var status = new InsStatus { Mode = (InsStatus.InsMode)1, GpsFix = true, Error = (InsStatus.InsError)0 };
                 WriteOldSet(file, new Version(0, 1, 0, 0), Start.AddMilliseconds(-123).ToString(),
-                    "Timestamp\tLocation{Location, lla, 0, DataImport}\tAttitude{Attitude, degs, 0, DataImport}\tGpsTime{Double, s, 0, DataImport}\tInsFilterStatus{InsStatus, n/a, 0, DataImport}\tGpsWeek{UInt16, week, 0, DataImport}",
-                    "2026-03-02T14:05:09.123\t(37.5, -122.25, 12)\t(10, 20, 30)\t1234.5\t" + status + "\t2400",
-                    "2026-03-02T14:05:10.123\t\t(11, 21, 31)\t1235.5\t\t2400");
+                    "Timestamp\tLocation{Location, lla, 0, DataImport}\tAttitude{Attitude, degs, 0, DataImport}\tGpsTime{Double, s, 0, DataImport}\tInsFilterStatus{InsStatus, n/a, 0, DataImport}\tGpsWeek{UInt16, week, 0, DataImport}\tPositionAccuracy{Double, m, 0, DataImport}",
+                    "2026-03-02T14:05:09.123\t(37.5, -122.25, 12)\t(10, 20, 30)\t1234.5\t" + status + "\t2400\t1.5",
+                    "2026-03-02T14:05:10.123\t\t(11, 21, 31)\t1235.5\t\t2400\t");
                 var set = FileBackedDataSet_v0_1.Load(file);
                 try
                 {
                     Assert.Equal(Start.AddMilliseconds(-123), set.StartTime);
-                    var records = LoadOldSet(set, "Position", "Attitude", "GpsTow", "InsStatus", "GpsWeek");
+                    var records = LoadOldSet(set, "Position", "Attitude", "GpsTow", "InsStatus", "GpsWeek", "EstimatedPositionUncertainty");
                     Assert.Equal(2, records.Length);
                     Assert.Equal(new[] { 37.5, -122.25, 12 }, ((Location)records[0].Data[0]).Lla.ToArray().Select(x => Math.Round(x, 9)));
                     Assert.Equal(11, ((Attitude)records[1].Data[1]).AsYpr.YawInDegs, 9);
                     Assert.Equal(1234.5, records[0].Data[2]);
                     Assert.Equal(status.ToString(), records[0].Data[3].ToString());
                     Assert.Equal((ushort)2400, records[0].Data[4]);
+                    Assert.Equal(1.5f, records[0].Data[5]);
                     Assert.Null(records[1].Data[0]);
                 }
                 finally
@@ -240,17 +257,18 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 var ypr = YawPitchRoll.CreateFromDegs(10, 20, 30);
                 var dcm = new Dcm(1, 0, 0, 0, 0.6, -0.8, 0, 0.8, 0.6);
                 WriteOldSet(file, new Version(0, 1, 1, 0), "2026-03-02T14:05:09.123",
-                    "Timestamp\tAttitude{Attitude, degs, 0, DataImport}\tDirectionCosineMatrix{Dcm, n/a, 0, DataImport}\tGpsFix{GpsFixType, n/a, 0, DataImport}\tOnBoardTimer{Int32, n/a, 0, DataImport}",
-                    "2026-03-02T14:05:09.123\t" + ypr + "\t" + dcm + "\t" + (GpsFixType)3 + "\t42");
+                    "Timestamp\tAttitude{Attitude, degs, 0, DataImport}\tDirectionCosineMatrix{Dcm, n/a, 0, DataImport}\tGpsFix{GpsFixType, n/a, 0, DataImport}\tOnBoardTimer{Int32, n/a, 0, DataImport}\tTimeAccuracy{Double, s, 0, DataImport}",
+                    "2026-03-02T14:05:09.123\t" + ypr + "\t" + dcm + "\t" + (GpsFixType)3 + "\t42\t0.25");
                 var set = FileBackedDataSet_v0_1_1.Load(file);
                 try
                 {
                     Assert.Equal(Start, set.StartTime);
-                    var record = LoadOldSet(set, "Attitude", "DirectionCosineMatrix", "GpsFix", "OnBoardTimer").Single();
+                    var record = LoadOldSet(set, "Attitude", "DirectionCosineMatrix", "GpsFix", "OnBoardTimer", "GpsTimeUncertainty").Single();
                     Assert.Equal(ypr.ToString(), ((Attitude)record.Data[0]).AsYpr.ToString());
                     Assert.Equal(dcm.ToString(), record.Data[1].ToString());
                     Assert.Equal((GpsFixType)3, record.Data[2]);
                     Assert.Equal(42, record.Data[3]);
+                    Assert.Equal(0.25f, record.Data[4]);
                 }
                 finally
                 {
@@ -267,15 +285,16 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 var file = folder.File("v012.dat");
                 var lla = new Vector3(37.5, -122.25, 12);
                 WriteOldSet(file, new Version(0, 1, 2, 0), "2026-03-02T14:05:09.123",
-                    "Timestamp\tLocation{Location, lla, 0, DataImport}\tTemperature{Double, K, 0, DataImport}\tLocalTimeAlignedToGps{DateTime, n/a, 0, DataImport}",
-                    "2026-03-02T14:05:09.123\t" + lla + "\t298.15\t2026-03-02T14:05:09.500");
+                    "Timestamp\tLocation{Location, lla, 0, DataImport}\tTemperature{Double, K, 0, DataImport}\tLocalTimeAlignedToGps{DateTime, n/a, 0, DataImport}\tVelocityAccuracy{Double, m/s, 0, DataImport}",
+                    "2026-03-02T14:05:09.123\t" + lla + "\t298.15\t2026-03-02T14:05:09.500\t0.5");
                 var set = FileBackedDataSet_v0_1_2.Load(file);
                 try
                 {
-                    var record = LoadOldSet(set, "Position", "Temperature", "LocalTimeAlignedToGps").Single();
+                    var record = LoadOldSet(set, "Position", "Temperature", "LocalTimeAlignedToGps", "EstimatedVelocityUncertainty").Single();
                     Assert.Equal(lla.ToString(), ((Location)record.Data[0]).Lla.ToString());
                     Assert.Equal(298.15, record.Data[1]);
                     Assert.Equal(Start.AddMilliseconds(377), record.Data[2]);
+                    Assert.Equal(0.5f, record.Data[3]);
                 }
                 finally
                 {
@@ -309,6 +328,9 @@ namespace TorteDex.SensorExplorer.Model.Tests
         {
             using (var folder = new TempFolder())
             {
+                // Another set, its side file and a note share the prefix "run" but not "run.".
+                foreach (var other in new[] { "run2.dat", "run2.0100999999.dat", "run-notes.txt" })
+                    File.WriteAllText(folder.File(other), "");
                 var set = FileBackedDataSet_v0_1_3.CreateNew(new DataStream[0], folder.File("run.dat"));
                 var logged = LogRawBytes(set, "0100123456", new byte[] { 0xFA, 0x00, 0x01 }, Encoding.ASCII.GetBytes("$VNYPR,1,2,3*55\r\n"));
 
@@ -316,7 +338,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 Assert.Equal(new[] { "0100123456" }, set.GetRawDataSensorSerialNumbers());
                 Assert.Equal(folder.File("run.0100123456.dat"), set.GetFileLocationForSensorRawData("0100123456"));
                 set.Delete();
-                Assert.Empty(Directory.GetFiles(folder.Path));
+                Assert.Equal(3, Directory.GetFiles(folder.Path).Length);
             }
         }
 
