@@ -28,6 +28,15 @@ namespace TorteDex.SensorExplorer.Model.Data
         public IDataSet Data { get; private set; }
 
         /// <summary>
+        /// The time of the record at the given index: 50 Hz gives a 0.02 s step. It is worked out
+        /// from the first record's time in ticks, so no rounding adds up.
+        /// </summary>
+        private static DateTime RecordTime(DateTime startTime, int index, double frequency)
+        {
+            return startTime.AddTicks((long)Math.Round(index * TimeSpan.TicksPerSecond / frequency));
+        }
+
+        /// <summary>
         /// Each tab-separated line becomes one record: columns 0-3 are the quaternion and columns
         /// 7-9 are the ECEF position. Other columns are ignored.
         /// </summary>
@@ -54,9 +63,7 @@ namespace TorteDex.SensorExplorer.Model.Data
             dataStreams.ForEach(ds => ds.Source = dataSet);
 
             // Timestamps are synthesised from the given frequency, starting at the current time;
-            // the file holds no time column. 50 Hz gives a 0.02 s step. Each record's time is
-            // worked out from the first in ticks, so no rounding adds up.
-            var dt = 1 / frequency;
+            // the file holds no time column.
             var startTime = DateTime.Now;
             var timestamp = startTime;
             var recordCount = 0;
@@ -78,7 +85,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
                 var attitude = new Attitude(quaternion);
 
-                timestamp = startTime.AddTicks((long)Math.Round(recordCount++ * dt * TimeSpan.TicksPerSecond));
+                timestamp = RecordTime(startTime, recordCount++, frequency);
                 var dr = new DataRecord(timestamp, new object[] {attitude, positionLla, quaternion});
                 dataSet.AppendRecord(dr);
             }
@@ -107,7 +114,6 @@ namespace TorteDex.SensorExplorer.Model.Data
             var dataSet = FileBackedDataSet_v0_1_3.CreateNew(dataStreams.ToArray(), vnpdfPath);
             dataStreams.ForEach(ds => ds.Source = dataSet);
 
-            var dt = 1 / frequency;
             var startTime = DateTime.Now;
             var timestamp = startTime;
 
@@ -128,7 +134,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
                 var attitude = new Attitude(quaternion);
 
-                timestamp = startTime.AddTicks((long)Math.Round(i * dt * TimeSpan.TicksPerSecond));
+                timestamp = RecordTime(startTime, i, frequency);
                 var dr = new DataRecord(timestamp, new object[] { attitude, location, quaternion });
                 dataSet.AppendRecord(dr);
             }
@@ -159,7 +165,6 @@ namespace TorteDex.SensorExplorer.Model.Data
             var vnpdfPath = Path.Combine(hotSaveFolderFullPath, logFileName);
             var dataSet = FileBackedDataSet_v0_1_3.CreateNew(dataStreams.ToArray(), vnpdfPath);
 
-            var dt = 1 / frequency;
             var startTime = DateTime.Now;
             var timestamp = startTime;
 
@@ -175,7 +180,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                 // Angular rates are kept in rad/s, as the file gives them; the exporters write
                 // them in the stream's "degs/s" units.
                 var angularRates = new Vector3(y.Get(6, i), y.Get(7, i), y.Get(8, i));
-                timestamp = startTime.AddTicks((long)Math.Round(i * dt * TimeSpan.TicksPerSecond));
+                timestamp = RecordTime(startTime, i, frequency);
                 var dr = new DataRecord(timestamp, new object[] { acceleration, magnetic, angularRates });
                 dataSet.AppendRecord(dr);
             }
