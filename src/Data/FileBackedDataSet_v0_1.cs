@@ -249,12 +249,20 @@ namespace TorteDex.SensorExplorer.Model.Data
                 while (dataQueueLength == 0)
                 {
                     // Polls every 5 ms instead of waiting on an event, because the background
-                    // thread gives no signal when a record is queued.
+                    // thread gives no signal when a record is queued. The end mark is read before
+                    // the sleep, so a record queued just before it is still returned.
+                    bool allDataHasBeenPrefetched = _allDataHasBeenPrefetched;
                     Thread.Sleep(5);
 
                     lock (_prefetchedData)
                     {
                         dataQueueLength = _prefetchedData.Count;
+                    }
+
+                    // the data ended with nothing queued -> the enumeration ends
+                    if (allDataHasBeenPrefetched && dataQueueLength == 0)
+                    {
+                        yield break;
                     }
                 }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using TorteDex.Communication;
 using TorteDex.Devices;
 using TorteDex.Maths.Kinematics;
@@ -214,7 +215,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
         }
 
         [Fact]
-        public void Version0_1SetIsReadInTheOldVectorForm()
+        public async Task Version0_1SetIsReadInTheOldVectorForm()
         {
             using (var folder = new TempFolder())
             {
@@ -244,6 +245,22 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 finally
                 {
                     set.ProgramIsExiting();
+                }
+
+                // A corrupt first line ends the data with nothing queued; every reading returns.
+                var corruptFile = folder.File("v01-corrupt.dat");
+                WriteOldSet(corruptFile, new Version(0, 1, 0, 0), Start.ToString(),
+                    "Timestamp\tAcceleration{Vector3, m/s^2, 0, DataImport}", "2026-03-02T14:05:09.123\t(0.12, x, -9.81)");
+                var corrupt = FileBackedDataSet_v0_1.Load(corruptFile);
+                try
+                {
+                    var reading = Task.Run(() => LoadOldSet(corrupt, "Acceleration"));
+                    Assert.Same(reading, await Task.WhenAny(reading, Task.Delay(TimeSpan.FromSeconds(10))));
+                    Assert.Empty(await reading);
+                }
+                finally
+                {
+                    corrupt.ProgramIsExiting();
                 }
             }
         }
