@@ -117,133 +117,138 @@ namespace TorteDex.SensorExplorer.Model.SensorConfigs
             // removed before capture starts.
             _sentReceiveDataQueue.Clear();
             // The file is created, or overwritten, before any device query runs. If a later query
-            // throws, the writer stays open and the handlers stay attached.
+            // throws, the handlers are still detached and the writer closed, after the traffic so far.
             var sw = OpenAndWriteOutHeader(filename);
             // Subscribing after the header is written means only the device traffic from the field
             // queries below ends up in the transaction log.
             vn100.AssociatedSafeSimpleStream.DataReceived += AssociatedSafeSimpleStreamDataReceived;
             vn100.AssociatedSafeSimpleStream.DataSent += AssociatedSafeSimpleStreamDataSent;
 
-            WriteOutModelNumber(sw, vn100);
-            WriteOutFirmwareVersion(sw, vn100);
-            WriteOutHardwareRevision(sw, vn100);
-            WriteOutSerialNumber(sw, vn100);
-
-            if (vn100.SupportsUserTag)
+            try
             {
-                WriteOutUserTag(sw, vn100);
+                WriteOutModelNumber(sw, vn100);
+                WriteOutFirmwareVersion(sw, vn100);
+                WriteOutHardwareRevision(sw, vn100);
+                WriteOutSerialNumber(sw, vn100);
+
+                if (vn100.SupportsUserTag)
+                {
+                    WriteOutUserTag(sw, vn100);
+                }
+
+                WriteOutComPort(sw, vn100);
+
+                // Devices with two serial ports get one baud rate line per port. Otherwise a single
+                // unnumbered line is written.
+                if (vn100.SupportsMultipleSerialPortsForBaudRate)
+                {
+                    WriteOutComBaudrateAllPorts(sw, vn100);
+                }
+                else
+                {
+                    WriteOutBasicComBaudrate(sw, vn100);
+                }
+
+                if (vn100.SupportsMultipleSerialPortsForAsyncDataOutput)
+                {
+                    WriteOutAsyncDataOutputTypeAllPorts(sw, vn100);
+                }
+                else
+                {
+                    WriteOutAsyncDataOutputTypeBasic(sw, vn100);
+                }
+
+                // The same capability flag chooses the per-port form for both the output type and the
+                // frequency lines.
+                if (vn100.SupportsMultipleSerialPortsForAsyncDataOutput)
+                {
+                    WriteOutAsyncDataOutputFrequencyAllPorts(sw, vn100);
+                }
+                else
+                {
+                    WriteOutAsyncDataOutputFrequencyBasic(sw, vn100);
+                }
+
+                WriteOutMagneticAndGravityReferenceVectors(sw, vn100);
+                WriteOutFilterMeasurementsVarianceParameters(sw, vn100);
+                WriteOutMagneticHardSoftIronCompensationParameters(sw, vn100);
+                WriteOutFilterActiveTuningParameters(sw, vn100);
+                WriteOutAccelerometerCompensation(sw, vn100);
+                WriteOutReferenceFrameRotation(sw, vn100);
+                WriteOutAccelerometerGain(sw, vn100);
+
+                if (vn100.SupportsCommunicationProtocolControl)
+                {
+                    WriteOutCommunicationProtocolControl(sw, vn100);
+                }
+
+                if (vn100.SupportsSynchronizationControl)
+                {
+                    WriteOutSynchronizationControl(sw, vn100);
+                }
+
+                if (vn100.SupportsFilterBasicControl)
+                {
+                    WriteOutFilterBasicControl(sw, vn100);
+                }
+
+                if (vn100.SupportsVpeBasicControl)
+                {
+                    WriteOutVpeBasicControl(sw, vn100);
+                }
+
+                if (vn100.SupportsVpeMagnetometerBasicTuning)
+                {
+                    WriteOutVpeMagnetometerBasicTuning(sw, vn100);
+                }
+
+                if (vn100.SupportsVpeMagnetometerAdvancedTuning)
+                {
+                    WriteOutVpeMagnetometerAdvancedTuning(sw, vn100);
+                }
+
+                if (vn100.SupportsVpeAccelerometerBasicTuning)
+                {
+                    WriteOutVpeAccelerometerBasicTuning(sw, vn100);
+                }
+
+                if (vn100.SupportsVpeAccelerometerAdvancedTuning)
+                {
+                    WriteOutVpeAccelerometerAdvancedTuning(sw, vn100);
+                }
+
+                if (vn100.SupportsVpeGyroBasicTuning)
+                {
+                    WriteOutVpeGyroBasicTuning(sw, vn100);
+                }
+
+                if (vn100.SupportsFilterStartupGyroBias)
+                {
+                    WriteOutFilterStartupGyroBias(sw, vn100);
+                }
+
+                if (vn100.SupportsMagnetometerCalibrationControl)
+                {
+                    WriteOutMagnetometerBasicCalibrationControl(sw, vn100);
+                }
+
+                if (vn100.SupportsIndoorHeadingModeControl)
+                {
+                    WriteOutIndoorHeadingModeControl(sw, vn100);
+                }
             }
-
-            WriteOutComPort(sw, vn100);
-
-            // Devices with two serial ports get one baud rate line per port. Otherwise a single
-            // unnumbered line is written.
-            if (vn100.SupportsMultipleSerialPortsForBaudRate)
+            finally
             {
-                WriteOutComBaudrateAllPorts(sw, vn100);
-            }
-            else
-            {
-                WriteOutBasicComBaudrate(sw, vn100);
-            }
+                // Handlers are detached before the log is written, so no traffic arriving later can be
+                // added while the queue is drained. This runs when a query throws too.
+                vn100.AssociatedSafeSimpleStream.DataReceived -= AssociatedSafeSimpleStreamDataReceived;
+                vn100.AssociatedSafeSimpleStream.DataSent -= AssociatedSafeSimpleStreamDataSent;
+                WriteOutTransactionLog(sw);
 
-            if (vn100.SupportsMultipleSerialPortsForAsyncDataOutput)
-            {
-                WriteOutAsyncDataOutputTypeAllPorts(sw, vn100);
+                // Closing flushes the buffered text to the file. Until this runs, the file on disk may
+                // be incomplete.
+                sw.Close();
             }
-            else
-            {
-                WriteOutAsyncDataOutputTypeBasic(sw, vn100);
-            }
-
-            // The same capability flag chooses the per-port form for both the output type and the
-            // frequency lines.
-            if (vn100.SupportsMultipleSerialPortsForAsyncDataOutput)
-            {
-                WriteOutAsyncDataOutputFrequencyAllPorts(sw, vn100);
-            }
-            else
-            {
-                WriteOutAsyncDataOutputFrequencyBasic(sw, vn100);
-            }
-
-            WriteOutMagneticAndGravityReferenceVectors(sw, vn100);
-            WriteOutFilterMeasurementsVarianceParameters(sw, vn100);
-            WriteOutMagneticHardSoftIronCompensationParameters(sw, vn100);
-            WriteOutFilterActiveTuningParameters(sw, vn100);
-            WriteOutAccelerometerCompensation(sw, vn100);
-            WriteOutReferenceFrameRotation(sw, vn100);
-            WriteOutAccelerometerGain(sw, vn100);
-
-            if (vn100.SupportsCommunicationProtocolControl)
-            {
-                WriteOutCommunicationProtocolControl(sw, vn100);
-            }
-
-            if (vn100.SupportsSynchronizationControl)
-            {
-                WriteOutSynchronizationControl(sw, vn100);
-            }
-
-            if (vn100.SupportsFilterBasicControl)
-            {
-                WriteOutFilterBasicControl(sw, vn100);
-            }
-
-            if (vn100.SupportsVpeBasicControl)
-            {
-                WriteOutVpeBasicControl(sw, vn100);
-            }
-
-            if (vn100.SupportsVpeMagnetometerBasicTuning)
-            {
-                WriteOutVpeMagnetometerBasicTuning(sw, vn100);
-            }
-
-            if (vn100.SupportsVpeMagnetometerAdvancedTuning)
-            {
-                WriteOutVpeMagnetometerAdvancedTuning(sw, vn100);
-            }
-
-            if (vn100.SupportsVpeAccelerometerBasicTuning)
-            {
-                WriteOutVpeAccelerometerBasicTuning(sw, vn100);
-            }
-
-            if (vn100.SupportsVpeAccelerometerAdvancedTuning)
-            {
-                WriteOutVpeAccelerometerAdvancedTuning(sw, vn100);
-            }
-
-            if (vn100.SupportsVpeGyroBasicTuning)
-            {
-                WriteOutVpeGyroBasicTuning(sw, vn100);
-            }
-
-            if (vn100.SupportsFilterStartupGyroBias)
-            {
-                WriteOutFilterStartupGyroBias(sw, vn100);
-            }
-
-            if (vn100.SupportsMagnetometerCalibrationControl)
-            {
-                WriteOutMagnetometerBasicCalibrationControl(sw, vn100);
-            }
-
-            if (vn100.SupportsIndoorHeadingModeControl)
-            {
-                WriteOutIndoorHeadingModeControl(sw, vn100);
-            }
-
-            // Handlers are detached before the log is written, so no traffic arriving later can be
-            // added while the queue is drained.
-            vn100.AssociatedSafeSimpleStream.DataReceived -= AssociatedSafeSimpleStreamDataReceived;
-            vn100.AssociatedSafeSimpleStream.DataSent -= AssociatedSafeSimpleStreamDataSent;
-            WriteOutTransactionLog(sw);
-
-            // Closing flushes the buffered text to the file. Until this runs, the file on disk may
-            // be incomplete.
-            sw.Close();
         }
 
         /// <summary>
@@ -468,36 +473,42 @@ namespace TorteDex.SensorExplorer.Model.SensorConfigs
             vn200.AssociatedSafeSimpleStream.DataReceived += AssociatedSafeSimpleStreamDataReceived;
             vn200.AssociatedSafeSimpleStream.DataSent += AssociatedSafeSimpleStreamDataSent;
 
-            // General info.
-            WriteOutModelNumber(sw, vn200);
-            WriteOutFirmwareVersion(sw, vn200);
-            WriteOutHardwareRevision(sw, vn200);
-            WriteOutSerialNumber(sw, vn200);
-            // On this model the user tag is written without a capability check.
-            WriteOutUserTag(sw, vn200);
+            try
+            {
+                // General info.
+                WriteOutModelNumber(sw, vn200);
+                WriteOutFirmwareVersion(sw, vn200);
+                WriteOutHardwareRevision(sw, vn200);
+                WriteOutSerialNumber(sw, vn200);
+                // On this model the user tag is written without a capability check.
+                WriteOutUserTag(sw, vn200);
 
-            // Serial ports.
-            WriteOutComPort(sw, vn200);
-            WriteOutComBaudrateAllPorts(sw, vn200);
-            WriteOutAsyncDataOutputTypeAllPorts(sw, vn200);
-            WriteOutAsyncDataOutputFrequencyAllPorts(sw, vn200);
+                // Serial ports.
+                WriteOutComPort(sw, vn200);
+                WriteOutComBaudrateAllPorts(sw, vn200);
+                WriteOutAsyncDataOutputTypeAllPorts(sw, vn200);
+                WriteOutAsyncDataOutputFrequencyAllPorts(sw, vn200);
 
-            // Other settings.
-            WriteOutMagneticAndGravityReferenceVectors(sw, vn200);
-            // No VN-100-only fields such as filter tuning or accelerometer gain are queried for
-            // this model.
-            WriteOutReferenceFrameRotation(sw, vn200);
-            WriteOutCommunicationProtocolControl(sw, vn200);
-            WriteOutSynchronizationControl(sw, vn200);
-            WriteOutGpsConfiguration(sw, vn200);
-            WriteOutGpsAntennaOffset(sw, vn200);
+                // Other settings.
+                WriteOutMagneticAndGravityReferenceVectors(sw, vn200);
+                // No VN-100-only fields such as filter tuning or accelerometer gain are queried for
+                // this model.
+                WriteOutReferenceFrameRotation(sw, vn200);
+                WriteOutCommunicationProtocolControl(sw, vn200);
+                WriteOutSynchronizationControl(sw, vn200);
+                WriteOutGpsConfiguration(sw, vn200);
+                WriteOutGpsAntennaOffset(sw, vn200);
+            }
+            finally
+            {
+                // Detached before the log is drained, in the same order as the VN-100 save, also when
+                // a query throws.
+                vn200.AssociatedSafeSimpleStream.DataReceived -= AssociatedSafeSimpleStreamDataReceived;
+                vn200.AssociatedSafeSimpleStream.DataSent -= AssociatedSafeSimpleStreamDataSent;
+                WriteOutTransactionLog(sw);
 
-            // Detached before the log is drained, in the same order as the VN-100 save.
-            vn200.AssociatedSafeSimpleStream.DataReceived -= AssociatedSafeSimpleStreamDataReceived;
-            vn200.AssociatedSafeSimpleStream.DataSent -= AssociatedSafeSimpleStreamDataSent;
-            WriteOutTransactionLog(sw);
-
-            sw.Close();
+                sw.Close();
+            }
         }
 
         #endregion // Save VN-200

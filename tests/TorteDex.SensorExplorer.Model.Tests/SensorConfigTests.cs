@@ -25,7 +25,12 @@ namespace TorteDex.SensorExplorer.Model.Tests
         [Fact]
         public void Vn100FileHoldsEveryFieldItSupportsAndTheTraffic()
         {
-            var fields = Save(NewVn100(true), SensorConfig.SaveSensorConfiguration);
+            var vn100 = NewVn100(true);
+            vn100.SetRegister("IndoorHeadingModeControl", "unreadable");
+            SaveFails(vn100, SensorConfig.SaveSensorConfiguration);
+            vn100.SetRegister("IndoorHeadingModeControl", 45.5f);
+
+            var fields = Save(vn100, SensorConfig.SaveSensorConfiguration);
 
             Assert.Equal(FirstLines("VN-100", true)
                 .Concat(new[]
@@ -58,6 +63,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
             SetCommonRegisters(vn200, "VN-200");
             vn200.SetRegister("GpsConfiguration_PreFirmware1_0", Vn200.GpsMode_PreFirmware1_0.External, Vn200.NmeaGpsPackets.Rmc,
                               Vn200.NmeaGpsPackets.RmcAndGga, (byte)0);
+            SaveFails(vn200, SensorConfig.SaveSensorConfiguration);
             vn200.SetRegister("GpsAntennaOffset", V(30));
 
             var fields = Save(vn200, SensorConfig.SaveSensorConfiguration);
@@ -186,6 +192,21 @@ namespace TorteDex.SensorExplorer.Model.Tests
         }
 
         private static IEnumerable<string> Labels(IEnumerable<string> fields) => fields.Select(f => f.Substring(0, f.IndexOf(": ") + 2)).ToList();
+
+        /// <summary>
+        /// A save whose device query throws closes its file and leaves no handler on the port, so a later save logs the
+        /// traffic once.
+        /// </summary>
+        private static void SaveFails<T>(T device, Action<T, string, SensorConfig.PercentCompleteCallback> save) where T : VnDevice
+        {
+            var file = Path.GetTempFileName();
+            Assert.ThrowsAny<Exception>(() => save(device, file, null));
+            using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+            }
+
+            File.Delete(file);
+        }
 
         /// <summary>
         /// Saves the device's file and checks its frame: the header, and the transaction log, which must be the traffic
