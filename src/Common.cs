@@ -30,9 +30,14 @@ namespace TorteDex.SensorExplorer.Model
                 int compy;
                 var yconverted = int.TryParse(y.Substring(3), out compy);
 
-                // If only one name parses, TryParse leaves the other number at 0, so that name
-                // sorts first. For example, "COMx" vs "COM3" compares 0 with 3 and returns -1.
-                if (xconverted || yconverted)
+                // If only one name parses, the other sorts first: "COMx" vs "COM3" returns -1, and
+                // "COMx" vs "COM0" too, so the order stays consistent.
+                if (xconverted != yconverted)
+                {
+                    return xconverted ? 1 : -1;
+                }
+
+                if (xconverted)
                 {
                     if (compx == compy)
                     {
