@@ -46,11 +46,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             // Records that carry no position (another sensor's records) are skipped.
             var locations = (from dr in data where dr.Data[locIndex] is Location select (dr.Data[locIndex] as Location).Lla).ToList();
 
-            // Integer division gives the subsample step. 75000 points gives a step of 2 and 37500
-            // points kept, so the result can still exceed the limit by up to a factor of about
-            // two.
-            var dataSubsampleFactor = (locations.Count/MaxKnownNumberOfPointsWeCanExportForGoogleEarth);
-            // Under the limit the quotient is 0, which would break the modulo below, so every
+            // The step is (count - 1) / 30000 rounded up, so the first point and at most 30000
+            // steps after it are kept: 59000 points give a step of 2 and 29500 points kept.
+            var dataSubsampleFactor = ((locations.Count + MaxKnownNumberOfPointsWeCanExportForGoogleEarth - 2)/MaxKnownNumberOfPointsWeCanExportForGoogleEarth);
+            // For no or one point the quotient is 0, which would break the modulo below, so every
             // point is kept instead.
             dataSubsampleFactor = (dataSubsampleFactor == 0) ? 1 : dataSubsampleFactor;
             var subsampledLocations = new List<Vector3>();

@@ -84,11 +84,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 // Allocate the cell array
                 if (dataCellArray == null)
                 {
-                    // Records per file is the byte budget over an estimated record width: column
-                    // count less 8, plus the timestamp text length. With 20 columns and a
-                    // 23-character timestamp that is 2500000 / 35 = 71428 records. A small column
-                    // count with a short format could make the divisor zero or negative.
-                    var recordsPerFile = (ulong)(MaximumComputedDataSetSizeForExportToSplitMatlabFile / (columnCount - 8 + DateTime.Now.ToString(TimeStampOutputFormat).Length));
+                    // Records per file is the byte budget over an estimated record width: 8 bytes
+                    // a column, plus the timestamp text length. With 20 columns and a 23-character
+                    // timestamp that is 2500000 / 183 = 13661 records.
+                    var recordsPerFile = (ulong)(MaximumComputedDataSetSizeForExportToSplitMatlabFile / (columnCount * 8 + DateTime.Now.ToString(TimeStampOutputFormat).Length));
                     var recordsLeftToWrite = data.RecordCount - (ulong)dataRecordCount;
                     // The last file is sized to the remaining records so that its cell array is
                     // completely filled.

@@ -49,9 +49,9 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 string dataStreamSensorId = saveLocation.Key;
                 string desiredFileSaveLocation = saveLocation.Value;
                 string existingFileSaveLocation = data.GetFileLocationForSensorRawData(dataStreamSensorId);
-                // File.Copy without overwrite throws if the destination exists, ending the export
-                // with earlier copies already made.
-                File.Copy(existingFileSaveLocation, desiredFileSaveLocation);
+                // A file already at the destination (a repeated export, a confirmed overwrite) is
+                // replaced.
+                File.Copy(existingFileSaveLocation, desiredFileSaveLocation, true);
             }
         }
 
