@@ -848,9 +848,8 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     return new[] { (obj as Vector3).ToString(EcefOutputFormat) };
 
                 case "GpsTow":
-                    // Same rule as the flattened path: GpsTow has to come before GpsWeek in a
-                    // record for the local time to use that record's time of week. Unlike the
-                    // flattened path, GpsTowNs does not update the saved value here.
+                    // Same rule as the flattened path: GpsTow (or GpsTowNs) has to come before
+                    // GpsWeek in a record for the local time to use that record's time of week.
                     latestGpsTimeValue = (double) obj;
                     return new[] {((double)obj).ToString(GpsTimeOutputFormat)};
 
@@ -892,6 +891,9 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 case "GpsTowNs":
                     //Unsigned 64-bit int timestamp - Simply write the long.
                     var timeStamp = (ulong) obj;
+                    // As in the flattened path, nanoseconds of week are kept in seconds for GpsWeek.
+                    if (dataStream.Name == "GpsTowNs")
+                        latestGpsTimeValue = timeStamp/1e9;
                     return new[] {timeStamp.ToString()};
 
                 case "DeltaTime":
@@ -1001,38 +1003,43 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             data.DataSetIsCorreupt += DataOnDataSetIsCorreupt;
             // ReSharper restore CSharpWarnings::CS0618
 
-            //Create a new MemoryBackedDataSet and copy the relevant info over
-            var previewDataSet = new MemoryBackedDataSet(data.DataStreams)
+            try
             {
-                StartTime = data.StartTime
-            };
+                //Create a new MemoryBackedDataSet and copy the relevant info over
+                var previewDataSet = new MemoryBackedDataSet(data.DataStreams)
+                {
+                    StartTime = data.StartTime
+                };
 
-            // The source enumerator is read directly, so only the first records are touched and
-            // the full data set is never loaded.
-            var enumerator = data.GetEnumerator();
+                // The source enumerator is read directly, so only the first records are touched and
+                // the full data set is never loaded.
+                var enumerator = data.GetEnumerator();
 
-            //We only need the first 200 records
-            for (var i = 0; i < 200 && enumerator.MoveNext(); i++)
-            {
-                // Up to 200 records are copied, so the preview export is quick and short.
-                previewDataSet.AppendRecord(enumerator.Current);
+                //We only need the first 200 records
+                for (var i = 0; i < 200 && enumerator.MoveNext(); i++)
+                {
+                    // Up to 200 records are copied, so the preview export is quick and short.
+                    previewDataSet.AppendRecord(enumerator.Current);
+                }
+
+                //Call ExportDataToStream
+                ExportDataToStream(previewDataSet, exportOptions, program, sensorSystem, stream);
+
+                //Move the position to zero and then create the stream reader to build the string
+                stream.Seek(0, SeekOrigin.Begin);
+
+                // The reader starts at the position reset by the Seek above; without it, ReadToEnd
+                // would start at the end and return an empty string.
+                var reader = new StreamReader(stream);
+
+                return reader.ReadToEnd();
             }
-
-            //Call ExportDataToStream
-            ExportDataToStream(previewDataSet, exportOptions, program, sensorSystem, stream);
-
-            //Move the position to zero and then create the stream reader to build the string
-            stream.Seek(0, SeekOrigin.Begin);
-
-            // The reader starts at the position reset by the Seek above; without it, ReadToEnd
-            // would start at the end and return an empty string.
-            var reader = new StreamReader(stream);
-
-            // ReSharper disable CSharpWarnings::CS0618
-            data.DataSetIsCorreupt -= DataOnDataSetIsCorreupt;
-            // ReSharper restore CSharpWarnings::CS0618
-
-            return reader.ReadToEnd();
+            finally
+            {
+                // ReSharper disable CSharpWarnings::CS0618
+                data.DataSetIsCorreupt -= DataOnDataSetIsCorreupt;
+                // ReSharper restore CSharpWarnings::CS0618
+            }
         }
 
         /// <summary>

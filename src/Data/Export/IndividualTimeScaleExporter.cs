@@ -247,9 +247,9 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 sw.WriteLine();
 
                 loopCount += 1;
-                // This value starts at 20 and can run past 100, since a source's queue can hold
-                // every record.
-                var currentPercent = (loopCount * 100.0) / data.RecordCount + 20;
+                // This value runs from 20 and reaches 100 when a source's queue held every
+                // record, since there are no more rows than records.
+                var currentPercent = (loopCount * 80.0) / data.RecordCount + 20;
                 if (currentPercent - currentPercentCommitted > 1.0)
                 {
                     if (progressUpdate != null) progressUpdate(currentPercent);
@@ -312,140 +312,147 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             var fileFormatString = fi.DirectoryName + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(fi.Name) + ".{0}" + fi.Extension;
 
             var sensorDictionary = new Dictionary<string, StreamWriter>();
-            //For each data stream source we create a separate file
-            foreach (var dataStreamGroup in groupedDataStreams)
+            try
             {
-                var name = dataStreamGroup.Key;
-                var modelAndSerial = name.Split('.').Last();
-                // Two sources whose SourceIds end in the same text after the last '.' map to the
-                // same path, and the later FileMode.Create truncates the earlier file.
-                var generatedFilePath = string.Format(fileFormatString, modelAndSerial);
-
-                // Each file is created or truncated here, and all the writers stay open until the
-                // end of the method.
-                var newSw = new StreamWriter(File.Open(generatedFilePath, FileMode.Create));
-                sensorDictionary.Add(name, newSw);
-            }
-
-            // Write headers out
-            var allDataStreamsGroupedArrangement = new List<DataStream>();
-            foreach (var dataStreamGroup in groupedDataStreams)
-            {
-                allDataStreamsGroupedArrangement.AddRange(dataStreamGroup.ToList());
-            }
-
-            foreach (var dataStreamGroup in groupedDataStreams)
-            {
-                var sw = sensorDictionary[dataStreamGroup.Key];
-                sw.Write("Timestamp");
-                
-                foreach (var thisDataStream in dataStreamGroup)
-                {
-                    var sensor = sensorSystem.GetAssociatedSensorSource(thisDataStream);
-                    string sensorName = null;
-                    if (sensor != null)
-                    {
-                        sensorName = string.Format("{0} ({1})", sensor.Name, thisDataStream.SourceId);
-                    }
-                    else
-                    {
-                        sensorName = thisDataStream.SourceId;
-                    }
-                    
-                    string units;
-                    var headerNames = GetHeaderNamesAndUnits(thisDataStream, out units, angularRateInDegs: angularRateInDegs);
-                    if (shouldFlattenData && headerNames != null)
-                    {
-                        foreach (var headerName in headerNames)
-                        {
-                            var effectiveUnits = units;
-                            if (headerName.StartsWith("GpsTimestampLocalTime"))
-                            {
-                                effectiveUnits = "n/a";
-                            }
-                            sw.Write(string.Format("\t{0} ({1}) - {2}", headerName, effectiveUnits, sensorName));
-                        }
-                    }
-                    else if (thisDataStream.Name == "GpsWeek")
-                    {
-                        foreach (var headerName in headerNames)
-                        {
-                            var effectiveUnits = units;
-                            if (headerName.StartsWith("GpsTimestampLocalTime"))
-                            {
-                                effectiveUnits = "n/a";
-                            }
-                            sw.Write(string.Format("\t{0} ({1}) - {2}", headerName, effectiveUnits, sensorName));
-                        }
-                    }
-                    else
-                    {
-                        var dataStreamName = thisDataStream.Name;
-                        if (thisDataStream.Name == "Attitude")
-                        {
-                            dataStreamName = "Attitude.YawPitchRoll";
-                        }
-                        sw.Write(string.Format("\t{0} ({1}) - {2}", dataStreamName, units, sensorName));
-                    }
-                }
-                sw.WriteLine();
-            }
-
-            var loopCount = 0;
-            var currentPercentCommitted = 0.0;
-            var allDataStreamsForDataRecord = new List<DataStream>(data.DataStreams);
-            foreach (var dataRecord in data)
-            {
+                //For each data stream source we create a separate file
                 foreach (var dataStreamGroup in groupedDataStreams)
                 {
+                    var name = dataStreamGroup.Key;
+                    var modelAndSerial = name.Split('.').Last();
+                    // Two sources whose SourceIds end in the same text after the last '.' map to the
+                    // same path, and the later FileMode.Create truncates the earlier file.
+                    var generatedFilePath = string.Format(fileFormatString, modelAndSerial);
+
+                    // Each file is created or truncated here, and all the writers stay open until the
+                    // end of the method.
+                    var newSw = new StreamWriter(File.Open(generatedFilePath, FileMode.Create));
+                    sensorDictionary.Add(name, newSw);
+                }
+
+                // Write headers out
+                var allDataStreamsGroupedArrangement = new List<DataStream>();
+                foreach (var dataStreamGroup in groupedDataStreams)
+                {
+                    allDataStreamsGroupedArrangement.AddRange(dataStreamGroup.ToList());
+                }
+
+                foreach (var dataStreamGroup in groupedDataStreams)
+                {
+                    var sw = sensorDictionary[dataStreamGroup.Key];
+                    sw.Write("Timestamp");
+                
                     foreach (var thisDataStream in dataStreamGroup)
                     {
-                        var index = allDataStreamsForDataRecord.IndexOf(thisDataStream);
-                        // Same rule as the single-file export: the first non-null value that is
-                        // not NaN, or any non-double, causes the whole record to be written for
-                        // that source.
-                        if (dataRecord.Data[index] != null)
+                        var sensor = sensorSystem.GetAssociatedSensorSource(thisDataStream);
+                        string sensorName = null;
+                        if (sensor != null)
                         {
-                            if ((dataRecord.Data[index] as double?).HasValue)
+                            sensorName = string.Format("{0} ({1})", sensor.Name, thisDataStream.SourceId);
+                        }
+                        else
+                        {
+                            sensorName = thisDataStream.SourceId;
+                        }
+                    
+                        string units;
+                        var headerNames = GetHeaderNamesAndUnits(thisDataStream, out units, angularRateInDegs: angularRateInDegs);
+                        if (shouldFlattenData && headerNames != null)
+                        {
+                            foreach (var headerName in headerNames)
                             {
-                                if ((double.IsNaN((double)dataRecord.Data[index])))
+                                var effectiveUnits = units;
+                                if (headerName.StartsWith("GpsTimestampLocalTime"))
                                 {
-                                    continue;
+                                    effectiveUnits = "n/a";
+                                }
+                                sw.Write(string.Format("\t{0} ({1}) - {2}", headerName, effectiveUnits, sensorName));
+                            }
+                        }
+                        else if (thisDataStream.Name == "GpsWeek")
+                        {
+                            foreach (var headerName in headerNames)
+                            {
+                                var effectiveUnits = units;
+                                if (headerName.StartsWith("GpsTimestampLocalTime"))
+                                {
+                                    effectiveUnits = "n/a";
+                                }
+                                sw.Write(string.Format("\t{0} ({1}) - {2}", headerName, effectiveUnits, sensorName));
+                            }
+                        }
+                        else
+                        {
+                            var dataStreamName = thisDataStream.Name;
+                            if (thisDataStream.Name == "Attitude")
+                            {
+                                dataStreamName = "Attitude.YawPitchRoll";
+                            }
+                            sw.Write(string.Format("\t{0} ({1}) - {2}", dataStreamName, units, sensorName));
+                        }
+                    }
+                    sw.WriteLine();
+                }
+
+                var loopCount = 0;
+                var currentPercentCommitted = 0.0;
+                var allDataStreamsForDataRecord = new List<DataStream>(data.DataStreams);
+                foreach (var dataRecord in data)
+                {
+                    foreach (var dataStreamGroup in groupedDataStreams)
+                    {
+                        foreach (var thisDataStream in dataStreamGroup)
+                        {
+                            var index = allDataStreamsForDataRecord.IndexOf(thisDataStream);
+                            // Same rule as the single-file export: the first non-null value that is
+                            // not NaN, or any non-double, causes the whole record to be written for
+                            // that source.
+                            if (dataRecord.Data[index] != null)
+                            {
+                                if ((dataRecord.Data[index] as double?).HasValue)
+                                {
+                                    if ((double.IsNaN((double)dataRecord.Data[index])))
+                                    {
+                                        continue;
+                                    }
+                                    else
+                                    {
+                                        var sw = sensorDictionary[dataStreamGroup.Key];
+                                        WriteOutDataRecordForSensor(sw, dataRecord, exportElapsedTime, shouldFlattenData, numericValues, data, dataStreamGroup.ToList(), angularRateInDegs);
+                                        break;
+                                    }
                                 }
                                 else
                                 {
+                                    // Escape this for loop, because we already found a value that's not double
                                     var sw = sensorDictionary[dataStreamGroup.Key];
                                     WriteOutDataRecordForSensor(sw, dataRecord, exportElapsedTime, shouldFlattenData, numericValues, data, dataStreamGroup.ToList(), angularRateInDegs);
                                     break;
                                 }
                             }
-                            else
-                            {
-                                // Escape this for loop, because we already found a value that's not double
-                                var sw = sensorDictionary[dataStreamGroup.Key];
-                                WriteOutDataRecordForSensor(sw, dataRecord, exportElapsedTime, shouldFlattenData, numericValues, data, dataStreamGroup.ToList(), angularRateInDegs);
-                                break;
-                            }
                         }
                     }
-                }
                 
-                loopCount += 1;
-                // Progress counts source records over the full record count, giving 0 to 100 here
-                // with no preparation phase.
-                var percentCommitted = (100.0 * loopCount) / data.RecordCount;
-                if (percentCommitted - currentPercentCommitted > 1.0)
-                {
-                    if (progressUpdate != null) progressUpdate(percentCommitted);
+                    loopCount += 1;
+                    // Progress counts source records over the full record count, giving 0 to 100 here
+                    // with no preparation phase.
+                    var percentCommitted = (100.0 * loopCount) / data.RecordCount;
+                    if (percentCommitted - currentPercentCommitted > 1.0)
+                    {
+                        if (progressUpdate != null) progressUpdate(percentCommitted);
                     
-                    currentPercentCommitted = percentCommitted;
+                        currentPercentCommitted = percentCommitted;
+                    }
                 }
             }
-
-            foreach (var sensorSW in sensorDictionary.Values)
+            finally
             {
-                sensorSW.Flush();
-                sensorSW.Close();
+                // Also when a later file fails to open or a write throws: no handle stays held, and
+                // what was written reaches its file.
+                foreach (var sensorSW in sensorDictionary.Values)
+                {
+                    sensorSW.Flush();
+                    sensorSW.Close();
+                }
             }
         }
 
