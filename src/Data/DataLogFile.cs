@@ -31,13 +31,17 @@ namespace TorteDex.SensorExplorer.Model.Data
         public string[] SensorNames { get; private set; }
 
         /// <summary>
-        /// The file is opened here and read to its end by LoadFromFile. The stored data goes to a
-        /// new log file in hotSaveFolderFullPath, which must already be usable for CreateNew.
+        /// The file is opened here, read to its end by LoadFromFile and closed again, also when the
+        /// load fails. The stored data goes to a new log file in hotSaveFolderFullPath, which must
+        /// already be usable for CreateNew.
         /// </summary>
         public static DataLogFile Load(string filename, string hotSaveFolderFullPath)
         {
             DataLogFile result = new DataLogFile();
-            result.LoadFromFile(File.OpenRead(filename), null, hotSaveFolderFullPath);
+            using (var fileStream = File.OpenRead(filename))
+            {
+                result.LoadFromFile(fileStream, null, hotSaveFolderFullPath);
+            }
             return result;
         }
 
@@ -67,8 +71,9 @@ namespace TorteDex.SensorExplorer.Model.Data
             // values read the following cells by offset from this index.
             Dictionary<DataStream, int> dataLogFileToDataStreamMap = new Dictionary<DataStream, int>();
 
-            // Set once any header names the yaw of a GPS YawPitchRoll. It then switches every
-            // composite value in the file to the one-number-per-column layout.
+            // Set once any header names the first column of a split value (a yaw, an X, a Dcm00, a
+            // latitude or a filter mode). It then switches every composite value in the file to
+            // the one-number-per-column layout.
             bool hasGpsAttitude = false;
 
             for(int i = 0; i < headers.Length; i++)
@@ -146,7 +151,8 @@ namespace TorteDex.SensorExplorer.Model.Data
                 Regex gpsTowRegex = new Regex("GpsTow ");
                 Regex gpsWeekRegex = new Regex("GpsWeek ");
                 Regex gpsTimestampRegex = new Regex("GpsTimestampLocalTime ");
-                Regex gpsFixRegex = new Regex("GpsFix ");
+                // Not after a '.', so the GPS fix column of a split InsFilterStatus is no stream.
+                Regex gpsFixRegex = new Regex("(?<!\\.)GpsFix ");
                 Regex numberOfSatellitesRegex = new Regex("NumberOfSatellites ");
 
                 Regex insStatusRegex = new Regex("InsFilterStatus ");
@@ -281,14 +287,15 @@ namespace TorteDex.SensorExplorer.Model.Data
                     stream = new DataStream("Pressure", typeof(double), "kPa", "DataImport", 0);
                 }
 
-                if(gpsYawInYPRMatch.Success)
+                if(gpsYawInYPRMatch.Success || insYawInYPRMatch.Success || insXInQuaternionMatch.Success || insDcm00Match.Success
+                   || accelerationXMatch.Success || magneticXMatch.Success || angularRateXMatch.Success || uncompensatedAngularRateXMatch.Success
+                   || gpsLatitudeInPositionMatch.Success || estimatedLatitudeMatch.Success || insModeMatch.Success)
                 {
                     hasGpsAttitude = true;
                 }
 
                 // Only the first column of a split value gets a stream. In split layout the
-                // remaining columns (.Y, .Z and so on) match none of the patterns, or hit a branch
-                // and add a stream with a column of its own.
+                // remaining columns (.Y, .Z and so on) match none of the patterns.
                 if(stream != null)
                 {
                     dataLogFileToDataStreamMap.Add(stream, i);                    
@@ -529,8 +536,8 @@ namespace TorteDex.SensorExplorer.Model.Data
                 }                
             }
 
-            // OrderBy is lazy. First and Last below sort the list again each time, and an empty
-            // file makes First throw InvalidOperationException.
+            // OrderBy is lazy. First and Last below sort the list again each time. A log with no
+            // data rows leaves the set untimed.
             var dataStoragePlaceholder = data.OrderBy(x => x.Timestamp);
 
             foreach(var item in dataStoragePlaceholder)
@@ -542,8 +549,11 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             // Example: first row 10:00:00 and last row 10:05:30 give StartTime 10:00:00 and
             // Duration 5 min 30 s.
-            dataStorage.StartTime = dataStoragePlaceholder.First().Timestamp;
-            dataStorage.Duration = dataStoragePlaceholder.Last().Timestamp - dataStorage.StartTime;
+            if (data.Count > 0)
+            {
+                dataStorage.StartTime = dataStoragePlaceholder.First().Timestamp;
+                dataStorage.Duration = dataStoragePlaceholder.Last().Timestamp - dataStorage.StartTime;
+            }
 
             Data = dataStorage;
 

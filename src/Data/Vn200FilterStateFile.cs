@@ -44,9 +44,9 @@ namespace TorteDex.SensorExplorer.Model.Data
         {
             LongOperationPercentStatus = 0.0;
 
-            // The file stream and reader are never disposed, so the file stays open after import.
-            var fs = File.OpenRead(filename);
-            var reader = new StreamReader(fs);
+            // The file is closed when the method ends, also when a line fails to parse.
+            using var fs = File.OpenRead(filename);
+            using var reader = new StreamReader(fs);
 
             var dataStreams = new List<DataStream>(new[]
                                                        {

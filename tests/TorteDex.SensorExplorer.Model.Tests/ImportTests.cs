@@ -67,6 +67,8 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 var result = DataLogFile.Load(file, folder.Path);
                 var records = ReadAndEnd(result.Data);
 
+                // The import closed the log.
+                File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
                 Assert.Equal(new[] { "INS", "GPS" }, result.SensorNames);
                 Assert.Equal(new[]
                 {
@@ -89,7 +91,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
         }
 
         [Fact]
-        public void GpsYawColumnSwitchesTheLogToOneNumberPerColumn()
+        public void SplitColumnsSwitchTheLogToOneNumberPerColumn()
         {
             using (var folder = new TempFolder())
             {
@@ -110,6 +112,19 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 Assert.Equal(Describe(Place), Describe(Value(result.Data, record, "Position")));
                 Assert.Equal("Tracking | True | None", Value(result.Data, record, "InsStatus").ToString());
                 Assert.Equal(Describe(RateInRads), Describe(Value(result.Data, record, "UncompensatedAngularRate")));
+                Assert.Equal(new[] { "Attitude", "Position", "InsStatus", "UncompensatedAngularRate" }, result.Data.DataStreams.Select(s => s.Name));
+
+                // With no GPS yaw column, the first column of any split value switches the log.
+                file = folder.File("ins.txt");
+                File.WriteAllLines(file, new[]
+                {
+                    Row("Timestamp", "INS - YawPitchRoll.Yaw (degs)", "INS - YawPitchRoll.Pitch (degs)", "INS - YawPitchRoll.Roll (degs)",
+                        "INS - AngularRate.X (deg/s)", "INS - AngularRate.Y (deg/s)", "INS - AngularRate.Z (deg/s)"),
+                    Row(Time(0), 10.5, -2.25, 3, 90, -45, 180),
+                });
+                result = DataLogFile.Load(file, folder.Path);
+                record = ReadAndEnd(result.Data).Single();
+                Assert.Equal(new object[] { Ypr, RateInRads }.Select(Describe), record.Data.Select(Describe));
             }
         }
 
@@ -154,6 +169,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 var import = new Vn200FilterStateFile();
                 import.LoadFromTextFile(file, folder.Path, 400);
                 var records = ReadAndEnd(import.Data);
+                File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
 
                 Assert.True(import.LongOperationPercentStatus > 0);
                 Assert.Equal(new[] { "Attitude", "Position", "Quaternion" }, import.Data.DataStreams.Select(x => x.Name));
