@@ -215,11 +215,11 @@ namespace TorteDex.SensorExplorer.Model.Tests
         {
             using (var folder = new TempFolder())
             {
-                var debugSet = Record(folder.File("debug.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, Ins(975000)), (A, Imu(25000)), (A, Ins(50000)));
-                var stateSet = Record(folder.File("state.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, InsState(975000)), (A, Imu(25000)), (A, InsState(50000)));
+                var debugSet = Record(folder.File("debug.dat"), (A, Imu(900000)), (A, Ins(975000)), (A, Gpe(950000)), (A, Imu(25000)), (A, Ins(50000)));
+                var stateSet = Record(folder.File("state.dat"), (A, Imu(900000)), (A, InsState(975000)), (A, Gpe(950000)), (A, Imu(25000)), (A, InsState(50000)));
                 try
                 {
-                    // Each motion record gives a row, the last one too.
+                    // Each motion record gives a row, the last one too, and the second record is merged.
                     var debugPreview = Preview(new InsDebugDataExporter(folder.Path), debugSet, folder);
                     var statePreview = Preview(new InsStateImuGpeDataExporter(folder.Path), stateSet, folder);
                     Assert.Equal(new[] { 3, 3 }, new[] { debugPreview.Length, statePreview.Length });
