@@ -233,6 +233,10 @@ namespace TorteDex.SensorExplorer.Model.Tests
                     AssertRow(statePreview, 1, 0, ("Timestamp", Time(T0)),
                         ("Acceleration.X", "+1.250000E-01"), ("AngularRate.X", "+9.000000E+01"), ("Attitude.YawPitchRoll.Yaw", "+1.050000E+01"),
                         ("GpsFix", ""), ("OnBoardTimer", "900000"));
+                    // A set with no records previews as its headers alone.
+                    var empty = new MemoryBackedDataSet(Kinds.Select(k => new DataStream(k.Name, k.Type, k.Units, A, 0)).ToArray());
+                    Assert.Equal(new[] { 1, 1 }, new DataExporter[] { new InsDebugDataExporter(folder.Path), new InsStateImuGpeDataExporter(folder.Path) }
+                        .Select(exporter => Preview(exporter, empty, folder).Length));
                 }
                 finally
                 {

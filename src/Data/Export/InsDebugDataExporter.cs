@@ -72,87 +72,93 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             dataWriteBack.StartTime = DateTime.MinValue;
             dataWriteBack.Name = "ExportBackingFile";
 
-            // Export only the Imu and Ins packets from a .sng file that collects imu, ins and gps packets
-            var imuInsDataRecords = new List<DataRecord>();
-            // The first record is read before the loop so that the loop's queue starts non-empty.
-            // MoveNext's result is not checked here.
-            var dataEnumerator = data.GetEnumerator();
-            dataEnumerator.MoveNext();
-            imuInsDataRecords.Add(dataEnumerator.Current);
-
-            var dataStreams = new List<DataStream>(data.DataStreams);
-
-            var hasMoreData = false;
-            var recordCount = 0;
-            var lastUpdate = 0.0;
-            // hasMoreData actually becomes true when the enumerator is exhausted. The loop then
-            // writes the records still buffered.
-            while (imuInsDataRecords.Count > 0)
+            try
             {
-                var packetToCheck = imuInsDataRecords[0];
-                imuInsDataRecords.RemoveAt(0);
-                recordCount++;
-                // Sorting covers the first 30 percent of progress. For example, 500 of 1000
-                // records gives 15. An update is sent only after progress moves by more than one
-                // point.
-                var percentDone = recordCount * (double)EstimatedTimeForSortingImuData / data.RecordCount;
-                if (percentDone - lastUpdate > 1)
-                {
-                    if(progressUpdate != null)
-                        progressUpdate(percentDone);
-                    lastUpdate = percentDone;
-                }
+                // Export only the Imu and Ins packets from a .sng file that collects imu, ins and gps packets
+                var imuInsDataRecords = new List<DataRecord>();
+                // The first record, if there is one, is read before the loop so that the loop's
+                // queue starts non-empty.
+                var dataEnumerator = data.GetEnumerator();
+                if (dataEnumerator.MoveNext())
+                    imuInsDataRecords.Add(dataEnumerator.Current);
 
-                // Keep up to 100 records buffered, so that navigation packets following a motion
-                // packet can be found and merged into it.
-                while (imuInsDataRecords.Count < MaxRecordsToBuffer && !hasMoreData)
-                {
-                    hasMoreData = !dataEnumerator.MoveNext();
-                    if(!hasMoreData)
-                        imuInsDataRecords.Add(dataEnumerator.Current);
-                }
+                var dataStreams = new List<DataStream>(data.DataStreams);
 
-                // Satellite-position records are left out of this export.
-                if (CheckIfVnGpePacket(packetToCheck, dataStreams))
-                    continue;
-                if (CheckIfVnImuPacket(packetToCheck, dataStreams))
+                var hasMoreData = false;
+                var recordCount = 0;
+                var lastUpdate = 0.0;
+                // hasMoreData actually becomes true when the enumerator is exhausted. The loop then
+                // writes the records still buffered.
+                while (imuInsDataRecords.Count > 0)
                 {
-                    var packetId = DeterminePacketSensorSource(packetToCheck, dataStreams);
-                    // Only the next navigation record of the same sensor is merged.
-                    for (var idx = 0; idx < imuInsDataRecords.Count; idx++)
+                    var packetToCheck = imuInsDataRecords[0];
+                    imuInsDataRecords.RemoveAt(0);
+                    recordCount++;
+                    // Sorting covers the first 30 percent of progress. For example, 500 of 1000
+                    // records gives 15. An update is sent only after progress moves by more than one
+                    // point.
+                    var percentDone = recordCount * (double)EstimatedTimeForSortingImuData / data.RecordCount;
+                    if (percentDone - lastUpdate > 1)
                     {
-                        var dr2 = imuInsDataRecords[idx];
-                        if (packetId != DeterminePacketSensorSource(dr2, dataStreams))
-                            continue;
-                        if (CheckIfVnInsPacket(dr2, dataStreams))
+                        if(progressUpdate != null)
+                            progressUpdate(percentDone);
+                        lastUpdate = percentDone;
+                    }
+
+                    // Keep up to 100 records buffered, so that navigation packets following a motion
+                    // packet can be found and merged into it.
+                    while (imuInsDataRecords.Count < MaxRecordsToBuffer && !hasMoreData)
+                    {
+                        hasMoreData = !dataEnumerator.MoveNext();
+                        if(!hasMoreData)
+                            imuInsDataRecords.Add(dataEnumerator.Current);
+                    }
+
+                    // Satellite-position records are left out of this export.
+                    if (CheckIfVnGpePacket(packetToCheck, dataStreams))
+                        continue;
+                    if (CheckIfVnImuPacket(packetToCheck, dataStreams))
+                    {
+                        var packetId = DeterminePacketSensorSource(packetToCheck, dataStreams);
+                        // Only the next navigation record of the same sensor is merged.
+                        for (var idx = 0; idx < imuInsDataRecords.Count; idx++)
                         {
-                            packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, dr2);
-                            imuInsDataRecords.RemoveAt(idx);
-                            break;
-                        }
-                        else if (CheckIfVnInsPacket(dr2, dataStreams))
-                        {
-                            packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, dr2);
-                            imuInsDataRecords.RemoveAt(idx);
+                            var dr2 = imuInsDataRecords[idx];
+                            if (packetId != DeterminePacketSensorSource(dr2, dataStreams))
+                                continue;
+                            if (CheckIfVnInsPacket(dr2, dataStreams))
+                            {
+                                packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, dr2);
+                                imuInsDataRecords.RemoveAt(idx);
+                                break;
+                            }
+                            else if (CheckIfVnInsPacket(dr2, dataStreams))
+                            {
+                                packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, dr2);
+                                imuInsDataRecords.RemoveAt(idx);
+                            }
                         }
                     }
+
+                    dataWriteBack.AppendRecord(packetToCheck);
                 }
+                dataWriteBack.FinalizeRecording();
 
-                dataWriteBack.AppendRecord(packetToCheck);
+                var exporter = new IndividualTimeScaleExporter();
+
+                Action<double> individualUpdate = x =>
+                {
+                    if (progressUpdate != null)
+                        progressUpdate(x * EstimatedPercentForSavingImuData / 100 + EstimatedTimeForSortingImuData);
+                };
+
+                exporter.ExportDataToStream(dataWriteBack, exportOptions, program, sensorSystem, outputStream, individualUpdate);
             }
-            dataWriteBack.FinalizeRecording();
-
-            var exporter = new IndividualTimeScaleExporter();
-
-            Action<double> individualUpdate = x =>
+            finally
             {
-                if (progressUpdate != null)
-                    progressUpdate(x * EstimatedPercentForSavingImuData / 100 + EstimatedTimeForSortingImuData);
-            };
-
-            exporter.ExportDataToStream(dataWriteBack, exportOptions, program, sensorSystem, outputStream, individualUpdate);
-
-            dataWriteBack.Delete();
+                // The backing file goes also when sorting or the export throws.
+                dataWriteBack.Delete();
+            }
         }
 
         private static DataRecord MergeImuAndInsOrInsStateDataRecords(DataRecord imuDr, DataRecord insDr)
@@ -405,7 +411,8 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 // Every backing sensor we will add a fake time stamp to align this end product with other speciifc time stamps at a later point
                 var selectedStreams = imuDataStreams.Where(x => x.SourceId == sensorGroup.Key).ToList();
                 // Every backing file gets one extra trailing DateTime column for the aligned time.
-                // First() throws if this sensor has no streams of that kind.
+                // A sensor with no navigation or satellite streams gets that column alone in those
+                // backing files, which stay empty, so the user is warned when they are written out.
                 selectedStreams.Add(new DataStream("LocalTimeAlignedToGps", typeof(DateTime), "n/a", selectedStreams.First().SourceId, 0));
                 var tempName = Guid.NewGuid() + ".exportBackingFile";
                 var tempFileDest = Path.Combine(_tempBackingFileLocation, tempName);
@@ -416,7 +423,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
                 // Create backing file just for for INS packets for this sensor id
                 var selectedInsStreams = insDataStreams.Where(x => x.SourceId == sensorGroup.Key).ToList();
-                selectedInsStreams.Add(new DataStream("LocalTimeAlignedToGps", typeof(DateTime), "n/a", selectedInsStreams.First().SourceId, 0));
+                selectedInsStreams.Add(new DataStream("LocalTimeAlignedToGps", typeof(DateTime), "n/a", sensorGroup.Key, 0));
                 var tempNameIns = Guid.NewGuid() + ".exportBackingFile";
                 var tempFileDestIns = Path.Combine(_tempBackingFileLocation, tempNameIns);
                 var insBackingFile = FileBackedDataSet_v0_1_3.CreateNew(selectedInsStreams.ToArray(), tempFileDestIns);
@@ -426,7 +433,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 
                 // Create backing file just for for GPE packets for this sensor id
                 var selectedGpeStreams = gpeDataStreams.Where(x => x.SourceId == sensorGroup.Key).ToList();
-                selectedGpeStreams.Add(new DataStream("LocalTimeAlignedToGps", typeof(DateTime), "n/a", selectedGpeStreams.First().SourceId, 0));
+                selectedGpeStreams.Add(new DataStream("LocalTimeAlignedToGps", typeof(DateTime), "n/a", sensorGroup.Key, 0));
                 var tempNameGpe = Guid.NewGuid() + ".exportBackingFile";
                 var tempFileDestGpe = Path.Combine(_tempBackingFileLocation, tempNameGpe);
                 var gpeBackingFile = FileBackedDataSet_v0_1_3.CreateNew(selectedGpeStreams.ToArray(), tempFileDestGpe);
@@ -692,17 +699,23 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             
             var sws = new List<StreamWriter> { swImu, swIns, swGpe };
 
-            for (var idx = 0; idx < streamWriters.Count; idx++)
+            try
             {
-                var streamWriter = streamWriters[idx];
-                var sw = sws[idx];
-                // After the first file with a missing sensor record, the remaining files get
-                // headers but no data rows.
-                var scopeErrorDetected = WriteOutToFinalExportFile(sw, streamWriter, sourceIdOrdering.ToArray(), shouldFlattenData, numericValues);
-                if (scopeErrorDetected)
-                    break;
+                for (var idx = 0; idx < streamWriters.Count; idx++)
+                {
+                    var streamWriter = streamWriters[idx];
+                    var sw = sws[idx];
+                    // After the first file with a missing sensor record, the remaining files get
+                    // headers but no data rows.
+                    var scopeErrorDetected = WriteOutToFinalExportFile(sw, streamWriter, sourceIdOrdering.ToArray(), shouldFlattenData, numericValues);
+                    if (scopeErrorDetected)
+                        break;
+                }
             }
-            streamWriters.SelectMany(x => x.Values).ToList().ForEach(x => x.Delete());
+            finally
+            {
+                streamWriters.SelectMany(x => x.Values).ToList().ForEach(x => x.Delete());
+            }
 
             // The writers are flushed but not closed. The caller closes the extra streams, and the
             // main output stream is left open.
@@ -721,10 +734,18 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             {
                 var imuStream = outputStream;
                 var insStream = File.Create(exportOptions["InsSaveLocation"] as string);
-                var gpeStream = File.Create(exportOptions["GpeSaveLocation"] as string);
-                ExportImuInsGpeDataToStreams(data, imuStream, insStream, gpeStream, program, sensorSystem, progressUpdate, exportOptions);
-                insStream.Close();
-                gpeStream.Close();
+                FileStream gpeStream = null;
+                try
+                {
+                    gpeStream = File.Create(exportOptions["GpeSaveLocation"] as string);
+                    ExportImuInsGpeDataToStreams(data, imuStream, insStream, gpeStream, program, sensorSystem, progressUpdate, exportOptions);
+                }
+                finally
+                {
+                    // Closed also when the export throws, so neither file stays locked.
+                    insStream.Close();
+                    gpeStream?.Close();
+                }
                 return;
             }
 

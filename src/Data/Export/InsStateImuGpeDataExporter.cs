@@ -61,14 +61,20 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             {
                 var imuStream = outputStream;
                 FileStream insStateStream = File.Create(exportOptions["InsStateSaveLocation"] as string);
-                FileStream gpeStream = File.Create(exportOptions["GpeSaveLocation"] as string);
+                FileStream gpeStream = null;
+                try
+                {
+                    gpeStream = File.Create(exportOptions["GpeSaveLocation"] as string);
 
-                ExportImuInsGpeDataToStreams(data, imuStream, insStateStream, gpeStream, program, sensorSystem, progressUpdate, exportOptions);
-
-                // These two streams are created here, so they are closed here. outputStream
-                // belongs to the caller and is left open.
-                insStateStream.Close();
-                gpeStream.Close();
+                    ExportImuInsGpeDataToStreams(data, imuStream, insStateStream, gpeStream, program, sensorSystem, progressUpdate, exportOptions);
+                }
+                finally
+                {
+                    // These two streams are created here, so they are closed here, also when the
+                    // export throws. outputStream belongs to the caller and is left open.
+                    insStateStream.Close();
+                    gpeStream?.Close();
+                }
             }
             else
             {
@@ -187,105 +193,113 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             backingFile.StartTime = DateTime.MinValue;
             backingFile.Name = "ExportBackingFile";
 
-            // Primes the lookahead with the first record.
-            var buffer = new List<DataRecord>();
-            var enumerator = data.GetEnumerator();
-            enumerator.MoveNext();
-            buffer.Add(enumerator.Current);
-
-            var dataStreamsCopy = new List<DataStream>(data.DataStreams);
-
-            var reachedEndOfData = false;
-            var numRecordsProcessed = 0;
-            var lastProgressUpdate = 0.0;
-
-            while (buffer.Count > 0)
+            try
             {
-                var recordToWrite = buffer[0];
-                buffer.RemoveAt(0);
-
-                //ignore vngpe messages completely
-
-                numRecordsProcessed++;
-                // This phase covers 0 to 30 percent. Updates are sent only after a rise of more
-                // than one point. Example: with 1000 records each adds 0.03, so an update goes out
-                // about every 34 records.
-                var progress = numRecordsProcessed * (double)EstimatedTimeForSortingImuData / data.RecordCount;
-                if ((progress - lastProgressUpdate) > 1 && progressUpdate != null)
+                // Primes the lookahead with the first record, if there is one.
+                var buffer = new List<DataRecord>();
+                var enumerator = data.GetEnumerator();
+                if (enumerator.MoveNext())
                 {
-                    progressUpdate(progress);
-                    lastProgressUpdate = progress;
+                    buffer.Add(enumerator.Current);
                 }
 
-                // Refills to 100 records before matching, so an IMU record can find a partner up
-                // to 100 records ahead.
-                while (buffer.Count < 100 && !reachedEndOfData)
-                {
-                    reachedEndOfData = !enumerator.MoveNext();
+                var dataStreamsCopy = new List<DataStream>(data.DataStreams);
 
-                    if (!reachedEndOfData)
+                var reachedEndOfData = false;
+                var numRecordsProcessed = 0;
+                var lastProgressUpdate = 0.0;
+
+                while (buffer.Count > 0)
+                {
+                    var recordToWrite = buffer[0];
+                    buffer.RemoveAt(0);
+
+                    //ignore vngpe messages completely
+
+                    numRecordsProcessed++;
+                    // This phase covers 0 to 30 percent. Updates are sent only after a rise of more
+                    // than one point. Example: with 1000 records each adds 0.03, so an update goes out
+                    // about every 34 records.
+                    var progress = numRecordsProcessed * (double)EstimatedTimeForSortingImuData / data.RecordCount;
+                    if ((progress - lastProgressUpdate) > 1 && progressUpdate != null)
                     {
-                        buffer.Add(enumerator.Current);
+                        progressUpdate(progress);
+                        lastProgressUpdate = progress;
                     }
-                }
 
-                if (!CheckIfVngpePacket(recordToWrite, dataStreamsCopy))
-                {
-                    if (CheckIfVnimuPacket(recordToWrite, dataStreamsCopy))
+                    // Refills to 100 records before matching, so an IMU record can find a partner up
+                    // to 100 records ahead.
+                    while (buffer.Count < 100 && !reachedEndOfData)
                     {
-                        var imuSensorSource = DeterminePacketSensorSource(recordToWrite, dataStreamsCopy);
-                        for (var i = 0; i < buffer.Count; i++)
+                        reachedEndOfData = !enumerator.MoveNext();
+
+                        if (!reachedEndOfData)
                         {
-                            var candidateDataRecord = buffer[i];
-                            // Only records from the same sensor as the IMU record are merged into
-                            // it.
-                            if (imuSensorSource != DeterminePacketSensorSource(candidateDataRecord, dataStreamsCopy))
-                            {
-                                continue;
-                            }
-
-                            if (CheckIfVninsPacket(candidateDataRecord, dataStreamsCopy))
-                            {
-                                recordToWrite = MergeImuAndInsOrInsStateDataRecords(recordToWrite, candidateDataRecord);
-
-                                // Merged records leave the buffer so they are not written again as
-                                // rows of their own.
-                                buffer.RemoveAt(i);
-                                break;
-                            }
-
-                            if (CheckIfVnInsStatePacket(candidateDataRecord, dataStreamsCopy))
-                            {
-                                recordToWrite = MergeImuAndInsOrInsStateDataRecords(recordToWrite, candidateDataRecord);
-
-                                buffer.RemoveAt(i);
-                                break;
-                            }
+                            buffer.Add(enumerator.Current);
                         }
                     }
 
-                    backingFile.AppendRecord(recordToWrite);
+                    if (!CheckIfVngpePacket(recordToWrite, dataStreamsCopy))
+                    {
+                        if (CheckIfVnimuPacket(recordToWrite, dataStreamsCopy))
+                        {
+                            var imuSensorSource = DeterminePacketSensorSource(recordToWrite, dataStreamsCopy);
+                            for (var i = 0; i < buffer.Count; i++)
+                            {
+                                var candidateDataRecord = buffer[i];
+                                // Only records from the same sensor as the IMU record are merged into
+                                // it.
+                                if (imuSensorSource != DeterminePacketSensorSource(candidateDataRecord, dataStreamsCopy))
+                                {
+                                    continue;
+                                }
+
+                                if (CheckIfVninsPacket(candidateDataRecord, dataStreamsCopy))
+                                {
+                                    recordToWrite = MergeImuAndInsOrInsStateDataRecords(recordToWrite, candidateDataRecord);
+
+                                    // Merged records leave the buffer so they are not written again as
+                                    // rows of their own.
+                                    buffer.RemoveAt(i);
+                                    break;
+                                }
+
+                                if (CheckIfVnInsStatePacket(candidateDataRecord, dataStreamsCopy))
+                                {
+                                    recordToWrite = MergeImuAndInsOrInsStateDataRecords(recordToWrite, candidateDataRecord);
+
+                                    buffer.RemoveAt(i);
+                                    break;
+                                }
+                            }
+                        }
+
+                        backingFile.AppendRecord(recordToWrite);
+                    }
                 }
-            }
 
-            // The backing file must be finalized before the inner exporter reads it.
-            backingFile.FinalizeRecording();
+                // The backing file must be finalized before the inner exporter reads it.
+                backingFile.FinalizeRecording();
 
-            var innerExporter = new IndividualTimeScaleExporter();
-            Action<double> innerProgressUpdate = x =>
-            {
-                if (progressUpdate != null)
+                var innerExporter = new IndividualTimeScaleExporter();
+                Action<double> innerProgressUpdate = x =>
                 {
-                    // Maps the inner exporter's 0 to 100 onto 30 to 80. Example: an inner 50
-                    // reports 50·50/100 + 30 = 55.
-                    progressUpdate((x * EstimatedPercentForSavingImuData / 100) + EstimatedTimeForSortingImuData);
-                }
-            };
+                    if (progressUpdate != null)
+                    {
+                        // Maps the inner exporter's 0 to 100 onto 30 to 80. Example: an inner 50
+                        // reports 50·50/100 + 30 = 55.
+                        progressUpdate((x * EstimatedPercentForSavingImuData / 100) + EstimatedTimeForSortingImuData);
+                    }
+                };
 
-            innerExporter.ExportDataToStream(backingFile, exportOptions, program, sensorSystem, outputStream,
-                innerProgressUpdate);
-
-            backingFile.Delete();
+                innerExporter.ExportDataToStream(backingFile, exportOptions, program, sensorSystem, outputStream,
+                    innerProgressUpdate);
+            }
+            finally
+            {
+                // The backing file is deleted also when processing or the inner exporter throws.
+                backingFile.Delete();
+            }
         }
 
         /// <summary>
@@ -638,9 +652,9 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 imuDataStreamsWithAlignedGpsTime =
                     imuDataStreams.Where(x => x.SourceId == sensorGroup.Key).ToList();
                 // The aligned-time column is appended last so that careAboutData.Add in the
-                // sorting loop fills exactly this column. First() throws when this source has no
-                // streams of the kind, so every IMU source must also have INS state and GPE
-                // streams.
+                // sorting loop fills exactly this column. A source with no INS state or GPE streams
+                // gets that column alone in those backing files, which stay empty, so the user is
+                // told when they are written out.
                 imuDataStreamsWithAlignedGpsTime.Add(new DataStream("LocalTimeAlignedToGps", typeof(DateTime), "n/a",
                     imuDataStreamsWithAlignedGpsTime.First().SourceId, 0));
 
@@ -655,7 +669,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 insStateDataStreamsWithAlignedGpsTime =
                     insStateDataStreams.Where(x => x.SourceId == sensorGroup.Key).ToList();
                 insStateDataStreamsWithAlignedGpsTime.Add(new DataStream("LocalTimeAlignedToGps", typeof(DateTime), "n/a",
-                    insStateDataStreamsWithAlignedGpsTime.First().SourceId, 0));
+                    sensorGroup.Key, 0));
 
                 insBackingFileName = Guid.NewGuid() + ".exportBackingFile";
                 insBackingFilePath = Path.Combine(_tempBackingFileLocation, insBackingFileName);
@@ -669,7 +683,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 gpeDataStreamsWithAlignedGpsTime =
                     gpeDataStreams.Where(x => x.SourceId == sensorGroup.Key).ToList();
                 gpeDataStreamsWithAlignedGpsTime.Add(new DataStream("LocalTimeAlignedToGps", typeof(DateTime), "n/a",
-                    gpeDataStreamsWithAlignedGpsTime.First().SourceId, 0));
+                    sensorGroup.Key, 0));
 
                 gpeBackingFileName = Guid.NewGuid() + ".exportBackingFile";
                 gpeBackingFilePath = Path.Combine(_tempBackingFileLocation, gpeBackingFileName);
@@ -1026,24 +1040,29 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
             var writers = new List<StreamWriter> {imuStreamWriter, insStateStreamWriter, gpeStreamWriter};
 
-            for (var i = 0; i < backingFilesList.Count; i++)
+            try
             {
-                var backingFileSet = backingFilesList[i];
-
-                var activeWriter = writers[i];
-
-                // Stops after the first file that showed the message, so the later files keep only
-                // their headers.
-                var alreadyDisplayedMessageBox = WriteOutToFinalExportFile(activeWriter, backingFileSet,
-                    imuDataStreamOrder.ToArray(), shouldFlattenData, numericValue);
-
-                if (alreadyDisplayedMessageBox)
+                for (var i = 0; i < backingFilesList.Count; i++)
                 {
-                    break;
+                    var backingFileSet = backingFilesList[i];
+
+                    var activeWriter = writers[i];
+
+                    // Stops after the first file that showed the message, so the later files keep only
+                    // their headers.
+                    var alreadyDisplayedMessageBox = WriteOutToFinalExportFile(activeWriter, backingFileSet,
+                        imuDataStreamOrder.ToArray(), shouldFlattenData, numericValue);
+
+                    if (alreadyDisplayedMessageBox)
+                    {
+                        break;
+                    }
                 }
             }
-
-            backingFilesList.SelectMany(x => x.Values).ToList().ForEach(x => x.Delete());
+            finally
+            {
+                backingFilesList.SelectMany(x => x.Values).ToList().ForEach(x => x.Delete());
+            }
 
             // The writers buffer. They must be flushed before the caller closes the INS state and
             // GPE file streams. They are not disposed, so imuStream stays open for its owner.
