@@ -215,11 +215,11 @@ namespace TorteDex.SensorExplorer.Model.Tests
         {
             using (var folder = new TempFolder())
             {
-                var debugSet = Record(folder.File("debug.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, Ins(975000)), (A, Imu(25000)), (A, Ins(50000)));
-                var stateSet = Record(folder.File("state.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, InsState(975000)), (A, Imu(25000)), (A, InsState(50000)));
+                var debugSet = Record(folder.File("debug.dat"), (A, Imu(900000)), (A, Ins(975000)), (A, Gpe(950000)), (A, Imu(25000)), (A, Ins(50000)));
+                var stateSet = Record(folder.File("state.dat"), (A, Imu(900000)), (A, InsState(975000)), (A, Gpe(950000)), (A, Imu(25000)), (A, InsState(50000)));
                 try
                 {
-                    // Each motion record gives a row, the last one too.
+                    // Each motion record gives a row, the last one too, and the second record is merged.
                     var debugPreview = Preview(new InsDebugDataExporter(folder.Path), debugSet, folder);
                     var statePreview = Preview(new InsStateImuGpeDataExporter(folder.Path), stateSet, folder);
                     Assert.Equal(new[] { 3, 3 }, new[] { debugPreview.Length, statePreview.Length });
@@ -233,6 +233,10 @@ namespace TorteDex.SensorExplorer.Model.Tests
                     AssertRow(statePreview, 1, 0, ("Timestamp", Time(T0)),
                         ("Acceleration.X", "+1.250000E-01"), ("AngularRate.X", "+9.000000E+01"), ("Attitude.YawPitchRoll.Yaw", "+1.050000E+01"),
                         ("GpsFix", ""), ("OnBoardTimer", "900000"));
+                    // A set with no records previews as its headers alone.
+                    var empty = new MemoryBackedDataSet(Kinds.Select(k => new DataStream(k.Name, k.Type, k.Units, A, 0)).ToArray());
+                    Assert.Equal(new[] { 1, 1 }, new DataExporter[] { new InsDebugDataExporter(folder.Path), new InsStateImuGpeDataExporter(folder.Path) }
+                        .Select(exporter => Preview(exporter, empty, folder).Length));
                 }
                 finally
                 {
