@@ -295,9 +295,10 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             OpenFile();
 
-            // Sets the file length to exactly the header block. Any records past the header are
-            // dropped, and a new file is zero-filled, so the count read back below is zero for a
-            // fresh file.
+            // Empties the file and zero-fills it to exactly the header block. The records and
+            // header fields of any earlier set at this path are dropped, so the count read back
+            // below is zero.
+            _fs.SetLength(0);
             _fs.SetLength(HeaderBlockLength);
 
             // Write the header info
@@ -317,51 +318,55 @@ namespace TorteDex.SensorExplorer.Model.Data
         {
             FileName = filename;
 
-            OpenFile();
+            // Only an existing file is opened; a missing path is not created.
+            _fs = File.Open(FileName, FileMode.Open, FileAccess.ReadWrite);
 
-            // Don't quite know the correct way to read/access this static field from this non-static context,
-            // so we'll just read it straight out of the file
-
-            string fileTypeIdentifier = GetFileTypeIdentifier();
-            if (fileTypeIdentifier != FileTypeIdentifier)
+            try
             {
+                // Don't quite know the correct way to read/access this static field from this non-static context,
+                // so we'll just read it straight out of the file
+
+                string fileTypeIdentifier = GetFileTypeIdentifier();
+                if (fileTypeIdentifier != FileTypeIdentifier)
+                {
+                    throw new ArgumentException("The specified file does not appear to be a DataSet file.");
+                }
+
+                Version fileVersion = GetFileVersion();
+                if (fileVersion != SupportedFileVersion)
+                {
+                    throw new ArgumentException(string.Format("The specified file is an invalid version. Allowed version: v{0}. Found version: v{1}.", SupportedFileVersion, fileVersion));
+                }
+
+                // These are private properties because we want to
+                // ensure immutablility for the external interface 
+                // and they are set on DataSet creation/save.
+
+                _inSyncName = GetDataSetName();
+                _inSyncStartTime = GetDataSetStartTime();
+                _inSyncDuration = GetDataSetDuration();
+                _inSyncRecordCount = GetNumberOfRecords();
+
+                // The first text line after the header lists the columns. An empty or missing line
+                // means no records have been appended, so there are no streams.
+                _fs.Seek(HeaderBlockLength, SeekOrigin.Begin);
+
+                var sr = new StreamReader(_fs);
+                string line = sr.ReadLine();
+                if (!string.IsNullOrEmpty(line))
+                {
+                    DetermineDataStreamsInFile(line);
+                }
+                else
+                {
+                    _dataStreams = new DataStream[] { };
+                }
+            }
+            finally
+            {
+                // close the file immediately, also when a check or a read throws
                 CloseFile();
-                throw new ArgumentException("The specified file does not appear to be a DataSet file.");
             }
-
-            Version fileVersion = GetFileVersion();
-            if (fileVersion != SupportedFileVersion)
-            {
-                CloseFile();
-                throw new ArgumentException(string.Format("The specified file is an invalid version. Allowed version: v{0}. Found version: v{1}.", SupportedFileVersion, fileVersion));
-            }
-
-            // These are private properties because we want to
-            // ensure immutablility for the external interface 
-            // and they are set on DataSet creation/save.
-
-            _inSyncName = GetDataSetName();
-            _inSyncStartTime = GetDataSetStartTime();
-            _inSyncDuration = GetDataSetDuration();
-            _inSyncRecordCount = GetNumberOfRecords();
-
-            // The first text line after the header lists the columns. An empty or missing line
-            // means no records have been appended, so there are no streams.
-            _fs.Seek(HeaderBlockLength, SeekOrigin.Begin);
-
-            var sr = new StreamReader(_fs);
-            string line = sr.ReadLine();
-            if (!string.IsNullOrEmpty(line))
-            {
-                DetermineDataStreamsInFile(line);
-            }
-            else
-            {
-                _dataStreams = new DataStream[] { };
-            }
-
-            // close the file immediately
-            CloseFile();
         }
 
         /// <summary>
@@ -564,13 +569,14 @@ namespace TorteDex.SensorExplorer.Model.Data
                         break;
                     default:
                         {
-                            // do nothing, must be special data streams that we don't know how to handle
+                            // An unknown stream kind aborts the load, since the columns after it could
+                            // no longer be matched to types.
+                            throw new NotSupportedException();
                         }
-                        break;
 
                 }
 
-                // Tokens with no matching kind produce no stream.
+                // Every known kind gives a stream; an unknown one has thrown above.
                 if (ds != null)
                 {
                     ds.Source = this;
@@ -949,10 +955,13 @@ namespace TorteDex.SensorExplorer.Model.Data
             lock (_fs)
             {
                 // Every record is appended at the end of the file, whatever position the shared
-                // stream was left at by header access or by the prefetcher.
+                // stream was left at by header access or by the prefetcher. That position is
+                // restored afterwards, so the prefetcher reads on from where it was.
+                long position = _fs.Position;
                 _fs.Seek(0, SeekOrigin.End);
                 sw.WriteLine(toOutput);
                 sw.Flush();
+                _fs.Seek(position, SeekOrigin.Begin);
             }
         }
 
@@ -1249,8 +1258,8 @@ namespace TorteDex.SensorExplorer.Model.Data
 
         private void OpenFile()
         {
-            // OpenOrCreate with read/write access means that loading a missing path creates an
-            // empty file. That empty file then fails the identifier check.
+            // OpenOrCreate with read/write access creates the file of a new set. Loading opens
+            // only an existing file.
             _fs = File.Open(FileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
         }
 

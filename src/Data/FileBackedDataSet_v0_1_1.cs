@@ -479,7 +479,8 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             OpenFile();
 
-            // Truncate any existing file to the header block.
+            // Empty any existing file, then zero-fill it to the header block.
+            _fs.SetLength(0);
             _fs.SetLength(HeaderBlockLength);
 
             // Identifier and version are written first; the loading constructor checks them in
@@ -492,8 +493,8 @@ namespace TorteDex.SensorExplorer.Model.Data
             // TimeSpan.MinValue's text form is short enough for the 40-byte duration field, so the
             // setter accepts it.
             Duration = TimeSpan.MinValue;
-            // Reads the count field back instead of writing zero; after SetLength on a new file
-            // those bytes read as zero.
+            // Reads the count field back instead of writing zero; after the SetLength calls those
+            // bytes read as zero.
             RecordCount = GetNumberOfRecords();
         }
 
@@ -508,8 +509,9 @@ namespace TorteDex.SensorExplorer.Model.Data
             FileName = filename;
 
             // The stream is opened only to read the header and closed in the finally block; later
-            // access reopens it on demand.
-            OpenFile();
+            // access reopens it on demand. Only an existing file is opened; a missing path is not
+            // created.
+            _fs = File.Open(FileName, FileMode.Open, FileAccess.ReadWrite);
 
             try
             {
@@ -1089,10 +1091,13 @@ namespace TorteDex.SensorExplorer.Model.Data
             // Then terminate the line
             lock (_fs)
             {
-                // Seeking to the end each time lets header writes and reads run between appends.
+                // Seeking to the end each time lets header writes and reads run between appends;
+                // the position is restored after, so a running prefetch reads on from there.
+                var position = _fs.Position;
                 _fs.Seek(0, SeekOrigin.End); // Go to end of file and write there.
                 bw.WriteLine(recordBuilder);
                 bw.Flush();
+                _fs.Seek(position, SeekOrigin.Begin);
             }
         }
 

@@ -72,9 +72,9 @@ namespace TorteDex.SensorExplorer.Model.Data
         public event EventHandler DataSetIsCorreupt;
 
         /// <summary>
-        /// Creates a new file: the length is cut to the 1024-byte header block, which drops any
-        /// records already there, then every header field is written once so a later Load can read
-        /// them back.
+        /// Creates a new file: it is emptied and zero-filled to the 1024-byte header block, which
+        /// drops any records and header fields already there, then every header field is written
+        /// once so a later Load can read them back.
         /// </summary>
         private FileBackedDataSet_v0_1_2(DataStream[] dataStreams, String filename)
         {
@@ -82,6 +82,7 @@ namespace TorteDex.SensorExplorer.Model.Data
             FileName = filename;
 
             OpenFile();
+            _fs.SetLength(0);
             _fs.SetLength(HeaderBlockLength);
 
             SetFileTypeIdentifier(FileTypeIdentifier);
@@ -103,7 +104,8 @@ namespace TorteDex.SensorExplorer.Model.Data
         private FileBackedDataSet_v0_1_2(String filename)
         {
             FileName = filename;
-            OpenFile();
+            // Only an existing file is opened; a missing path is not created.
+            _fs = File.Open(FileName, FileMode.Open, FileAccess.ReadWrite);
 
             try
             {
@@ -838,7 +840,8 @@ namespace TorteDex.SensorExplorer.Model.Data
                 throw new ArgumentException(String.Format("The provided DataRecord's timestamp ({0}) is less than the last DataRecord's timestamp ({1}) in the Records collection.", newRecord.Timestamp, _lastRecordTimestamp), "newRecord");
             }
 
-            lock (_fs)
+            // _fs is null while the file is closed, so the open is guarded by the set itself.
+            lock (this)
             {
                 if (!IsFileOpen())
                 {
@@ -907,9 +910,13 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             lock (_fs)
             {
+                // The shared position is restored after the append, so a running prefetch reads on
+                // from there.
+                var originalFilePosition = _fs.Position;
                 _fs.Seek(0, SeekOrigin.End);
                 sw.WriteLine(sb);
                 sw.Flush();
+                _fs.Seek(originalFilePosition, SeekOrigin.Begin);
             }
         }
 
@@ -927,10 +934,12 @@ namespace TorteDex.SensorExplorer.Model.Data
             {
                 var baseFilenameWithDirectory = Path.Combine(baseFileDirectory, baseFileNameWithoutExtension);
                 var rawDataFilename = baseFilenameWithDirectory + "." + sensor.GetSerialNumber() + baseFileExtension;
-                var swForRawData = new StreamWriter(rawDataFilename);
+                // A restart for the same sensor goes on at the end of its file, and replaces a
+                // writer of the earlier logging on the port that is still waiting to be closed.
+                var swForRawData = new StreamWriter(rawDataFilename, true);
                 lock (_rawDataStreamWriters)
 	            {
-                    _rawDataStreamWriters.Add(sensor.AssociatedSafeSimpleStream as VnSerialPort, swForRawData);	 
+                    _rawDataStreamWriters[sensor.AssociatedSafeSimpleStream as VnSerialPort] = swForRawData;
 	            }
 
                 sensor.AssociatedSafeSimpleStream.DataReceived += AssociatedSafeSimpleStreamOnDataReceived;
@@ -945,17 +954,18 @@ namespace TorteDex.SensorExplorer.Model.Data
                 sw = _rawDataStreamWriters[sender as VnSerialPort];
             }
 
-            // The raw bytes are decoded as UTF-8 before writing, so byte sequences that are not
-            // valid UTF-8 are not kept exactly.
-            sw.Write(_utf8Encoder.GetString(streamDataEventArgs.Data));
+            // The raw bytes go to the file as they came, past the writer's text encoding.
+            sw.BaseStream.Write(streamDataEventArgs.Data, 0, streamDataEventArgs.Data.Length);
         }
 
         public void StopLoggingRawSensorData()
         {
             IEnumerable<VnSerialPort> keys;
+            IEnumerable<StreamWriter> streamWriters;
             lock (_rawDataStreamWriters)
             {
                 keys = _rawDataStreamWriters.Keys.ToList();
+                streamWriters = _rawDataStreamWriters.Values.ToList();
             }
             foreach (var key in keys)
             {
@@ -963,20 +973,22 @@ namespace TorteDex.SensorExplorer.Model.Data
             }
 
             // Handlers are removed first; the writers are flushed and closed after a one-second
-            // delay so handler calls already running can still finish writing. The writers stay in
-            // the dictionary.
+            // delay so handler calls already running can still finish writing. The closed writers
+            // then leave the dictionary, so logging can start again on their ports.
             ThreadPool.QueueUserWorkItem(x =>
             {
                 Thread.Sleep(1000);
-                IEnumerable<StreamWriter> streamWriters;
-                lock (_rawDataStreamWriters)
-                {
-                    streamWriters = _rawDataStreamWriters.Values.ToList();
-                }
                 foreach (var streamWriter in streamWriters)
                 {
                     streamWriter.Flush();
                     streamWriter.Close();
+                }
+                lock (_rawDataStreamWriters)
+                {
+                    foreach (var closed in _rawDataStreamWriters.Where(y => streamWriters.Contains(y.Value)).ToList())
+                    {
+                        _rawDataStreamWriters.Remove(closed.Key);
+                    }
                 }
             }, this);
         }
@@ -992,12 +1004,12 @@ namespace TorteDex.SensorExplorer.Model.Data
             foreach (var file in testFiles)
             {
                 var filename = Path.GetFileNameWithoutExtension(file);
-                // The serial number is the text between the first and second dots of the name
-                // without extension, for example "run.12345.dat" yields "12345".
+                // The serial number is the dot-separated token after those of the base name in the
+                // name without extension, for example "run.12345.dat" yields "12345".
                 if (filename.StartsWith(baseFileNameWithoutExtension + ".") && filename.Contains("."))
                 {
                     var filenameComponents = filename.Split('.');
-                    serialNumbers.Add(filenameComponents[1]);
+                    serialNumbers.Add(filenameComponents[baseFileNameWithoutExtension.Split('.').Length]);
                 }
             }
 

@@ -216,8 +216,8 @@ namespace TorteDex.SensorExplorer.Model.Data
 
 		#region Misc
 		/// <summary>
-		/// Creates a new set. The file is truncated or extended to exactly the 1024-byte header, so
-		/// any records in an existing file of that name are dropped.
+		/// Creates a new set. The file is emptied and zero-filled to exactly the 1024-byte header,
+		/// so any records and header fields in an existing file of that name are dropped.
 		/// </summary>
 		private FileBackedDataSet_v0_1_3(DataStream[] dataStreams, string filename)
 		{
@@ -225,6 +225,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 			FileName = filename;
 			OpenFile();
 
+			_fs.SetLength(0);
 			_fs.SetLength(HeaderBlockLength);
 
 			SetFileTypeIdentifier(FileTypeIdentifier);
@@ -233,8 +234,8 @@ namespace TorteDex.SensorExplorer.Model.Data
 			// fit in the 39 characters a 40-byte field can hold.
 			StartTime = DateTime.MinValue;
 			Duration = TimeSpan.MinValue;
-			// Reads the count back from the header. After SetLength the bytes past the old end are
-			// zero-filled, so a fresh file gives 0.
+			// Reads the count back from the header. After the SetLength calls the header is
+			// zero-filled, so it gives 0.
 			RecordCount = GetNumberOfRecords();
 		}
 
@@ -245,7 +246,8 @@ namespace TorteDex.SensorExplorer.Model.Data
 		private FileBackedDataSet_v0_1_3(string filename)
 		{
 			FileName = filename;
-			OpenFile();
+			// Only an existing file is opened; a missing path is not created.
+			_fs = File.Open(FileName, FileMode.Open, FileAccess.ReadWrite);
 			try
 			{
 				// verify and read header details
@@ -851,10 +853,13 @@ namespace TorteDex.SensorExplorer.Model.Data
 				}
 
 				// New records always go at the end of the file, whatever position the header
-				// writes or reads left behind.
+				// writes or reads left behind. The old position is restored afterwards, so a
+				// running prefetch reads on from there.
+				long oldFileStreamPosition = _fs.Position;
 				_fs.Seek(0, SeekOrigin.End);
 				sw.WriteLine(newFileLine);
 				sw.Flush();
+				_fs.Seek(oldFileStreamPosition, SeekOrigin.Begin);
 			}
 		}
 
@@ -869,16 +874,17 @@ namespace TorteDex.SensorExplorer.Model.Data
 			foreach (VnDevice sensor in sensors)
 			{
 				// Side files are named as base name, serial number and extension, for example
-				// "run.12345.dat" for "run.dat". FileMode.CreateNew throws if the file already
-				// exists.
+				// "run.12345.dat" for "run.dat". FileMode.Append creates the file, or goes on at its
+				// end when logging starts again for the same sensor.
 				string sensorFileName = Path.Combine(directory, filename);
 				sensorFileName += "." + sensor.GetSerialNumber() + extension;
-				BinaryWriter stream = new BinaryWriter(File.Open(sensorFileName, FileMode.CreateNew));
+				BinaryWriter stream = new BinaryWriter(File.Open(sensorFileName, FileMode.Append));
 
 				// The map is keyed by the stream cast to VnSerialPort. The as cast gives null for
-				// a stream of any other type.
+				// a stream of any other type. A writer of an earlier logging on the port that is
+				// still waiting to be closed is replaced.
 				lock (_rawDataStreamWriters)
-					_rawDataStreamWriters.Add(sensor.AssociatedSafeSimpleStream as VnSerialPort, stream);
+					_rawDataStreamWriters[sensor.AssociatedSafeSimpleStream as VnSerialPort] = stream;
 
 				sensor.AssociatedSafeSimpleStream.DataReceived += AssociatedSafeSimpleStreamOnDataReceived;
 			}
@@ -899,8 +905,12 @@ namespace TorteDex.SensorExplorer.Model.Data
 		public void StopLoggingRawSensorData()
 		{
 			IEnumerable<VnSerialPort> ports;
+			IEnumerable<BinaryWriter> streams;
 			lock (_rawDataStreamWriters)
+			{
 				ports = _rawDataStreamWriters.Keys.ToList();
+				streams = _rawDataStreamWriters.Values.ToList();
+			}
 
 			foreach (VnSerialPort sensor in ports)
 			{
@@ -915,15 +925,17 @@ namespace TorteDex.SensorExplorer.Model.Data
 						// The constant 1000 is used here as a delay in milliseconds, about one
 						// second.
 						Thread.Sleep(MaximumNumberOfRecordsToPrefetch);
-						IEnumerable<BinaryWriter> streams;
-						lock (_rawDataStreamWriters)
-							streams = _rawDataStreamWriters.Values.ToList();
 
 						foreach (BinaryWriter streamToClose in streams)
 						{
 							streamToClose.Flush();
 							streamToClose.Close();
 						}
+
+						// The closed writers leave the map, so logging can start again on their ports.
+						lock (_rawDataStreamWriters)
+							foreach (KeyValuePair<VnSerialPort, BinaryWriter> closed in _rawDataStreamWriters.Where(x => streams.Contains(x.Value)).ToList())
+								_rawDataStreamWriters.Remove(closed.Key);
 					}, this);
 		}
 
@@ -944,11 +956,10 @@ namespace TorteDex.SensorExplorer.Model.Data
 				{
 					if (file.Contains("."))
 					{
-						// The token after the first dot of a name that begins with the base name
-						// and a dot is taken as the serial number. This matches the naming in
-						// StartLoggingRawSensorData.
+						// The dot-separated token after those of the base name is taken as the
+						// serial number. This matches the naming in StartLoggingRawSensorData.
 						fileSplit = file.Split(new[] { '.' });
-						list.Add(fileSplit[1]);
+						list.Add(fileSplit[rawfile.Split('.').Length]);
 					}
 				}
 			}

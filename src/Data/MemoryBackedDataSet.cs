@@ -80,12 +80,11 @@ namespace TorteDex.SensorExplorer.Model.Data
             _lastRecordTimestamp = newRecord.Timestamp;
 
             // A StartTime still at DateTime.MinValue marks an empty set, and the first record then
-            // sets it. Duration then holds TimeSpan.MinValue rather than zero until a second
-            // record arrives.
+            // sets it. Duration is then zero until a second record arrives.
             if (StartTime == DateTime.MinValue)
             {
                 StartTime = _lastRecordTimestamp;
-                Duration = TimeSpan.MinValue;
+                Duration = TimeSpan.Zero;
             }
             else
             {

@@ -110,8 +110,28 @@ namespace TorteDex.SensorExplorer.Model.Tests
                     Assert.Throws<ArgumentException>(() => set.AppendRecord(new DataRecord(Start.AddSeconds(-1), new object[] { 3.0 })));
                     Assert.Equal(2UL, set.RecordCount);
                 }
+
+                // A record appended while the set is read is read too, and none before it is skipped
+                // (more records than the 1000 read ahead, so the reading is not at the end).
+                for (var i = 0; i < 1100; i++)
+                    fileBacked.AppendRecord(new DataRecord(Start, new object[] { 3.0 }));
+                Assert.Equal(1103, CountWhileAppending(fileBacked, new DataRecord(Start, new object[] { 4.0 })));
                 fileBacked.FinalizeRecording();
+                fileBacked.ProgramIsExiting();
             }
+        }
+
+        /// <summary>
+        /// Reads the set, appending the record once the first one is read, and counts the records read.
+        /// </summary>
+        private static int CountWhileAppending(IDataSet set, DataRecord record)
+        {
+            var count = 0;
+            using (var reading = set.GetEnumerator())
+                for (; reading.MoveNext(); count++)
+                    if (count == 0)
+                        set.AppendRecord(record);
+            return count;
         }
 
         [Fact]
@@ -120,6 +140,10 @@ namespace TorteDex.SensorExplorer.Model.Tests
             using (var folder = new TempFolder())
             {
                 var file = folder.File("empty.dat");
+                // A new set over an earlier one keeps nothing of it.
+                var earlier = FileBackedDataSet_v0_1_3.CreateNew(new[] { new DataStream("Temperature", typeof(double), "K", "DataImport", 0) }, file);
+                earlier.AppendRecord(new DataRecord(Start, new object[] { 1.0 }));
+                earlier.FinalizeRecording();
                 var recording = FileBackedDataSet_v0_1_3.CreateNew(new DataStream[0], file);
                 Assert.Equal(DateTime.MinValue, recording.StartTime);
                 Assert.Equal(TimeSpan.MinValue, recording.Duration);
@@ -214,6 +238,22 @@ namespace TorteDex.SensorExplorer.Model.Tests
             return records;
         }
 
+        private static void AppendToOldSet<T>(string file, int build, Func<string, T> load, Action<T> delete) where T : IDataSet
+        {
+            var lines = new[] { "Timestamp\tTemperature{Double, K, 0, DataImport}" }.Concat(Enumerable.Repeat("2026-03-02T14:05:09.123\t290", 1100));
+            WriteOldSet(file, new Version(0, 1, build, 0), "2026-03-02T14:05:09.123", lines.ToArray());
+            var set = load(file);
+            try
+            {
+                set.AppendRecord(new DataRecord(Start, new object[] { 291.0 }));
+                Assert.Equal(1100, CountWhileAppending(set, new DataRecord(Start, new object[] { 292.0 })));
+            }
+            finally
+            {
+                delete(set);
+            }
+        }
+
         [Fact]
         public async Task Version0_1SetIsReadInTheOldVectorForm()
         {
@@ -223,6 +263,9 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 // A refused file is closed, so it can be written and loaded again.
                 WriteOldSet(file, new Version(0, 1, 1, 0), "", "Timestamp");
                 Assert.Throws<ArgumentException>(() => FileBackedDataSet_v0_1.Load(file));
+                // So is one with a column of an unknown kind, whose values could not be matched.
+                WriteOldSet(file, new Version(0, 1, 0, 0), Start.ToString(), "Timestamp\tWind{Double, m/s, 0, DataImport}\tPressure{Double, kPa, 0, DataImport}");
+                Assert.Throws<NotSupportedException>(() => FileBackedDataSet_v0_1.Load(file));
                 var status = new InsStatus { Mode = (InsStatus.InsMode)1, GpsFix = true, Error = (InsStatus.InsError)0 };
                 WriteOldSet(file, new Version(0, 1, 0, 0), Start.AddMilliseconds(-123).ToString(),
                     "Timestamp\tLocation{Location, lla, 0, DataImport}\tAttitude{Attitude, degs, 0, DataImport}\tGpsTime{Double, s, 0, DataImport}\tInsFilterStatus{InsStatus, n/a, 0, DataImport}\tGpsWeek{UInt16, week, 0, DataImport}\tPositionAccuracy{Double, m, 0, DataImport}",
@@ -317,6 +360,12 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 {
                     set.ProgramIsExiting();
                 }
+
+                // Each older version takes a record on a loaded set, and one appended while the set
+                // is read leaves the reading where it was (up to the corrupt line).
+                AppendToOldSet(folder.File("many.dat"), 0, FileBackedDataSet_v0_1.Load, x => x.Delete());
+                AppendToOldSet(folder.File("many.dat"), 1, FileBackedDataSet_v0_1_1.Load, x => x.Delete());
+                AppendToOldSet(folder.File("many.dat"), 2, FileBackedDataSet_v0_1_2.Load, x => x.Delete());
             }
         }
 
@@ -324,9 +373,10 @@ namespace TorteDex.SensorExplorer.Model.Tests
         /// Logs bytes from a stand-in device's port beside the set, and returns the side file's
         /// bytes once the set has closed it (about a second after the stop).
         /// </summary>
-        private static byte[] LogRawBytes(IDataSet set, string serialNumber, params byte[][] arrivals)
+        private static byte[] LogRawBytes(IDataSet set, VnSerialPort port, string serialNumber, params byte[][] arrivals)
         {
-            var port = new VnSerialPort("COM3");
+            var sideFile = set.GetFileLocationForSensorRawData(serialNumber);
+            var logged = File.Exists(sideFile) ? new FileInfo(sideFile).Length : 0;
             var device = new Vn200(port);
             device.SetRegister("SerialNumber", serialNumber);
             set.StartLoggingRawSensorData(new VnDevice[] { device });
@@ -335,8 +385,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
             set.StopLoggingRawSensorData();
             port.Receive(new byte[] { 0x21 });
 
-            var sideFile = set.GetFileLocationForSensorRawData(serialNumber);
-            TempFolder.WaitUntilWritten(sideFile, arrivals.Sum(x => x.Length));
+            TempFolder.WaitUntilWritten(sideFile, (int)logged + arrivals.Sum(x => x.Length));
             return File.ReadAllBytes(sideFile);
         }
 
@@ -349,11 +398,14 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 foreach (var other in new[] { "run2.dat", "run2.0100999999.dat", "run-notes.txt" })
                     File.WriteAllText(folder.File(other), "");
                 var set = FileBackedDataSet_v0_1_3.CreateNew(new DataStream[0], folder.File("run.dat"));
-                var logged = LogRawBytes(set, "0100123456", new byte[] { 0xFA, 0x00, 0x01 }, Encoding.ASCII.GetBytes("$VNYPR,1,2,3*55\r\n"));
+                var port = new VnSerialPort("COM3");
+                var logged = LogRawBytes(set, port, "0100123456", new byte[] { 0xFA, 0x00, 0x01 }, Encoding.ASCII.GetBytes("$VNYPR,1,2,3*55\r\n"));
 
                 Assert.Equal(new byte[] { 0xFA, 0x00, 0x01 }.Concat(Encoding.ASCII.GetBytes("$VNYPR,1,2,3*55\r\n")), logged);
                 Assert.Equal(new[] { "0100123456" }, set.GetRawDataSensorSerialNumbers());
                 Assert.Equal(folder.File("run.0100123456.dat"), set.GetFileLocationForSensorRawData("0100123456"));
+                // Logging starts again on the same port and goes on at the end of the side file.
+                Assert.Equal(logged.Concat(new byte[] { 0x24 }), LogRawBytes(set, port, "0100123456", new byte[] { 0x24 }));
                 set.Delete();
                 Assert.Equal(3, Directory.GetFiles(folder.Path).Length);
             }
@@ -367,9 +419,12 @@ namespace TorteDex.SensorExplorer.Model.Tests
                 var file = folder.File("old.dat");
                 WriteOldSet(file, new Version(0, 1, 2, 0), "2026-03-02T14:05:09.123", "Timestamp\tTemperature{Double, K, 0, DataImport}");
                 var set = FileBackedDataSet_v0_1_2.Load(file);
-                var logged = LogRawBytes(set, "0100123457", Encoding.ASCII.GetBytes("$VNYPR,1,2,3*55\r\n"));
+                var port = new VnSerialPort("COM3");
+                var logged = LogRawBytes(set, port, "0100123457", Encoding.ASCII.GetBytes("$VNYPR,1,2,3*55\r\n"));
 
                 Assert.Equal("$VNYPR,1,2,3*55\r\n", Encoding.ASCII.GetString(logged));
+                // Logging starts again on the same port and goes on at the end of the file.
+                Assert.Equal("$VNYPR,1,2,3*55\r\n$", Encoding.ASCII.GetString(LogRawBytes(set, port, "0100123457", new byte[] { 0x24 })));
                 Assert.Equal(new[] { "0100123457" }, set.GetRawDataSensorSerialNumbers());
                 set.Delete();
                 Assert.Empty(Directory.GetFiles(folder.Path));
@@ -384,7 +439,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
             var records = Enumerable.Range(0, 3).Select(i => new DataRecord(Start.AddSeconds(i), new object[] { 290.0 + i })).ToList();
             set.AppendRecord(records[0]);
             Assert.Equal(Start, set.StartTime);
-            Assert.Equal(TimeSpan.MinValue, set.Duration);
+            Assert.Equal(TimeSpan.Zero, set.Duration);
             set.AppendRecord(records[1]);
             set.AppendRecord(records[2]);
 
