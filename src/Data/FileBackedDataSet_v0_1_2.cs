@@ -52,7 +52,6 @@ namespace TorteDex.SensorExplorer.Model.Data
         private readonly AutoResetEvent _dataPrefetchThreadReceivedTask = new AutoResetEvent(false);
 
         private readonly ASCIIEncoding _asciiEncoding = new ASCIIEncoding();
-        private readonly UTF8Encoding _utf8Encoder = new UTF8Encoding();
         private readonly Dictionary<VnSerialPort, StreamWriter> _rawDataStreamWriters = new Dictionary<VnSerialPort, StreamWriter>();
 
         private UInt64 _inSyncRecordCount;
