@@ -779,7 +779,7 @@ namespace TorteDex.SensorExplorer.Model.Data
         private void SafeSetFileNullTerminatedString(int stringPosition, string stringToWrite)
         {
             // Writers are not disposed, since disposing them would close the shared _fs.
-            Action retrieveString = () =>
+            Action storeString = () =>
             {
                 // Do the write...
                 var asBytes = _asciiEncoding.GetBytes(stringToWrite);
@@ -791,7 +791,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                 bw.Flush();
             };
 
-            SafeReadyFile(stringPosition, retrieveString);
+            SafeReadyFile(stringPosition, storeString);
         }
 
         /// <summary>
@@ -823,7 +823,7 @@ namespace TorteDex.SensorExplorer.Model.Data
         /// </summary>
         private void SetFileVersion(Version fileVersion)
         {
-            Action retrieveVersion = () =>
+            Action storeVersion = () =>
             {
                 BinaryWriter bw = new BinaryWriter(_fs);
                 // Four Int32 values in little-endian order fill the 16 bytes at offset 100.
@@ -834,7 +834,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                 bw.Flush();
             };
 
-            SafeReadyFile(FileVersionOffset, retrieveVersion);
+            SafeReadyFile(FileVersionOffset, storeVersion);
         }
 
         /// <summary>
@@ -960,14 +960,14 @@ namespace TorteDex.SensorExplorer.Model.Data
         /// <param name="numberOfRecords">Number of records.</param>
         private void SetNumberOfRecords(ulong numberOfRecords)
         {
-            Action retrieveNumberOfRecords = () =>
+            Action storeNumberOfRecords = () =>
             {
                 BinaryWriter bw = new BinaryWriter(_fs);
                 bw.Write(numberOfRecords);
                 bw.Flush();
             };
 
-            SafeReadyFile(NumberOfRecordsOffset, retrieveNumberOfRecords);
+            SafeReadyFile(NumberOfRecordsOffset, storeNumberOfRecords);
         }
         #endregion
 
