@@ -543,8 +543,8 @@ namespace TorteDex.SensorExplorer.Model.Data
                 _fs.Seek(HeaderBlockLength, SeekOrigin.Begin);
                 // The StreamReader stays undisposed on purpose; disposing it would close _fs
                 // before the finally block's CloseFile.
-                var binReader = new StreamReader(_fs);
-                var headersLine = binReader.ReadLine();
+                var sr = new StreamReader(_fs);
+                var headersLine = sr.ReadLine();
 
                 // Process the headers.
                 if (!string.IsNullOrEmpty(headersLine))
@@ -1011,11 +1011,11 @@ namespace TorteDex.SensorExplorer.Model.Data
                 OpenFile();
             }
 
-            StreamWriter bw;
+            StreamWriter sw;
             lock (_fs)
             {
                 // A new writer is made for each call, so nothing is buffered between calls.
-                bw = new StreamWriter(_fs);
+                sw = new StreamWriter(_fs);
             }
 
             // Write the headers if this is the first data being recorded.
@@ -1028,21 +1028,21 @@ namespace TorteDex.SensorExplorer.Model.Data
                 lock (_fs)
                 {
                     _fs.Seek(HeaderBlockLength, SeekOrigin.Begin);
-                    bw.Write("Timestamp\t");
+                    sw.Write("Timestamp\t");
                     foreach (var item in DataStreams)
                     {
                         // The line holds each stream's ToString(); the loading side expects the
                         // name{a,b,c} form handled in DetermineDataStreamsInFile.
-                        bw.Write(item);
+                        sw.Write(item);
 
                         // If this isn't the last item that we're going to print, print a delimiter...
                         if (item != DataStreams.Last())
                         {
-                            bw.Write("\t");
+                            sw.Write("\t");
                         }
                     }
-                    bw.WriteLine();
-                    bw.Flush();
+                    sw.WriteLine();
+                    sw.Flush();
                 }
             }
 
@@ -1095,8 +1095,8 @@ namespace TorteDex.SensorExplorer.Model.Data
                 // the position is restored after, so a running prefetch reads on from there.
                 var position = _fs.Position;
                 _fs.Seek(0, SeekOrigin.End); // Go to end of file and write there.
-                bw.WriteLine(recordBuilder);
-                bw.Flush();
+                sw.WriteLine(recordBuilder);
+                sw.Flush();
                 _fs.Seek(position, SeekOrigin.Begin);
             }
         }
