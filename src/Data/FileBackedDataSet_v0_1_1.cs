@@ -1339,7 +1339,7 @@ namespace TorteDex.SensorExplorer.Model.Data
             while (true)
             {
                 // Keep waiting unless we should quit.
-                if (!_dataPrefetchThreadWaitEvent.WaitOne(DataSetNameLength) && !_reallyShouldQuitNow)
+                if (!_dataPrefetchThreadWaitEvent.WaitOne(200) && !_reallyShouldQuitNow)
                 {
                     continue;
                 }
