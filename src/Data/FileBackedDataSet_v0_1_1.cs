@@ -590,7 +590,7 @@ namespace TorteDex.SensorExplorer.Model.Data
             // Encoded information looks like: headerName{...}, split on braces, commas and spaces.
             for (int i = 1; i < headers.Length; i++)
             {
-                // Example: "Acceleration{a, 3, b}" splits into components [Acceleration, a, 3, b];
+                // Example: "Acceleration{Vector3, a, 3, b}" splits into [Acceleration, Vector3, a, 3, b];
                 // indices 2, 3 and 4 supply the arguments, so each header needs at least five
                 // components.
                 var headerComponents = headers[i].Split(new[] { "{", "}", ",", " " }, StringSplitOptions.RemoveEmptyEntries);
