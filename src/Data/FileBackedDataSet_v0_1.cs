@@ -662,12 +662,12 @@ namespace TorteDex.SensorExplorer.Model.Data
             {
                 byte[] stringAsBytes = _asciiEncoding.GetBytes(stringToWrite);
 
-                var br = new BinaryWriter(_fs);
-                br.Write(stringAsBytes);
+                var bw = new BinaryWriter(_fs);
+                bw.Write(stringAsBytes);
                 // This writes a char through the writer's default UTF-8 encoding, which is a
                 // single zero byte that ends the string for the reader above.
-                br.Write('\0');
-                br.Flush();
+                bw.Write('\0');
+                bw.Flush();
             };
 
             SafeReadyFile(stringPosition, callback);
@@ -706,12 +706,12 @@ namespace TorteDex.SensorExplorer.Model.Data
         {
             Action callback = () =>
             {
-                var br = new BinaryWriter(_fs);
-                br.Write(fileVersion.Major);
-                br.Write(fileVersion.Minor);
-                br.Write(fileVersion.Build);
-                br.Write(fileVersion.Revision);
-                br.Flush();
+                var bw = new BinaryWriter(_fs);
+                bw.Write(fileVersion.Major);
+                bw.Write(fileVersion.Minor);
+                bw.Write(fileVersion.Build);
+                bw.Write(fileVersion.Revision);
+                bw.Flush();
             };
 
             SafeReadyFile(FileVersionOffset, callback);
@@ -831,9 +831,9 @@ namespace TorteDex.SensorExplorer.Model.Data
         {
             Action callback = () =>
             {
-                var br = new BinaryWriter(_fs);
-                br.Write(numberOfRecords);
-                br.Flush();
+                var bw = new BinaryWriter(_fs);
+                bw.Write(numberOfRecords);
+                bw.Flush();
             };
 
             SafeReadyFile(NumberOfRecordsOffset, callback);
