@@ -376,18 +376,18 @@ namespace TorteDex.SensorExplorer.Model.Data
         private void DetermineDataStreamsInFile(string headersLine)
         {
             // Split header line into individual columns
-            string[] dataStreams = headersLine.Split(new[] {"\t"},
-                                                     StringSplitOptions.RemoveEmptyEntries);
+            string[] columns = headersLine.Split(new[] {"\t"},
+                                                 StringSplitOptions.RemoveEmptyEntries);
 
             // create new list of data streams
             var dataStreamList = new List<DataStream>();
 
             // skip the time column
-            for (int i = 1; i < dataStreams.Length; ++i)
+            for (int i = 1; i < columns.Length; ++i)
             {
                 // split up the token
-                string[] splat = dataStreams[i].Split(new[] {"{", "}", ",", " "},
-                                                      StringSplitOptions.RemoveEmptyEntries);
+                string[] splat = columns[i].Split(new[] {"{", "}", ",", " "},
+                                                  StringSplitOptions.RemoveEmptyEntries);
 
 
                 // create by switch on name
@@ -928,21 +928,21 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             for (int i = 0; i < newRecord.Data.Length; ++i)
             {
-                object temp = newRecord.Data[i];
+                object item = newRecord.Data[i];
                 // A null value leaves an empty field between tabs, which the reader turns back
                 // into null.
-                if (temp != null)
+                if (item != null)
                 {
-                    var locTemp = temp as Location;
-                    if (locTemp != null)
+                    var location = item as Location;
+                    if (location != null)
                     {
                         // A Location is written as its Lla vector, which is the form the
                         // prefetcher rebuilds with CreateFromLla.
-                        toOutput.Append(locTemp.Lla);
+                        toOutput.Append(location.Lla);
                     }
                     else
                     {
-                        toOutput.Append(temp);
+                        toOutput.Append(item);
                     }
 
                 }
