@@ -765,8 +765,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
         private DateTime GetDataSetStartTime()
         {
-            string retVal = SafeGetFileNullTerminatedString(DataSetStartTimeOffset);
-            return DateTime.Parse(retVal);
+            return DateTime.Parse(SafeGetFileNullTerminatedString(DataSetStartTimeOffset));
         }
 
         private void SetDataSetStartTime(DateTime dataSetStartTime)
@@ -788,8 +787,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
         private TimeSpan GetDataSetDuration()
         {
-            string retVal = SafeGetFileNullTerminatedString(DataSetDurationOffset);
-            return TimeSpan.Parse(retVal);
+            return TimeSpan.Parse(SafeGetFileNullTerminatedString(DataSetDurationOffset));
         }
 
 
@@ -991,8 +989,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
         public static FileBackedDataSet_v0_1 Load(string filename)
         {
-            var retVal = new FileBackedDataSet_v0_1(filename);
-            return retVal;
+            return new FileBackedDataSet_v0_1(filename);
         }
 
         private void OnPropertyChanged(string propertyName)
