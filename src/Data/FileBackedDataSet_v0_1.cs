@@ -376,18 +376,18 @@ namespace TorteDex.SensorExplorer.Model.Data
         private void DetermineDataStreamsInFile(string headersLine)
         {
             // Split header line into individual columns
-            string[] dataStreams = headersLine.Split(new[] {"\t"},
-                                                     StringSplitOptions.RemoveEmptyEntries);
+            string[] columns = headersLine.Split(new[] {"\t"},
+                                                 StringSplitOptions.RemoveEmptyEntries);
 
             // create new list of data streams
             var dataStreamList = new List<DataStream>();
 
             // skip the time column
-            for (int i = 1; i < dataStreams.Length; ++i)
+            for (int i = 1; i < columns.Length; ++i)
             {
                 // split up the token
-                string[] splat = dataStreams[i].Split(new[] {"{", "}", ",", " "},
-                                                      StringSplitOptions.RemoveEmptyEntries);
+                string[] splat = columns[i].Split(new[] {"{", "}", ",", " "},
+                                                  StringSplitOptions.RemoveEmptyEntries);
 
 
                 // create by switch on name
@@ -662,12 +662,12 @@ namespace TorteDex.SensorExplorer.Model.Data
             {
                 byte[] stringAsBytes = _asciiEncoding.GetBytes(stringToWrite);
 
-                var br = new BinaryWriter(_fs);
-                br.Write(stringAsBytes);
+                var bw = new BinaryWriter(_fs);
+                bw.Write(stringAsBytes);
                 // This writes a char through the writer's default UTF-8 encoding, which is a
                 // single zero byte that ends the string for the reader above.
-                br.Write('\0');
-                br.Flush();
+                bw.Write('\0');
+                bw.Flush();
             };
 
             SafeReadyFile(stringPosition, callback);
@@ -706,12 +706,12 @@ namespace TorteDex.SensorExplorer.Model.Data
         {
             Action callback = () =>
             {
-                var br = new BinaryWriter(_fs);
-                br.Write(fileVersion.Major);
-                br.Write(fileVersion.Minor);
-                br.Write(fileVersion.Build);
-                br.Write(fileVersion.Revision);
-                br.Flush();
+                var bw = new BinaryWriter(_fs);
+                bw.Write(fileVersion.Major);
+                bw.Write(fileVersion.Minor);
+                bw.Write(fileVersion.Build);
+                bw.Write(fileVersion.Revision);
+                bw.Flush();
             };
 
             SafeReadyFile(FileVersionOffset, callback);
@@ -765,8 +765,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
         private DateTime GetDataSetStartTime()
         {
-            string retVal = SafeGetFileNullTerminatedString(DataSetStartTimeOffset);
-            return DateTime.Parse(retVal);
+            return DateTime.Parse(SafeGetFileNullTerminatedString(DataSetStartTimeOffset));
         }
 
         private void SetDataSetStartTime(DateTime dataSetStartTime)
@@ -788,8 +787,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
         private TimeSpan GetDataSetDuration()
         {
-            string retVal = SafeGetFileNullTerminatedString(DataSetDurationOffset);
-            return TimeSpan.Parse(retVal);
+            return TimeSpan.Parse(SafeGetFileNullTerminatedString(DataSetDurationOffset));
         }
 
 
@@ -831,9 +829,9 @@ namespace TorteDex.SensorExplorer.Model.Data
         {
             Action callback = () =>
             {
-                var br = new BinaryWriter(_fs);
-                br.Write(numberOfRecords);
-                br.Flush();
+                var bw = new BinaryWriter(_fs);
+                bw.Write(numberOfRecords);
+                bw.Flush();
             };
 
             SafeReadyFile(NumberOfRecordsOffset, callback);
@@ -928,21 +926,21 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             for (int i = 0; i < newRecord.Data.Length; ++i)
             {
-                object temp = newRecord.Data[i];
+                object item = newRecord.Data[i];
                 // A null value leaves an empty field between tabs, which the reader turns back
                 // into null.
-                if (temp != null)
+                if (item != null)
                 {
-                    var locTemp = temp as Location;
-                    if (locTemp != null)
+                    var location = item as Location;
+                    if (location != null)
                     {
                         // A Location is written as its Lla vector, which is the form the
                         // prefetcher rebuilds with CreateFromLla.
-                        toOutput.Append(locTemp.Lla);
+                        toOutput.Append(location.Lla);
                     }
                     else
                     {
-                        toOutput.Append(temp);
+                        toOutput.Append(item);
                     }
 
                 }
@@ -991,8 +989,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
         public static FileBackedDataSet_v0_1 Load(string filename)
         {
-            var retVal = new FileBackedDataSet_v0_1(filename);
-            return retVal;
+            return new FileBackedDataSet_v0_1(filename);
         }
 
         private void OnPropertyChanged(string propertyName)

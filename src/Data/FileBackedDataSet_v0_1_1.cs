@@ -543,8 +543,8 @@ namespace TorteDex.SensorExplorer.Model.Data
                 _fs.Seek(HeaderBlockLength, SeekOrigin.Begin);
                 // The StreamReader stays undisposed on purpose; disposing it would close _fs
                 // before the finally block's CloseFile.
-                var binReader = new StreamReader(_fs);
-                var headersLine = binReader.ReadLine();
+                var sr = new StreamReader(_fs);
+                var headersLine = sr.ReadLine();
 
                 // Process the headers.
                 if (!string.IsNullOrEmpty(headersLine))
@@ -590,7 +590,7 @@ namespace TorteDex.SensorExplorer.Model.Data
             // Encoded information looks like: headerName{...}, split on braces, commas and spaces.
             for (int i = 1; i < headers.Length; i++)
             {
-                // Example: "Acceleration{a, 3, b}" splits into components [Acceleration, a, 3, b];
+                // Example: "Acceleration{Vector3, a, 3, b}" splits into [Acceleration, Vector3, a, 3, b];
                 // indices 2, 3 and 4 supply the arguments, so each header needs at least five
                 // components.
                 var headerComponents = headers[i].Split(new[] { "{", "}", ",", " " }, StringSplitOptions.RemoveEmptyEntries);
@@ -779,7 +779,7 @@ namespace TorteDex.SensorExplorer.Model.Data
         private void SafeSetFileNullTerminatedString(int stringPosition, string stringToWrite)
         {
             // Writers are not disposed, since disposing them would close the shared _fs.
-            Action retrieveString = () =>
+            Action storeString = () =>
             {
                 // Do the write...
                 var asBytes = _asciiEncoding.GetBytes(stringToWrite);
@@ -791,7 +791,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                 bw.Flush();
             };
 
-            SafeReadyFile(stringPosition, retrieveString);
+            SafeReadyFile(stringPosition, storeString);
         }
 
         /// <summary>
@@ -823,7 +823,7 @@ namespace TorteDex.SensorExplorer.Model.Data
         /// </summary>
         private void SetFileVersion(Version fileVersion)
         {
-            Action retrieveVersion = () =>
+            Action storeVersion = () =>
             {
                 BinaryWriter bw = new BinaryWriter(_fs);
                 // Four Int32 values in little-endian order fill the 16 bytes at offset 100.
@@ -834,7 +834,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                 bw.Flush();
             };
 
-            SafeReadyFile(FileVersionOffset, retrieveVersion);
+            SafeReadyFile(FileVersionOffset, storeVersion);
         }
 
         /// <summary>
@@ -960,14 +960,14 @@ namespace TorteDex.SensorExplorer.Model.Data
         /// <param name="numberOfRecords">Number of records.</param>
         private void SetNumberOfRecords(ulong numberOfRecords)
         {
-            Action retrieveNumberOfRecords = () =>
+            Action storeNumberOfRecords = () =>
             {
                 BinaryWriter bw = new BinaryWriter(_fs);
                 bw.Write(numberOfRecords);
                 bw.Flush();
             };
 
-            SafeReadyFile(NumberOfRecordsOffset, retrieveNumberOfRecords);
+            SafeReadyFile(NumberOfRecordsOffset, storeNumberOfRecords);
         }
         #endregion
 
@@ -1011,11 +1011,11 @@ namespace TorteDex.SensorExplorer.Model.Data
                 OpenFile();
             }
 
-            StreamWriter bw;
+            StreamWriter sw;
             lock (_fs)
             {
                 // A new writer is made for each call, so nothing is buffered between calls.
-                bw = new StreamWriter(_fs);
+                sw = new StreamWriter(_fs);
             }
 
             // Write the headers if this is the first data being recorded.
@@ -1028,21 +1028,21 @@ namespace TorteDex.SensorExplorer.Model.Data
                 lock (_fs)
                 {
                     _fs.Seek(HeaderBlockLength, SeekOrigin.Begin);
-                    bw.Write("Timestamp\t");
+                    sw.Write("Timestamp\t");
                     foreach (var item in DataStreams)
                     {
                         // The line holds each stream's ToString(); the loading side expects the
                         // name{a,b,c} form handled in DetermineDataStreamsInFile.
-                        bw.Write(item);
+                        sw.Write(item);
 
                         // If this isn't the last item that we're going to print, print a delimiter...
                         if (item != DataStreams.Last())
                         {
-                            bw.Write("\t");
+                            sw.Write("\t");
                         }
                     }
-                    bw.WriteLine();
-                    bw.Flush();
+                    sw.WriteLine();
+                    sw.Flush();
                 }
             }
 
@@ -1095,8 +1095,8 @@ namespace TorteDex.SensorExplorer.Model.Data
                 // the position is restored after, so a running prefetch reads on from there.
                 var position = _fs.Position;
                 _fs.Seek(0, SeekOrigin.End); // Go to end of file and write there.
-                bw.WriteLine(recordBuilder);
-                bw.Flush();
+                sw.WriteLine(recordBuilder);
+                sw.Flush();
                 _fs.Seek(position, SeekOrigin.Begin);
             }
         }
@@ -1339,7 +1339,7 @@ namespace TorteDex.SensorExplorer.Model.Data
             while (true)
             {
                 // Keep waiting unless we should quit.
-                if (!_dataPrefetchThreadWaitEvent.WaitOne(DataSetNameLength) && !_reallyShouldQuitNow)
+                if (!_dataPrefetchThreadWaitEvent.WaitOne(200) && !_reallyShouldQuitNow)
                 {
                     continue;
                 }
