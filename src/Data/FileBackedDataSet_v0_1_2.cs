@@ -126,14 +126,14 @@ namespace TorteDex.SensorExplorer.Model.Data
                 _inSyncRecordCount = GetNumberOfRecords();		    
 
                 // Determine DataStreams. Parse first record line to determine what to do the streams.
-                var headersLine = new StreamReader(_fs);
+                var sr = new StreamReader(_fs);
                 // The seek is done before the reader's first read, so ReadLine starts at the first
                 // line after the header block.
                 _fs.Seek(HeaderBlockLength, SeekOrigin.Begin);
-                var firstRecordLine = headersLine.ReadLine();
-                if (!String.IsNullOrEmpty(firstRecordLine))
+                var headersLine = sr.ReadLine();
+                if (!String.IsNullOrEmpty(headersLine))
                 {
-                    DetermineDataStreamsInFile(firstRecordLine);
+                    DetermineDataStreamsInFile(headersLine);
                 }
                 else
                 {
