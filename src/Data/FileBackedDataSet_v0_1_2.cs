@@ -1073,7 +1073,7 @@ namespace TorteDex.SensorExplorer.Model.Data
             while (true)
             {
                 // Don't actually block forever so that the thread can clean up if required.
-                if (!_dataPrefetchThreadWaitEvent.WaitOne(DataSetNameLength))
+                if (!_dataPrefetchThreadWaitEvent.WaitOne(200))
                 {
                     if (!_reallyShouldQuitNow)
                     {
