@@ -924,7 +924,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 					{
 						// The constant 1000 is used here as a delay in milliseconds, about one
 						// second.
-						Thread.Sleep(MaximumNumberOfRecordsToPrefetch);
+						Thread.Sleep(1000);
 
 						foreach (BinaryWriter streamToClose in streams)
 						{
