@@ -1194,11 +1194,11 @@ namespace TorteDex.SensorExplorer.Model.Data
 		{
 			Application.ApplicationExit += ApplicationOnApplicationExit;
 
-			bool fileEndedOpen = false;
+			bool shouldReleaseFile = false;
 			if (!IsFileOpen())
 			{
 				OpenFile();
-				fileEndedOpen = true;
+				shouldReleaseFile = true;
 			}
 
 			StreamReader sr;
@@ -1255,7 +1255,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 			}
 
 			// The file is closed only if this thread opened it.
-			if (fileEndedOpen && IsFileOpen())
+			if (shouldReleaseFile && IsFileOpen())
 				CloseFile();
 
 			Application.ApplicationExit -= ApplicationOnApplicationExit;
