@@ -749,7 +749,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
 			List<string> rawSensors = GetRawDataSensorSerialNumbers();
 			string directory = Path.GetDirectoryName(FileName);
-			string rawfile = Path.GetFileNameWithoutExtension(FileName);
+			string baseFileNameWithoutExtension = Path.GetFileNameWithoutExtension(FileName);
 
 
 			// delete the file
@@ -763,7 +763,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 				file = Path.GetFileNameWithoutExtension(filename);
 				// Only the raw side files, whose names begin with the set's base name and a dot,
 				// are deleted.
-				if (file.StartsWith(rawfile + "."))
+				if (file.StartsWith(baseFileNameWithoutExtension + "."))
 				{
 					File.Delete(filename);
 				}
@@ -942,7 +942,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 		public List<string> GetRawDataSensorSerialNumbers()
 		{
 			string directory = Path.GetDirectoryName(FileName);
-			string rawfile = Path.GetFileNameWithoutExtension(FileName);
+			string baseFileNameWithoutExtension = Path.GetFileNameWithoutExtension(FileName);
 
 			string[] filesInDirectory = Directory.GetFiles(directory);
 			List<string> list = new List<string>();
@@ -952,14 +952,14 @@ namespace TorteDex.SensorExplorer.Model.Data
 			foreach (string filename in filesInDirectory)
 			{
 				file = Path.GetFileNameWithoutExtension(filename);
-				if (file.StartsWith(rawfile + "."))
+				if (file.StartsWith(baseFileNameWithoutExtension + "."))
 				{
 					if (file.Contains("."))
 					{
 						// The dot-separated token after those of the base name is taken as the
 						// serial number. This matches the naming in StartLoggingRawSensorData.
 						fileSplit = file.Split(new[] { '.' });
-						list.Add(fileSplit[rawfile.Split('.').Length]);
+						list.Add(fileSplit[baseFileNameWithoutExtension.Split('.').Length]);
 					}
 				}
 			}
