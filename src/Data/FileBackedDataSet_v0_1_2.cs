@@ -1027,8 +1027,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
         public static FileBackedDataSet_v0_1_2 Load(String filename)
         {
-            var dataSet = new FileBackedDataSet_v0_1_2(filename);
-            return dataSet;
+            return new FileBackedDataSet_v0_1_2(filename);
         }
 
         public String FileName
