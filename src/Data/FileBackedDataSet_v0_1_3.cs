@@ -979,16 +979,12 @@ namespace TorteDex.SensorExplorer.Model.Data
 		#region Create/Load
 		public static FileBackedDataSet_v0_1_3 CreateNew(DataStream[] dataStreams, string filename)
 		{
-			FileBackedDataSet_v0_1_3 newDataSet = new FileBackedDataSet_v0_1_3(dataStreams, filename);
-
-			return newDataSet;
+			return new FileBackedDataSet_v0_1_3(dataStreams, filename);
 		}
 
 		public static FileBackedDataSet_v0_1_3 Load(string filename)
 		{
-			FileBackedDataSet_v0_1_3 newDataSet = new FileBackedDataSet_v0_1_3(filename);
-
-			return newDataSet;
+			return new FileBackedDataSet_v0_1_3(filename);
 		}
 		#endregion
 
