@@ -126,14 +126,14 @@ namespace TorteDex.SensorExplorer.Model.Data
                 _inSyncRecordCount = GetNumberOfRecords();		    
 
                 // Determine DataStreams. Parse first record line to determine what to do the streams.
-                var headersLine = new StreamReader(_fs);
+                var sr = new StreamReader(_fs);
                 // The seek is done before the reader's first read, so ReadLine starts at the first
                 // line after the header block.
                 _fs.Seek(HeaderBlockLength, SeekOrigin.Begin);
-                var firstRecordLine = headersLine.ReadLine();
-                if (!String.IsNullOrEmpty(firstRecordLine))
+                var headersLine = sr.ReadLine();
+                if (!String.IsNullOrEmpty(headersLine))
                 {
-                    DetermineDataStreamsInFile(firstRecordLine);
+                    DetermineDataStreamsInFile(headersLine);
                 }
                 else
                 {
@@ -1027,8 +1027,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
         public static FileBackedDataSet_v0_1_2 Load(String filename)
         {
-            var dataSet = new FileBackedDataSet_v0_1_2(filename);
-            return dataSet;
+            return new FileBackedDataSet_v0_1_2(filename);
         }
 
         public String FileName
@@ -1073,7 +1072,7 @@ namespace TorteDex.SensorExplorer.Model.Data
             while (true)
             {
                 // Don't actually block forever so that the thread can clean up if required.
-                if (!_dataPrefetchThreadWaitEvent.WaitOne(DataSetNameLength))
+                if (!_dataPrefetchThreadWaitEvent.WaitOne(200))
                 {
                     if (!_reallyShouldQuitNow)
                     {

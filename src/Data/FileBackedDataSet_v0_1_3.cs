@@ -749,7 +749,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
 			List<string> rawSensors = GetRawDataSensorSerialNumbers();
 			string directory = Path.GetDirectoryName(FileName);
-			string rawfile = Path.GetFileNameWithoutExtension(FileName);
+			string baseFileNameWithoutExtension = Path.GetFileNameWithoutExtension(FileName);
 
 
 			// delete the file
@@ -763,7 +763,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 				file = Path.GetFileNameWithoutExtension(filename);
 				// Only the raw side files, whose names begin with the set's base name and a dot,
 				// are deleted.
-				if (file.StartsWith(rawfile + "."))
+				if (file.StartsWith(baseFileNameWithoutExtension + "."))
 				{
 					File.Delete(filename);
 				}
@@ -924,7 +924,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 					{
 						// The constant 1000 is used here as a delay in milliseconds, about one
 						// second.
-						Thread.Sleep(MaximumNumberOfRecordsToPrefetch);
+						Thread.Sleep(1000);
 
 						foreach (BinaryWriter streamToClose in streams)
 						{
@@ -942,7 +942,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 		public List<string> GetRawDataSensorSerialNumbers()
 		{
 			string directory = Path.GetDirectoryName(FileName);
-			string rawfile = Path.GetFileNameWithoutExtension(FileName);
+			string baseFileNameWithoutExtension = Path.GetFileNameWithoutExtension(FileName);
 
 			string[] filesInDirectory = Directory.GetFiles(directory);
 			List<string> list = new List<string>();
@@ -952,14 +952,14 @@ namespace TorteDex.SensorExplorer.Model.Data
 			foreach (string filename in filesInDirectory)
 			{
 				file = Path.GetFileNameWithoutExtension(filename);
-				if (file.StartsWith(rawfile + "."))
+				if (file.StartsWith(baseFileNameWithoutExtension + "."))
 				{
 					if (file.Contains("."))
 					{
 						// The dot-separated token after those of the base name is taken as the
 						// serial number. This matches the naming in StartLoggingRawSensorData.
 						fileSplit = file.Split(new[] { '.' });
-						list.Add(fileSplit[rawfile.Split('.').Length]);
+						list.Add(fileSplit[baseFileNameWithoutExtension.Split('.').Length]);
 					}
 				}
 			}
@@ -979,16 +979,12 @@ namespace TorteDex.SensorExplorer.Model.Data
 		#region Create/Load
 		public static FileBackedDataSet_v0_1_3 CreateNew(DataStream[] dataStreams, string filename)
 		{
-			FileBackedDataSet_v0_1_3 newDataSet = new FileBackedDataSet_v0_1_3(dataStreams, filename);
-
-			return newDataSet;
+			return new FileBackedDataSet_v0_1_3(dataStreams, filename);
 		}
 
 		public static FileBackedDataSet_v0_1_3 Load(string filename)
 		{
-			FileBackedDataSet_v0_1_3 newDataSet = new FileBackedDataSet_v0_1_3(filename);
-
-			return newDataSet;
+			return new FileBackedDataSet_v0_1_3(filename);
 		}
 		#endregion
 
@@ -1194,11 +1190,11 @@ namespace TorteDex.SensorExplorer.Model.Data
 		{
 			Application.ApplicationExit += ApplicationOnApplicationExit;
 
-			bool fileEndedOpen = false;
+			bool shouldReleaseFile = false;
 			if (!IsFileOpen())
 			{
 				OpenFile();
-				fileEndedOpen = true;
+				shouldReleaseFile = true;
 			}
 
 			StreamReader sr;
@@ -1255,7 +1251,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 			}
 
 			// The file is closed only if this thread opened it.
-			if (fileEndedOpen && IsFileOpen())
+			if (shouldReleaseFile && IsFileOpen())
 				CloseFile();
 
 			Application.ApplicationExit -= ApplicationOnApplicationExit;
