@@ -534,28 +534,28 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 case "LinearAccelerationEcef":
                 case "GpsPositionAccuracyEcef":
                 case "MagneticEcef":
-                    var obj3 = obj as Vector3;
-                    outputList.Add(obj3.X.ToString(VarOutputFormat));
-                    outputList.Add(obj3.Y.ToString(VarOutputFormat));
-                    outputList.Add(obj3.Z.ToString(VarOutputFormat));
+                    var vector = obj as Vector3;
+                    outputList.Add(vector.X.ToString(VarOutputFormat));
+                    outputList.Add(vector.Y.ToString(VarOutputFormat));
+                    outputList.Add(vector.Z.ToString(VarOutputFormat));
                     break;
 
                 case "AngularRate":
                 case "UncompensatedAngularRate":
-                    var obj12 = obj as Vector3;
+                    var rates = obj as Vector3;
                     // The values are stored in radians; they are converted only when degrees are
                     // asked for, matching the "rads/s" units given in the header otherwise.
                     if (angularRateInDegs)
                     {
-                        outputList.Add(MConv.RadsToDegs(obj12.X).ToString(VarOutputFormat));
-                        outputList.Add(MConv.RadsToDegs(obj12.Y).ToString(VarOutputFormat));
-                        outputList.Add(MConv.RadsToDegs(obj12.Z).ToString(VarOutputFormat));
+                        outputList.Add(MConv.RadsToDegs(rates.X).ToString(VarOutputFormat));
+                        outputList.Add(MConv.RadsToDegs(rates.Y).ToString(VarOutputFormat));
+                        outputList.Add(MConv.RadsToDegs(rates.Z).ToString(VarOutputFormat));
                     }
                     else
                     {
-                        outputList.Add(obj12.X.ToString(VarOutputFormat));
-                        outputList.Add(obj12.Y.ToString(VarOutputFormat));
-                        outputList.Add(obj12.Z.ToString(VarOutputFormat));
+                        outputList.Add(rates.X.ToString(VarOutputFormat));
+                        outputList.Add(rates.Y.ToString(VarOutputFormat));
+                        outputList.Add(rates.Z.ToString(VarOutputFormat));
                     }
                     break;
 
@@ -577,28 +577,28 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
                 case "EstimatedPositionLla":
                 case "GpsPositionLla":
-                    var obj11 = obj as Vector3;
-                    outputList.Add(obj11.X.ToString(LlaOutputFormat));
-                    outputList.Add(obj11.Y.ToString(LlaOutputFormat));
-                    outputList.Add(obj11.Z.ToString(LlaOutputFormat));
+                    var lla = obj as Vector3;
+                    outputList.Add(lla.X.ToString(LlaOutputFormat));
+                    outputList.Add(lla.Y.ToString(LlaOutputFormat));
+                    outputList.Add(lla.Z.ToString(LlaOutputFormat));
                     break;
 
                 case "GpsPositionEcef":
                 case "EstimatedPositionEcef":
-                    var obj17 = obj as Vector3;
+                    var ecef = obj as Vector3;
                     // ECEF values use E17, which keeps seventeen digits after the decimal point in
                     // exponent form.
-                    outputList.Add(obj17.X.ToString(EcefOutputFormat));
-                    outputList.Add(obj17.Y.ToString(EcefOutputFormat));
-                    outputList.Add(obj17.Z.ToString(EcefOutputFormat));
+                    outputList.Add(ecef.X.ToString(EcefOutputFormat));
+                    outputList.Add(ecef.Y.ToString(EcefOutputFormat));
+                    outputList.Add(ecef.Z.ToString(EcefOutputFormat));
                     break;
 
                 case "Quaternion":
-                    var obj4 = obj as Quaternion;
-                    outputList.Add(obj4.X.ToString(VarOutputFormat));
-                    outputList.Add(obj4.Y.ToString(VarOutputFormat));
-                    outputList.Add(obj4.Z.ToString(VarOutputFormat));
-                    outputList.Add(obj4.W.ToString(VarOutputFormat));
+                    var quaternion = obj as Quaternion;
+                    outputList.Add(quaternion.X.ToString(VarOutputFormat));
+                    outputList.Add(quaternion.Y.ToString(VarOutputFormat));
+                    outputList.Add(quaternion.Z.ToString(VarOutputFormat));
+                    outputList.Add(quaternion.W.ToString(VarOutputFormat));
                     break;
 
                 case "Pressure":
@@ -812,18 +812,18 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
                 case "AngularRate":
                 case "UncompensatedAngularRate":
-                    var obj3 = obj as Vector3;
+                    var rates = obj as Vector3;
                     if (angularRateInDegs)
                     {
-                        var ratesInDegs = new Vector3(MConv.RadsToDegs(obj3.X),
-                                                  MConv.RadsToDegs(obj3.Y),
-                                                  MConv.RadsToDegs(obj3.Z));
+                        var ratesInDegs = new Vector3(MConv.RadsToDegs(rates.X),
+                                                  MConv.RadsToDegs(rates.Y),
+                                                  MConv.RadsToDegs(rates.Z));
                         return new[] {ratesInDegs.ToString()};
                     }
                     
                     // A new Vector3 is built here so both branches format the same way through
                     // Vector3.ToString.
-                    return new[] {new Vector3(obj3.X, obj3.Y, obj3.Z).ToString()};
+                    return new[] {new Vector3(rates.X, rates.Y, rates.Z).ToString()};
 
                 case "Pressure":
                     var pressure = (double)obj;
@@ -840,8 +840,8 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
                 case "EstimatedPositionLla":
                 case "GpsPositionLla":
-                    var ourObj3 = obj as Vector3;
-                    return new[] { ourObj3.ToString(LlaOutputFormat) };
+                    var lla = obj as Vector3;
+                    return new[] { lla.ToString(LlaOutputFormat) };
 
                 case "GpsPositionEcef":
                 case "EstimatedPositionEcef":
