@@ -17,8 +17,6 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
     /// </summary>
     public class GoogleEarthDataExporter : DataExporter
     {
-        private const string TimeStampOutputFormat = "yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff";
-
         private const string KmlEnd = "</Document>\r\n</kml>\r\n";
 
         private const string KmlHeader = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" +

@@ -10,12 +10,6 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
     /// </summary>
     public class InterleavedDataExporter : DataExporter, IDataExporter
     {
-        /// <summary>
-        /// Its own timestamp format gives ISO-style text to millisecond precision, e.g.
-        /// 2000-01-02T03:04:05.678.
-        /// </summary>
-        private const string TimeStampOutputFormat = "yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff";
-
         private static object[] ReorderMeasurements(IList<DataStream> originalDataStreamOrdering, IEnumerable<DataStream> newDataStreamOrdering, object[] meausurementsOriginalOrdering)
         {
             var measurementReordering = new List<object>();
