@@ -119,7 +119,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             var locStreamToDataMap = locDataStreams.ToDictionary(locDs => locDs, locDs => new List<Location>());
             var recordCount = 0;
             // Starting below zero makes the first record always report progress.
-            var lastTata = -1.0;
+            var lastReportedPercent = -1.0;
 
             foreach (var rec in data)
             {
@@ -137,16 +137,16 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 }
 
                 recordCount++;
-                var tata = recordCount * 100.0 / data.RecordCount;
+                var percentComplete = recordCount * 100.0 / data.RecordCount;
                 // Progress is reported only after it has risen by more than one percent, so there
                 // are about 100 callbacks however many records there are.
-                if (tata - lastTata > 1)
+                if (percentComplete - lastReportedPercent > 1)
                 {
                     if (progressUpdate != null)
                     {
-                        progressUpdate(tata);
+                        progressUpdate(percentComplete);
                     }
-                    lastTata = tata;
+                    lastReportedPercent = percentComplete;
                 }
             }
 
