@@ -73,7 +73,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             var dataRecordEnumerator = data.GetEnumerator();
             double[] flattenedData;
             double value;
-            var dataRecordsWritten = 0;
+            var splitFilesWritten = 0;
             MLCell dataCellArray = null;
             // One column more than the flattened streams need, for the timestamp.
             var columnCount = DetermineNumberOfColumnsRequiredForFlattenedDataStreams(data.DataStreams) + 1;
@@ -110,10 +110,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 {
                     // Data values are matched to streams by their position in the data set's
                     // stream list.
-                    var value2 = dataRecord.Data[dataStreamOrder.IndexOf(ds)];
+                    var streamValue = dataRecord.Data[dataStreamOrder.IndexOf(ds)];
                     // A missing stream value is padded with zeros across all its expected columns,
                     // so later streams stay in their own columns.
-                    if (value2 == null)
+                    if (streamValue == null)
                     {
                         var expectedColumnsForThisStream = DetermineNumberOfColumnsRequiredForFlattenedDataStream(ds);
                         for (var i = 0; i < expectedColumnsForThisStream; i++)
@@ -142,15 +142,14 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     //Time to write to disk
                     var mlList = new List<MLArray> {headerCellArray, dataCellArray};
 
-                    // The suffix counts files, not records, despite the variable name, and is
-                    // zero-padded to three digits.
+                    // The suffix counts files, not records, and is zero-padded to three digits.
                     string currentFileSplitFilename = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(filename) ?? "",
-                                                           System.IO.Path.GetFileNameWithoutExtension(filename) + "-" + dataRecordsWritten.ToString("D3") + ".mat");
+                                                           System.IO.Path.GetFileNameWithoutExtension(filename) + "-" + splitFilesWritten.ToString("D3") + ".mat");
                     // The writer saves the file as part of construction; its instance is not used
                     // afterwards.
                     var mfw = new MatFileWriter(currentFileSplitFilename, mlList, true);
                     dataCellArray = null;
-                    dataRecordsWritten++;
+                    splitFilesWritten++;
                 }
             }
         }
