@@ -72,7 +72,6 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             // once per record.
             var dataRecordEnumerator = data.GetEnumerator();
             double[] flattenedData;
-            double value;
             var splitFilesWritten = 0;
             MLCell dataCellArray = null;
             // One column more than the flattened streams need, for the timestamp.
@@ -127,8 +126,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                         flattenedData = GetFlattenedValues(dataRecord.Data[dataStreamOrder.IndexOf(ds)], ds);
                         foreach (var df in flattenedData)
                         {
-                            value = df;
-                            dataCellArray[col, dataRecordElementIndex] = new MLDouble(null, new[] { new[] { value } });
+                            dataCellArray[col, dataRecordElementIndex] = new MLDouble(null, new[] { new[] { df } });
                             col++;
                         }
                     }
