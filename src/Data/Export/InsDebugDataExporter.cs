@@ -11,7 +11,6 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 {
     public class InsDebugDataExporter : DataExporter
     {
-        private const string TimeStampOutputFormat = "yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff";
         private const int EstimatedTimeForSortingImuData = 30;
         private const double EstimatedPercentForSavingImuData = 50;
         private const int EstimatedTimeForSortingGpeData = 5;
