@@ -119,12 +119,6 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
         }
 
         /// <summary>
-        /// Quoted separators are written literally, so culture settings cannot change them.
-        /// Milliseconds only, with no time-zone suffix.
-        /// </summary>
-        private const string TimeStampOutputFormat = "yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff";
-
-        /// <summary>
         /// These name lists define how a packet is recognised and which columns each output file
         /// gets. Every list includes OnBoardTimer, which the time alignment reads.
         /// </summary>
