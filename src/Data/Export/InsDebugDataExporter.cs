@@ -83,10 +83,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
                 var dataStreams = new List<DataStream>(data.DataStreams);
 
-                var hasMoreData = false;
+                var reachedEndOfData = false;
                 var recordCount = 0;
                 var lastUpdate = 0.0;
-                // hasMoreData actually becomes true when the enumerator is exhausted. The loop then
+                // reachedEndOfData becomes true when the enumerator is exhausted. The loop then
                 // writes the records still buffered.
                 while (imuInsDataRecords.Count > 0)
                 {
@@ -106,10 +106,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
                     // Keep up to 100 records buffered, so that navigation packets following a motion
                     // packet can be found and merged into it.
-                    while (imuInsDataRecords.Count < MaxRecordsToBuffer && !hasMoreData)
+                    while (imuInsDataRecords.Count < MaxRecordsToBuffer && !reachedEndOfData)
                     {
-                        hasMoreData = !dataEnumerator.MoveNext();
-                        if(!hasMoreData)
+                        reachedEndOfData = !dataEnumerator.MoveNext();
+                        if(!reachedEndOfData)
                             imuInsDataRecords.Add(dataEnumerator.Current);
                     }
 
