@@ -122,18 +122,18 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                         // Only the next navigation record of the same sensor is merged.
                         for (var idx = 0; idx < imuInsDataRecords.Count; idx++)
                         {
-                            var dr2 = imuInsDataRecords[idx];
-                            if (packetId != DeterminePacketSensorSource(dr2, dataStreams))
+                            var candidateRecord = imuInsDataRecords[idx];
+                            if (packetId != DeterminePacketSensorSource(candidateRecord, dataStreams))
                                 continue;
-                            if (CheckIfVnInsPacket(dr2, dataStreams))
+                            if (CheckIfVnInsPacket(candidateRecord, dataStreams))
                             {
-                                packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, dr2);
+                                packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, candidateRecord);
                                 imuInsDataRecords.RemoveAt(idx);
                                 break;
                             }
-                            else if (CheckIfVnInsPacket(dr2, dataStreams))
+                            else if (CheckIfVnInsPacket(candidateRecord, dataStreams))
                             {
-                                packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, dr2);
+                                packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, candidateRecord);
                                 imuInsDataRecords.RemoveAt(idx);
                             }
                         }
