@@ -266,11 +266,11 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
         private void ExportGpeDataToStream(IDataSet data, Stream outputStream, Dictionary<string, object> exportOptions, IProgram program, ISensorSystem sensorSystem, Action<double> progressUpdate)
         {
-            var streamsImuOnly = data.DataStreams.Where(ds => DataStreamNamesForGpePackets.Contains(ds.Name)).ToList();
+            var gpeDataStreams = data.DataStreams.Where(ds => DataStreamNamesForGpePackets.Contains(ds.Name)).ToList();
 
             var tempName = Guid.NewGuid() + ".exportBackingFile";
             var tempFileDest = Path.Combine(_tempBackingFileLocation, tempName);
-            var dataWriteBack = FileBackedDataSet_v0_1_3.CreateNew(streamsImuOnly.ToArray(), tempFileDest);
+            var dataWriteBack = FileBackedDataSet_v0_1_3.CreateNew(gpeDataStreams.ToArray(), tempFileDest);
 
             // Set beginning time to minimum time, to get around the fact that if we're only recording imu and ins packets we may never see a gps packet
             dataWriteBack.StartTime = DateTime.MinValue;
@@ -300,7 +300,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 if (!gpePacketDetected)
                     continue;
 
-                var transformedData = ExtractFieldSubset(packetToCheck, dataStreams, streamsImuOnly);
+                var transformedData = ExtractFieldSubset(packetToCheck, dataStreams, gpeDataStreams);
                 var transformedDataRecord = new DataRecord(packetToCheck.Timestamp, transformedData);
 
                 dataWriteBack.AppendRecord(transformedDataRecord);
