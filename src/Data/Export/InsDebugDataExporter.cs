@@ -279,20 +279,20 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             var dataEnumerator = data.GetEnumerator();
             var dataStreams = new List<DataStream>(data.DataStreams);
 
-            var imuRecordCount = 0;
-            var imuLastUpdate = 0.0;
+            var recordCount = 0;
+            var lastUpdate = 0.0;
             while (dataEnumerator.MoveNext())
             {
                 var packetToCheck = dataEnumerator.Current;
-                imuRecordCount++;
+                recordCount++;
                 // Progress for this step starts after the 80 percent used by the motion stage,
                 // then adds up to 5 more.
-                double imuPercentDone = imuRecordCount * (double)EstimatedTimeForSortingGpeData / data.RecordCount + EstimatedTimeForSortingImuData + EstimatedPercentForSavingImuData;
-                if (imuPercentDone - imuLastUpdate > 1)
+                double percentDone = recordCount * (double)EstimatedTimeForSortingGpeData / data.RecordCount + EstimatedTimeForSortingImuData + EstimatedPercentForSavingImuData;
+                if (percentDone - lastUpdate > 1)
                 {
                     if (progressUpdate != null)
-                        progressUpdate(imuPercentDone);
-                    imuLastUpdate = imuPercentDone;
+                        progressUpdate(percentDone);
+                    lastUpdate = percentDone;
                 }
 
                 var gpePacketDetected = CheckIfVnGpePacket(packetToCheck, dataStreams);
