@@ -694,26 +694,26 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             WriteOutGroupedHeaders(swIns, insGroupedDataSets, shouldFlattenData, sensorSystem);
             WriteOutGroupedHeaders(swGpe, gpeGroupedDataSets, shouldFlattenData, sensorSystem);
 
-            var streamWriters = SortIntoBackingFiles(data, imuGroupedDataSets, imuDataStreams, insDataStreams, gpeDataStreams);
+            var backingFiles = SortIntoBackingFiles(data, imuGroupedDataSets, imuDataStreams, insDataStreams, gpeDataStreams);
             
             var sws = new List<StreamWriter> { swImu, swIns, swGpe };
 
             try
             {
-                for (var idx = 0; idx < streamWriters.Count; idx++)
+                for (var idx = 0; idx < backingFiles.Count; idx++)
                 {
-                    var streamWriter = streamWriters[idx];
+                    var backingFileSet = backingFiles[idx];
                     var sw = sws[idx];
                     // After the first file with a missing sensor record, the remaining files get
                     // headers but no data rows.
-                    var scopeErrorDetected = WriteOutToFinalExportFile(sw, streamWriter, sourceIdOrdering.ToArray(), shouldFlattenData, numericValues);
+                    var scopeErrorDetected = WriteOutToFinalExportFile(sw, backingFileSet, sourceIdOrdering.ToArray(), shouldFlattenData, numericValues);
                     if (scopeErrorDetected)
                         break;
                 }
             }
             finally
             {
-                streamWriters.SelectMany(x => x.Values).ToList().ForEach(x => x.Delete());
+                backingFiles.SelectMany(x => x.Values).ToList().ForEach(x => x.Delete());
             }
 
             // The writers are flushed but not closed. The caller closes the extra streams, and the
