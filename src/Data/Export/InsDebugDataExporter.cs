@@ -443,7 +443,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
             // This maps each source id to the latest anchor, stored as an (on-board timer,
             // satellite local time) pair.
-            var onBoardAndGpsTimeSum = new Dictionary<string, Tuple<int, DateTime>>();
+            var gpsTimeAnchors = new Dictionary<string, Tuple<int, DateTime>>();
 
             foreach (var dataRecord in data)
             {
@@ -468,10 +468,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
                     // Rows from a sensor get a null aligned time until its first
                     // satellite-position packet has set an anchor.
-                    if (!onBoardAndGpsTimeSum.ContainsKey(sourceId))
+                    if (!gpsTimeAnchors.ContainsKey(sourceId))
                         newData.Add(null);
                     else
-                        newData.Add(ComputeAlignedTime(currentOnBoardTime, onBoardAndGpsTimeSum[sourceId].Item1, onBoardAndGpsTimeSum[sourceId].Item2));
+                        newData.Add(ComputeAlignedTime(currentOnBoardTime, gpsTimeAnchors[sourceId].Item1, gpsTimeAnchors[sourceId].Item2));
 
                     var newDataRecord = new DataRecord(dataRecord.Timestamp, newData.ToArray());
                     imuBackingFiles[sourceId].AppendRecord(newDataRecord);
@@ -482,10 +482,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     var onBoardTimerIndex = insBackingFiles[sourceId].DataStreams.ToList().IndexOf(onBoardTimerDataStream);
                     var currentOnBoardTime = (int)newData[onBoardTimerIndex];
 
-                    if (!onBoardAndGpsTimeSum.ContainsKey(sourceId))
+                    if (!gpsTimeAnchors.ContainsKey(sourceId))
                         newData.Add(null);
                     else
-                        newData.Add(ComputeAlignedTime(currentOnBoardTime, onBoardAndGpsTimeSum[sourceId].Item1, onBoardAndGpsTimeSum[sourceId].Item2));
+                        newData.Add(ComputeAlignedTime(currentOnBoardTime, gpsTimeAnchors[sourceId].Item1, gpsTimeAnchors[sourceId].Item2));
 
                     var newDataRecord = new DataRecord(dataRecord.Timestamp, newData.ToArray());
                     insBackingFiles[sourceId].AppendRecord(newDataRecord);
@@ -509,11 +509,11 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     // packet's on-board timer with its satellite week and time-of-week. Every
                     // later motion or navigation row from the same sensor is timed from the latest
                     // anchor.
-                    onBoardAndGpsTimeSum[sourceId] = new Tuple<int, DateTime>(currentOnBoardTime, ConvertGpsTimeWeekToLocalTime(gpsTow, gpsWeek));
+                    gpsTimeAnchors[sourceId] = new Tuple<int, DateTime>(currentOnBoardTime, ConvertGpsTimeWeekToLocalTime(gpsTow, gpsWeek));
 
                     // The anchor was just set from this same packet, so the difference is zero and
                     // the aligned time equals the converted satellite time.
-                    newData.Add(ComputeAlignedTime(currentOnBoardTime, onBoardAndGpsTimeSum[sourceId].Item1, onBoardAndGpsTimeSum[sourceId].Item2));
+                    newData.Add(ComputeAlignedTime(currentOnBoardTime, gpsTimeAnchors[sourceId].Item1, gpsTimeAnchors[sourceId].Item2));
 
                     var newDataRecord = new DataRecord(dataRecord.Timestamp, newData.ToArray());
                     gpeBackingFiles[sourceId].AppendRecord(newDataRecord);
