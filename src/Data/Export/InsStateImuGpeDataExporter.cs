@@ -922,11 +922,11 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                         {
                             // Looks up ds's position in the backing file's own column list.
                             // Backing file records store values in that same order.
-                            var onBoardTimerItemsInGpe = new List<DataStream>(backingFiles[sourceIdOrdering[i]].DataStreams);
-                            var onBoardTimerIndexInGpe = onBoardTimerItemsInGpe.IndexOf(ds);
-                            var onBoardTimerValueInGpe = currentDataRecord.Data[onBoardTimerIndexInGpe];
+                            var backingFileStreams = new List<DataStream>(backingFiles[sourceIdOrdering[i]].DataStreams);
+                            var dataStreamIndex = backingFileStreams.IndexOf(ds);
+                            var dataForDataStream = currentDataRecord.Data[dataStreamIndex];
 
-                            var outputForThisStream = DetermineOutputForDataStream(onBoardTimerValueInGpe,
+                            var outputForThisStream = DetermineOutputForDataStream(dataForDataStream,
                                 shouldFlattenData, numericValues, ds, true);
 
                             for (var j = 0; j < outputForThisStream.Length; j++)
