@@ -1023,7 +1023,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             // The IMU grouping's source order is used for all three files. The INS state and GPE
             // headers come from their own groupings, so their group order must match for headers
             // to line up with data.
-            var imuDataStreamOrder = groupedImuDataStreams.Select(x => x.Key).ToList();
+            var sourceIdOrdering = groupedImuDataStreams.Select(x => x.Key).ToList();
 
             WriteOutGroupedHeaders(imuStreamWriter, groupedImuDataStreams, shouldFlattenData, sensorSystem);
             WriteOutGroupedHeaders(insStateStreamWriter, groupedInsStateDataStreams, shouldFlattenData, sensorSystem);
@@ -1045,7 +1045,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     // Stops after the first file that showed the message, so the later files keep only
                     // their headers.
                     var alreadyDisplayedMessageBox = WriteOutToFinalExportFile(activeWriter, backingFileSet,
-                        imuDataStreamOrder.ToArray(), shouldFlattenData, numericValue);
+                        sourceIdOrdering.ToArray(), shouldFlattenData, numericValue);
 
                     if (alreadyDisplayedMessageBox)
                     {
