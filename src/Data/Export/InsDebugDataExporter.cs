@@ -725,7 +725,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
         public override void ExportDataToStream(IDataSet data, Dictionary<string, object> exportOptions, IProgram program, ISensorSystem sensorSystem, Stream outputStream, Action<double> progressUpdate = null)
         {
-            // IMU is measured in rad/s so we always export the Angular Rate separately from the INS rate, and we do not offer option to export as deg/s here
+            // IMU is measured in rad/s so we always export the Angular Rate separately from the INS rate, and we do not offer the option here: angular rates are always exported as deg/s
             exportOptions["AngularRateInDegsSec"] = true;
 
             // This is a special export method in that if the outputStream is a memory stream the output file format is not a .tsv of all data specified for the selected sensor, but a .tsv of a sensor's IMU packets
