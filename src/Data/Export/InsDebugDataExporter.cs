@@ -11,7 +11,6 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 {
     public class InsDebugDataExporter : DataExporter
     {
-        private const string TimeStampOutputFormat = "yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff";
         private const int EstimatedTimeForSortingImuData = 30;
         private const double EstimatedPercentForSavingImuData = 50;
         private const int EstimatedTimeForSortingGpeData = 5;
@@ -84,10 +83,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
                 var dataStreams = new List<DataStream>(data.DataStreams);
 
-                var hasMoreData = false;
+                var reachedEndOfData = false;
                 var recordCount = 0;
                 var lastUpdate = 0.0;
-                // hasMoreData actually becomes true when the enumerator is exhausted. The loop then
+                // reachedEndOfData becomes true when the enumerator is exhausted. The loop then
                 // writes the records still buffered.
                 while (imuInsDataRecords.Count > 0)
                 {
@@ -107,10 +106,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
                     // Keep up to 100 records buffered, so that navigation packets following a motion
                     // packet can be found and merged into it.
-                    while (imuInsDataRecords.Count < MaxRecordsToBuffer && !hasMoreData)
+                    while (imuInsDataRecords.Count < MaxRecordsToBuffer && !reachedEndOfData)
                     {
-                        hasMoreData = !dataEnumerator.MoveNext();
-                        if(!hasMoreData)
+                        reachedEndOfData = !dataEnumerator.MoveNext();
+                        if(!reachedEndOfData)
                             imuInsDataRecords.Add(dataEnumerator.Current);
                     }
 
@@ -123,18 +122,18 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                         // Only the next navigation record of the same sensor is merged.
                         for (var idx = 0; idx < imuInsDataRecords.Count; idx++)
                         {
-                            var dr2 = imuInsDataRecords[idx];
-                            if (packetId != DeterminePacketSensorSource(dr2, dataStreams))
+                            var candidateRecord = imuInsDataRecords[idx];
+                            if (packetId != DeterminePacketSensorSource(candidateRecord, dataStreams))
                                 continue;
-                            if (CheckIfVnInsPacket(dr2, dataStreams))
+                            if (CheckIfVnInsPacket(candidateRecord, dataStreams))
                             {
-                                packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, dr2);
+                                packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, candidateRecord);
                                 imuInsDataRecords.RemoveAt(idx);
                                 break;
                             }
-                            else if (CheckIfVnInsPacket(dr2, dataStreams))
+                            else if (CheckIfVnInsPacket(candidateRecord, dataStreams))
                             {
-                                packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, dr2);
+                                packetToCheck = MergeImuAndInsOrInsStateDataRecords(packetToCheck, candidateRecord);
                                 imuInsDataRecords.RemoveAt(idx);
                             }
                         }
@@ -267,11 +266,11 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
         private void ExportGpeDataToStream(IDataSet data, Stream outputStream, Dictionary<string, object> exportOptions, IProgram program, ISensorSystem sensorSystem, Action<double> progressUpdate)
         {
-            var streamsImuOnly = data.DataStreams.Where(ds => DataStreamNamesForGpePackets.Contains(ds.Name)).ToList();
+            var gpeDataStreams = data.DataStreams.Where(ds => DataStreamNamesForGpePackets.Contains(ds.Name)).ToList();
 
             var tempName = Guid.NewGuid() + ".exportBackingFile";
             var tempFileDest = Path.Combine(_tempBackingFileLocation, tempName);
-            var dataWriteBack = FileBackedDataSet_v0_1_3.CreateNew(streamsImuOnly.ToArray(), tempFileDest);
+            var dataWriteBack = FileBackedDataSet_v0_1_3.CreateNew(gpeDataStreams.ToArray(), tempFileDest);
 
             // Set beginning time to minimum time, to get around the fact that if we're only recording imu and ins packets we may never see a gps packet
             dataWriteBack.StartTime = DateTime.MinValue;
@@ -280,20 +279,20 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             var dataEnumerator = data.GetEnumerator();
             var dataStreams = new List<DataStream>(data.DataStreams);
 
-            var imuRecordCount = 0;
-            var imuLastUpdate = 0.0;
+            var recordCount = 0;
+            var lastUpdate = 0.0;
             while (dataEnumerator.MoveNext())
             {
                 var packetToCheck = dataEnumerator.Current;
-                imuRecordCount++;
+                recordCount++;
                 // Progress for this step starts after the 80 percent used by the motion stage,
                 // then adds up to 5 more.
-                double imuPercentDone = imuRecordCount * (double)EstimatedTimeForSortingGpeData / data.RecordCount + EstimatedTimeForSortingImuData + EstimatedPercentForSavingImuData;
-                if (imuPercentDone - imuLastUpdate > 1)
+                double percentDone = recordCount * (double)EstimatedTimeForSortingGpeData / data.RecordCount + EstimatedTimeForSortingImuData + EstimatedPercentForSavingImuData;
+                if (percentDone - lastUpdate > 1)
                 {
                     if (progressUpdate != null)
-                        progressUpdate(imuPercentDone);
-                    imuLastUpdate = imuPercentDone;
+                        progressUpdate(percentDone);
+                    lastUpdate = percentDone;
                 }
 
                 var gpePacketDetected = CheckIfVnGpePacket(packetToCheck, dataStreams);
@@ -301,7 +300,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                 if (!gpePacketDetected)
                     continue;
 
-                var transformedData = ExtractFieldSubset(packetToCheck, dataStreams, streamsImuOnly);
+                var transformedData = ExtractFieldSubset(packetToCheck, dataStreams, gpeDataStreams);
                 var transformedDataRecord = new DataRecord(packetToCheck.Timestamp, transformedData);
 
                 dataWriteBack.AppendRecord(transformedDataRecord);
@@ -444,7 +443,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
             // This maps each source id to the latest anchor, stored as an (on-board timer,
             // satellite local time) pair.
-            var onBoardAndGpsTimeSum = new Dictionary<string, Tuple<int, DateTime>>();
+            var gpsTimeAnchors = new Dictionary<string, Tuple<int, DateTime>>();
 
             foreach (var dataRecord in data)
             {
@@ -469,10 +468,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
                     // Rows from a sensor get a null aligned time until its first
                     // satellite-position packet has set an anchor.
-                    if (!onBoardAndGpsTimeSum.ContainsKey(sourceId))
+                    if (!gpsTimeAnchors.ContainsKey(sourceId))
                         newData.Add(null);
                     else
-                        newData.Add(ComputeAlignedTime(currentOnBoardTime, onBoardAndGpsTimeSum[sourceId].Item1, onBoardAndGpsTimeSum[sourceId].Item2));
+                        newData.Add(ComputeAlignedTime(currentOnBoardTime, gpsTimeAnchors[sourceId].Item1, gpsTimeAnchors[sourceId].Item2));
 
                     var newDataRecord = new DataRecord(dataRecord.Timestamp, newData.ToArray());
                     imuBackingFiles[sourceId].AppendRecord(newDataRecord);
@@ -483,10 +482,10 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     var onBoardTimerIndex = insBackingFiles[sourceId].DataStreams.ToList().IndexOf(onBoardTimerDataStream);
                     var currentOnBoardTime = (int)newData[onBoardTimerIndex];
 
-                    if (!onBoardAndGpsTimeSum.ContainsKey(sourceId))
+                    if (!gpsTimeAnchors.ContainsKey(sourceId))
                         newData.Add(null);
                     else
-                        newData.Add(ComputeAlignedTime(currentOnBoardTime, onBoardAndGpsTimeSum[sourceId].Item1, onBoardAndGpsTimeSum[sourceId].Item2));
+                        newData.Add(ComputeAlignedTime(currentOnBoardTime, gpsTimeAnchors[sourceId].Item1, gpsTimeAnchors[sourceId].Item2));
 
                     var newDataRecord = new DataRecord(dataRecord.Timestamp, newData.ToArray());
                     insBackingFiles[sourceId].AppendRecord(newDataRecord);
@@ -510,11 +509,11 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     // packet's on-board timer with its satellite week and time-of-week. Every
                     // later motion or navigation row from the same sensor is timed from the latest
                     // anchor.
-                    onBoardAndGpsTimeSum[sourceId] = new Tuple<int, DateTime>(currentOnBoardTime, ConvertGpsTimeWeekToLocalTime(gpsTow, gpsWeek));
+                    gpsTimeAnchors[sourceId] = new Tuple<int, DateTime>(currentOnBoardTime, ConvertGpsTimeWeekToLocalTime(gpsTow, gpsWeek));
 
                     // The anchor was just set from this same packet, so the difference is zero and
                     // the aligned time equals the converted satellite time.
-                    newData.Add(ComputeAlignedTime(currentOnBoardTime, onBoardAndGpsTimeSum[sourceId].Item1, onBoardAndGpsTimeSum[sourceId].Item2));
+                    newData.Add(ComputeAlignedTime(currentOnBoardTime, gpsTimeAnchors[sourceId].Item1, gpsTimeAnchors[sourceId].Item2));
 
                     var newDataRecord = new DataRecord(dataRecord.Timestamp, newData.ToArray());
                     gpeBackingFiles[sourceId].AppendRecord(newDataRecord);
@@ -695,26 +694,26 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             WriteOutGroupedHeaders(swIns, insGroupedDataSets, shouldFlattenData, sensorSystem);
             WriteOutGroupedHeaders(swGpe, gpeGroupedDataSets, shouldFlattenData, sensorSystem);
 
-            var streamWriters = SortIntoBackingFiles(data, imuGroupedDataSets, imuDataStreams, insDataStreams, gpeDataStreams);
+            var backingFiles = SortIntoBackingFiles(data, imuGroupedDataSets, imuDataStreams, insDataStreams, gpeDataStreams);
             
             var sws = new List<StreamWriter> { swImu, swIns, swGpe };
 
             try
             {
-                for (var idx = 0; idx < streamWriters.Count; idx++)
+                for (var idx = 0; idx < backingFiles.Count; idx++)
                 {
-                    var streamWriter = streamWriters[idx];
+                    var backingFileSet = backingFiles[idx];
                     var sw = sws[idx];
                     // After the first file with a missing sensor record, the remaining files get
                     // headers but no data rows.
-                    var scopeErrorDetected = WriteOutToFinalExportFile(sw, streamWriter, sourceIdOrdering.ToArray(), shouldFlattenData, numericValues);
+                    var scopeErrorDetected = WriteOutToFinalExportFile(sw, backingFileSet, sourceIdOrdering.ToArray(), shouldFlattenData, numericValues);
                     if (scopeErrorDetected)
                         break;
                 }
             }
             finally
             {
-                streamWriters.SelectMany(x => x.Values).ToList().ForEach(x => x.Delete());
+                backingFiles.SelectMany(x => x.Values).ToList().ForEach(x => x.Delete());
             }
 
             // The writers are flushed but not closed. The caller closes the extra streams, and the
@@ -726,7 +725,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
         public override void ExportDataToStream(IDataSet data, Dictionary<string, object> exportOptions, IProgram program, ISensorSystem sensorSystem, Stream outputStream, Action<double> progressUpdate = null)
         {
-            // IMU is measured in rad/s so we always export the Angular Rate separately from the INS rate, and we do not offer option to export as deg/s here
+            // IMU is measured in rad/s so we always export the Angular Rate separately from the INS rate, and we do not offer the option here: angular rates are always exported as deg/s
             exportOptions["AngularRateInDegsSec"] = true;
 
             // This is a special export method in that if the outputStream is a memory stream the output file format is not a .tsv of all data specified for the selected sensor, but a .tsv of a sensor's IMU packets

@@ -119,12 +119,6 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
         }
 
         /// <summary>
-        /// Quoted separators are written literally, so culture settings cannot change them.
-        /// Milliseconds only, with no time-zone suffix.
-        /// </summary>
-        private const string TimeStampOutputFormat = "yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff";
-
-        /// <summary>
         /// These name lists define how a packet is recognised and which columns each output file
         /// gets. Every list includes OnBoardTimer, which the time alignment reads.
         /// </summary>
@@ -928,11 +922,11 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                         {
                             // Looks up ds's position in the backing file's own column list.
                             // Backing file records store values in that same order.
-                            var onBoardTimerItemsInGpe = new List<DataStream>(backingFiles[sourceIdOrdering[i]].DataStreams);
-                            var onBoardTimerIndexInGpe = onBoardTimerItemsInGpe.IndexOf(ds);
-                            var onBoardTimerValueInGpe = currentDataRecord.Data[onBoardTimerIndexInGpe];
+                            var backingFileStreams = new List<DataStream>(backingFiles[sourceIdOrdering[i]].DataStreams);
+                            var dataStreamIndex = backingFileStreams.IndexOf(ds);
+                            var dataForDataStream = currentDataRecord.Data[dataStreamIndex];
 
-                            var outputForThisStream = DetermineOutputForDataStream(onBoardTimerValueInGpe,
+                            var outputForThisStream = DetermineOutputForDataStream(dataForDataStream,
                                 shouldFlattenData, numericValues, ds, true);
 
                             for (var j = 0; j < outputForThisStream.Length; j++)
@@ -1029,7 +1023,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
             // The IMU grouping's source order is used for all three files. The INS state and GPE
             // headers come from their own groupings, so their group order must match for headers
             // to line up with data.
-            var imuDataStreamOrder = groupedImuDataStreams.Select(x => x.Key).ToList();
+            var sourceIdOrdering = groupedImuDataStreams.Select(x => x.Key).ToList();
 
             WriteOutGroupedHeaders(imuStreamWriter, groupedImuDataStreams, shouldFlattenData, sensorSystem);
             WriteOutGroupedHeaders(insStateStreamWriter, groupedInsStateDataStreams, shouldFlattenData, sensorSystem);
@@ -1051,7 +1045,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
                     // Stops after the first file that showed the message, so the later files keep only
                     // their headers.
                     var alreadyDisplayedMessageBox = WriteOutToFinalExportFile(activeWriter, backingFileSet,
-                        imuDataStreamOrder.ToArray(), shouldFlattenData, numericValue);
+                        sourceIdOrdering.ToArray(), shouldFlattenData, numericValue);
 
                     if (alreadyDisplayedMessageBox)
                     {
