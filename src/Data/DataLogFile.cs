@@ -74,7 +74,7 @@ namespace TorteDex.SensorExplorer.Model.Data
             // Set once any header names the first column of a split value (a yaw, an X, a Dcm00, a
             // latitude or a filter mode). It then switches every composite value in the file to
             // the one-number-per-column layout.
-            bool hasGpsAttitude = false;
+            bool isSplitLayout = false;
 
             for(int i = 0; i < headers.Length; i++)
             {
@@ -291,7 +291,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                    || accelerationXMatch.Success || magneticXMatch.Success || angularRateXMatch.Success || uncompensatedAngularRateXMatch.Success
                    || gpsLatitudeInPositionMatch.Success || estimatedLatitudeMatch.Success || insModeMatch.Success)
                 {
-                    hasGpsAttitude = true;
+                    isSplitLayout = true;
                 }
 
                 // Only the first column of a split value gets a stream. In split layout the
@@ -377,7 +377,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                         switch (stream.Name)
                         {
                             case "Attitude":
-                                if (hasGpsAttitude)
+                                if (isSplitLayout)
                                 {
                                     // Split layout: yaw, pitch and roll are in this column and the
                                     // next two, in degrees. A short row throws
@@ -402,7 +402,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 }
                                 break;
                             case "YawPitchRoll":
-                                if (hasGpsAttitude)
+                                if (isSplitLayout)
                                 {
                                     parseResult = YawPitchRoll.CreateFromDegs(
                                         double.Parse(value), double.Parse(lineValues[i + 1]), double.Parse(lineValues[i + 2]));
@@ -420,7 +420,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 }
                                 break;
                             case "Quaternion":
-                                if (hasGpsAttitude)
+                                if (isSplitLayout)
                                 {
                                     parseResult = new Quaternion(double.Parse(value), double.Parse(lineValues[i + 1]),
                                         double.Parse(lineValues[i + 2]), double.Parse(lineValues[i + 3]));
@@ -438,7 +438,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 }
                                 break;
                             case "DirectionCosineMatrix":
-                                if (hasGpsAttitude)
+                                if (isSplitLayout)
                                 {                                                                    
                                     parseResult = new Dcm(double.Parse(value), double.Parse(lineValues[i + 1]), double.Parse(lineValues[i + 2]),
                                         double.Parse(lineValues[i + 3]), double.Parse(lineValues[i + 4]), double.Parse(lineValues[i + 5]),
@@ -454,7 +454,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                             case "AngularRate":
                             case "UncompensatedAngularRate":
                             case "EstimatedPositionLla":
-                                if(hasGpsAttitude)
+                                if(isSplitLayout)
                                 {                                    
                                     parseResult = new Vector3(double.Parse(value), double.Parse(lineValues[i + 1]), double.Parse(lineValues[i + 2]));
                                 }
@@ -476,7 +476,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 }
                                 break;
                             case "Position":
-                                if(hasGpsAttitude)
+                                if(isSplitLayout)
                                 {
                                     parseResult = Location.CreateFromLla(double.Parse(value), double.Parse(lineValues[i + 1]), double.Parse(lineValues[i + 2]));
                                 }
@@ -501,7 +501,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 parseResult = UInt16.Parse(value);
                                 break;
                             case "InsStatus":
-                                if(hasGpsAttitude)
+                                if(isSplitLayout)
                                 {
                                     parseResult = new InsStatus() { 
                                         Mode = (InsStatus.InsMode)Enum.Parse(typeof (InsStatus.InsMode), value), 
