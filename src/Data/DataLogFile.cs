@@ -69,7 +69,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             // Maps each recognised stream to the column of its first header cell. Multi-column
             // values read the following cells by offset from this index.
-            Dictionary<DataStream, int> dataLogFileToDataStreamMap = new Dictionary<DataStream, int>();
+            Dictionary<DataStream, int> dataStreamToColumnMap = new Dictionary<DataStream, int>();
 
             // Set once any header names the first column of a split value (a yaw, an X, a Dcm00, a
             // latitude or a filter mode). It then switches every composite value in the file to
@@ -298,7 +298,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                 // remaining columns (.Y, .Z and so on) match none of the patterns.
                 if(stream != null)
                 {
-                    dataLogFileToDataStreamMap.Add(stream, i);                    
+                    dataStreamToColumnMap.Add(stream, i);                    
 
                     if(sensorName != null)
                     {
@@ -314,9 +314,9 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             // Only the keys are passed, so the stream order here gives each value's slot in a
             // record's Data array.
-            FileBackedDataSet_v0_1_3 dataStorage = FileBackedDataSet_v0_1_3.CreateNew(dataLogFileToDataStreamMap.Keys.ToArray(), logFileFullPath);
+            FileBackedDataSet_v0_1_3 dataStorage = FileBackedDataSet_v0_1_3.CreateNew(dataStreamToColumnMap.Keys.ToArray(), logFileFullPath);
             
-            foreach(DataStream ds in dataLogFileToDataStreamMap.Keys)
+            foreach(DataStream ds in dataStreamToColumnMap.Keys)
             {
                 ds.Source = dataStorage;
             }
@@ -346,14 +346,14 @@ namespace TorteDex.SensorExplorer.Model.Data
                         // DateTime.Parse uses the current culture. A row with an empty or
                         // malformed timestamp cell throws and stops the whole load.
                         DateTime timestamp = DateTime.Parse(value);
-                        object[] dataValues = new object[dataLogFileToDataStreamMap.Keys.Count];
+                        object[] dataValues = new object[dataStreamToColumnMap.Keys.Count];
 
                         record.Timestamp = timestamp;
                         record.Data = dataValues;
 
                         data.Add(record);
                     }
-                    else if(dataLogFileToDataStreamMap.Values.Contains(i) && !string.IsNullOrEmpty(value))
+                    else if(dataStreamToColumnMap.Values.Contains(i) && !string.IsNullOrEmpty(value))
                     {
                         // A data column before any Timestamp column in a row has no record to
                         // fill.
@@ -364,7 +364,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
                         // Single throws if two streams were mapped to the same column, which the
                         // header loop cannot produce because each column adds at most one stream.
-                        var dataStreamParameters = dataLogFileToDataStreamMap.Single(kv => kv.Value == i);
+                        var dataStreamParameters = dataStreamToColumnMap.Single(kv => kv.Value == i);
 
                         var stream = dataStreamParameters.Key;
 
