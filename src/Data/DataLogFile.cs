@@ -364,9 +364,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
                         // Single throws if two streams were mapped to the same column, which the
                         // header loop cannot produce because each column adds at most one stream.
-                        var dataStreamParameters = dataStreamToColumnMap.Single(kv => kv.Value == i);
-
-                        var stream = dataStreamParameters.Key;
+                        var stream = dataStreamToColumnMap.Single(kv => kv.Value == i).Key;
 
                         // Slot in the record's Data array, found by the stream's position in the
                         // data set's stream list.
