@@ -536,9 +536,9 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             // OrderBy is lazy. First and Last below sort the list again each time. A log with no
             // data rows leaves the set untimed.
-            var dataStoragePlaceholder = data.OrderBy(x => x.Timestamp);
+            var sortedRecords = data.OrderBy(x => x.Timestamp);
 
-            foreach(var item in dataStoragePlaceholder)
+            foreach(var item in sortedRecords)
             {
                 // Records are appended in timestamp order. Equal timestamps keep their file order
                 // because OrderBy is stable.
@@ -549,8 +549,8 @@ namespace TorteDex.SensorExplorer.Model.Data
             // Duration 5 min 30 s.
             if (data.Count > 0)
             {
-                dataStorage.StartTime = dataStoragePlaceholder.First().Timestamp;
-                dataStorage.Duration = dataStoragePlaceholder.Last().Timestamp - dataStorage.StartTime;
+                dataStorage.StartTime = sortedRecords.First().Timestamp;
+                dataStorage.Duration = sortedRecords.Last().Timestamp - dataStorage.StartTime;
             }
 
             Data = dataStorage;
