@@ -566,14 +566,14 @@ namespace TorteDex.SensorExplorer.Model.Data
         {
             var values = vectorString.Split(new[] { "(", ")", ", ", "," }, StringSplitOptions.RemoveEmptyEntries);
 
-            double[] values2 = new double[values.Length];
+            double[] numbers = new double[values.Length];
 
-            for (int i = 0; i < values2.Length; i++)
+            for (int i = 0; i < numbers.Length; i++)
             {
-                values2[i] = double.Parse(values[i]);
+                numbers[i] = double.Parse(values[i]);
             }
 
-            return new Vector(values2);            
+            return new Vector(numbers);            
         }
         
         /// <summary>
