@@ -57,8 +57,8 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             // A GUID-based name gives every import its own log file in the hot-save folder.
             var logFileName = Guid.NewGuid() + ".log";
-            var vnpdfPath = Path.Combine(hotSaveFolderFullPath, logFileName);
-            var dataSet = FileBackedDataSet_v0_1_3.CreateNew(dataStreams.ToArray(), vnpdfPath);
+            var logFilePath = Path.Combine(hotSaveFolderFullPath, logFileName);
+            var dataSet = FileBackedDataSet_v0_1_3.CreateNew(dataStreams.ToArray(), logFilePath);
             // Streams point back at the data set that owns their records.
             dataStreams.ForEach(ds => ds.Source = dataSet);
 
@@ -110,8 +110,8 @@ namespace TorteDex.SensorExplorer.Model.Data
                                                        });
 
             var logFileName = Guid.NewGuid() + ".log";
-            var vnpdfPath = Path.Combine(hotSaveFolderFullPath, logFileName);
-            var dataSet = FileBackedDataSet_v0_1_3.CreateNew(dataStreams.ToArray(), vnpdfPath);
+            var logFilePath = Path.Combine(hotSaveFolderFullPath, logFileName);
+            var dataSet = FileBackedDataSet_v0_1_3.CreateNew(dataStreams.ToArray(), logFilePath);
             dataStreams.ForEach(ds => ds.Source = dataSet);
 
             var startTime = DateTime.Now;
@@ -162,8 +162,8 @@ namespace TorteDex.SensorExplorer.Model.Data
                                                        });
 
             var logFileName = Guid.NewGuid() + ".log";
-            var vnpdfPath = Path.Combine(hotSaveFolderFullPath, logFileName);
-            var dataSet = FileBackedDataSet_v0_1_3.CreateNew(dataStreams.ToArray(), vnpdfPath);
+            var logFilePath = Path.Combine(hotSaveFolderFullPath, logFileName);
+            var dataSet = FileBackedDataSet_v0_1_3.CreateNew(dataStreams.ToArray(), logFilePath);
 
             var startTime = DateTime.Now;
             var timestamp = startTime;
