@@ -420,17 +420,14 @@ namespace TorteDex.SensorExplorer.Model.SensorConfigs
 
         private static void WriteOutAsyncDataOutputFrequencyAllPorts(System.IO.TextWriter tw, VnDevice vnDevice)
         {
-            int vnPort1 = vnDevice.GetAsyncDataOutputFrequency(1);
-            WriteField(tw, SensorConfig.AsyncDataOutputFreqSerial1, vnPort1);
+            WriteField(tw, SensorConfig.AsyncDataOutputFreqSerial1, vnDevice.GetAsyncDataOutputFrequency(1));
 
-            int vnPort2 = vnDevice.GetAsyncDataOutputFrequency(2);
-            WriteField(tw, SensorConfig.AsyncDataOutputFreqSerial2, vnPort2);
+            WriteField(tw, SensorConfig.AsyncDataOutputFreqSerial2, vnDevice.GetAsyncDataOutputFrequency(2));
         }
 
         private static void WriteOutAsyncDataOutputFrequencyBasic(System.IO.TextWriter tw, VnDevice vnDevice)
         {
-            int vnPort = vnDevice.GetAsyncDataOutputFrequency();
-            WriteField(tw, SensorConfig.BasicAsyncDataOutputFreq, vnPort);
+            WriteField(tw, SensorConfig.BasicAsyncDataOutputFreq, vnDevice.GetAsyncDataOutputFrequency());
         }
 
         private static void WriteOutMagneticAndGravityReferenceVectors(System.IO.TextWriter tw, VnDevice vnDevice)
