@@ -403,19 +403,19 @@ namespace TorteDex.SensorExplorer.Model.SensorConfigs
 
         private static void WriteOutAsyncDataOutputTypeAllPorts(System.IO.TextWriter tw, VnDevice vnDevice)
         {
-            var vnPort1 = vnDevice.GetAsyncDataOutputType(1);
+            var port1OutputType = vnDevice.GetAsyncDataOutputType(1);
             // Each output type is written as its numeric value followed by its description in
             // parentheses, for example "<n> (<description>)".
-            WriteField(tw, SensorConfig.AsyncDataOutputTypeSerial1, string.Format("{0} ({1})", (int)vnPort1, vnPort1.GetDescription()));
+            WriteField(tw, SensorConfig.AsyncDataOutputTypeSerial1, string.Format("{0} ({1})", (int)port1OutputType, port1OutputType.GetDescription()));
 
-            var vnPort2 = vnDevice.GetAsyncDataOutputType(2);
-            WriteField(tw, SensorConfig.AsyncDataOutputTypeSerial2, string.Format("{0} ({1})", (int)vnPort2, vnPort2.GetDescription()));
+            var port2OutputType = vnDevice.GetAsyncDataOutputType(2);
+            WriteField(tw, SensorConfig.AsyncDataOutputTypeSerial2, string.Format("{0} ({1})", (int)port2OutputType, port2OutputType.GetDescription()));
         }
 
         private static void WriteOutAsyncDataOutputTypeBasic(System.IO.TextWriter tw, VnDevice vnDevice)
         {
-            var vnPort = vnDevice.GetAsyncDataOutputType();
-            WriteField(tw, SensorConfig.BasicAsyncDataOutputType, string.Format("{0} ({1})", (int)vnPort, vnPort.GetDescription()));
+            var outputType = vnDevice.GetAsyncDataOutputType();
+            WriteField(tw, SensorConfig.BasicAsyncDataOutputType, string.Format("{0} ({1})", (int)outputType, outputType.GetDescription()));
         }
 
         private static void WriteOutAsyncDataOutputFrequencyAllPorts(System.IO.TextWriter tw, VnDevice vnDevice)
