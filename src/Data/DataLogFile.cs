@@ -69,12 +69,12 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             // Maps each recognised stream to the column of its first header cell. Multi-column
             // values read the following cells by offset from this index.
-            Dictionary<DataStream, int> dataLogFileToDataStreamMap = new Dictionary<DataStream, int>();
+            Dictionary<DataStream, int> dataStreamToColumnMap = new Dictionary<DataStream, int>();
 
             // Set once any header names the first column of a split value (a yaw, an X, a Dcm00, a
             // latitude or a filter mode). It then switches every composite value in the file to
             // the one-number-per-column layout.
-            bool hasGpsAttitude = false;
+            bool isSplitLayout = false;
 
             for(int i = 0; i < headers.Length; i++)
             {
@@ -291,14 +291,14 @@ namespace TorteDex.SensorExplorer.Model.Data
                    || accelerationXMatch.Success || magneticXMatch.Success || angularRateXMatch.Success || uncompensatedAngularRateXMatch.Success
                    || gpsLatitudeInPositionMatch.Success || estimatedLatitudeMatch.Success || insModeMatch.Success)
                 {
-                    hasGpsAttitude = true;
+                    isSplitLayout = true;
                 }
 
                 // Only the first column of a split value gets a stream. In split layout the
                 // remaining columns (.Y, .Z and so on) match none of the patterns.
                 if(stream != null)
                 {
-                    dataLogFileToDataStreamMap.Add(stream, i);                    
+                    dataStreamToColumnMap.Add(stream, i);                    
 
                     if(sensorName != null)
                     {
@@ -314,9 +314,9 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             // Only the keys are passed, so the stream order here gives each value's slot in a
             // record's Data array.
-            FileBackedDataSet_v0_1_3 dataStorage = FileBackedDataSet_v0_1_3.CreateNew(dataLogFileToDataStreamMap.Keys.ToArray(), logFileFullPath);
+            FileBackedDataSet_v0_1_3 dataStorage = FileBackedDataSet_v0_1_3.CreateNew(dataStreamToColumnMap.Keys.ToArray(), logFileFullPath);
             
-            foreach(DataStream ds in dataLogFileToDataStreamMap.Keys)
+            foreach(DataStream ds in dataStreamToColumnMap.Keys)
             {
                 ds.Source = dataStorage;
             }
@@ -346,14 +346,14 @@ namespace TorteDex.SensorExplorer.Model.Data
                         // DateTime.Parse uses the current culture. A row with an empty or
                         // malformed timestamp cell throws and stops the whole load.
                         DateTime timestamp = DateTime.Parse(value);
-                        object[] dataValues = new object[dataLogFileToDataStreamMap.Keys.Count];
+                        object[] dataValues = new object[dataStreamToColumnMap.Keys.Count];
 
                         record.Timestamp = timestamp;
                         record.Data = dataValues;
 
                         data.Add(record);
                     }
-                    else if(dataLogFileToDataStreamMap.Values.Contains(i) && !string.IsNullOrEmpty(value))
+                    else if(dataStreamToColumnMap.Values.Contains(i) && !string.IsNullOrEmpty(value))
                     {
                         // A data column before any Timestamp column in a row has no record to
                         // fill.
@@ -364,9 +364,7 @@ namespace TorteDex.SensorExplorer.Model.Data
 
                         // Single throws if two streams were mapped to the same column, which the
                         // header loop cannot produce because each column adds at most one stream.
-                        var dataStreamParameters = dataLogFileToDataStreamMap.Single(kv => kv.Value == i);
-
-                        var stream = dataStreamParameters.Key;
+                        var stream = dataStreamToColumnMap.Single(kv => kv.Value == i).Key;
 
                         // Slot in the record's Data array, found by the stream's position in the
                         // data set's stream list.
@@ -377,7 +375,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                         switch (stream.Name)
                         {
                             case "Attitude":
-                                if (hasGpsAttitude)
+                                if (isSplitLayout)
                                 {
                                     // Split layout: yaw, pitch and roll are in this column and the
                                     // next two, in degrees. A short row throws
@@ -402,7 +400,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 }
                                 break;
                             case "YawPitchRoll":
-                                if (hasGpsAttitude)
+                                if (isSplitLayout)
                                 {
                                     parseResult = YawPitchRoll.CreateFromDegs(
                                         double.Parse(value), double.Parse(lineValues[i + 1]), double.Parse(lineValues[i + 2]));
@@ -420,7 +418,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 }
                                 break;
                             case "Quaternion":
-                                if (hasGpsAttitude)
+                                if (isSplitLayout)
                                 {
                                     parseResult = new Quaternion(double.Parse(value), double.Parse(lineValues[i + 1]),
                                         double.Parse(lineValues[i + 2]), double.Parse(lineValues[i + 3]));
@@ -438,7 +436,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 }
                                 break;
                             case "DirectionCosineMatrix":
-                                if (hasGpsAttitude)
+                                if (isSplitLayout)
                                 {                                                                    
                                     parseResult = new Dcm(double.Parse(value), double.Parse(lineValues[i + 1]), double.Parse(lineValues[i + 2]),
                                         double.Parse(lineValues[i + 3]), double.Parse(lineValues[i + 4]), double.Parse(lineValues[i + 5]),
@@ -454,7 +452,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                             case "AngularRate":
                             case "UncompensatedAngularRate":
                             case "EstimatedPositionLla":
-                                if(hasGpsAttitude)
+                                if(isSplitLayout)
                                 {                                    
                                     parseResult = new Vector3(double.Parse(value), double.Parse(lineValues[i + 1]), double.Parse(lineValues[i + 2]));
                                 }
@@ -476,7 +474,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 }
                                 break;
                             case "Position":
-                                if(hasGpsAttitude)
+                                if(isSplitLayout)
                                 {
                                     parseResult = Location.CreateFromLla(double.Parse(value), double.Parse(lineValues[i + 1]), double.Parse(lineValues[i + 2]));
                                 }
@@ -501,7 +499,7 @@ namespace TorteDex.SensorExplorer.Model.Data
                                 parseResult = UInt16.Parse(value);
                                 break;
                             case "InsStatus":
-                                if(hasGpsAttitude)
+                                if(isSplitLayout)
                                 {
                                     parseResult = new InsStatus() { 
                                         Mode = (InsStatus.InsMode)Enum.Parse(typeof (InsStatus.InsMode), value), 
@@ -538,9 +536,9 @@ namespace TorteDex.SensorExplorer.Model.Data
 
             // OrderBy is lazy. First and Last below sort the list again each time. A log with no
             // data rows leaves the set untimed.
-            var dataStoragePlaceholder = data.OrderBy(x => x.Timestamp);
+            var sortedRecords = data.OrderBy(x => x.Timestamp);
 
-            foreach(var item in dataStoragePlaceholder)
+            foreach(var item in sortedRecords)
             {
                 // Records are appended in timestamp order. Equal timestamps keep their file order
                 // because OrderBy is stable.
@@ -551,8 +549,8 @@ namespace TorteDex.SensorExplorer.Model.Data
             // Duration 5 min 30 s.
             if (data.Count > 0)
             {
-                dataStorage.StartTime = dataStoragePlaceholder.First().Timestamp;
-                dataStorage.Duration = dataStoragePlaceholder.Last().Timestamp - dataStorage.StartTime;
+                dataStorage.StartTime = sortedRecords.First().Timestamp;
+                dataStorage.Duration = sortedRecords.Last().Timestamp - dataStorage.StartTime;
             }
 
             Data = dataStorage;
@@ -568,14 +566,14 @@ namespace TorteDex.SensorExplorer.Model.Data
         {
             var values = vectorString.Split(new[] { "(", ")", ", ", "," }, StringSplitOptions.RemoveEmptyEntries);
 
-            double[] values2 = new double[values.Length];
+            double[] numbers = new double[values.Length];
 
-            for (int i = 0; i < values2.Length; i++)
+            for (int i = 0; i < numbers.Length; i++)
             {
-                values2[i] = double.Parse(values[i]);
+                numbers[i] = double.Parse(values[i]);
             }
 
-            return new Vector(values2);            
+            return new Vector(numbers);            
         }
         
         /// <summary>
