@@ -136,8 +136,7 @@ namespace TorteDex.SensorExplorer.Model
                 throw new InvalidOperationException("A listener cannot be registered multiple times.");
             }
 
-            var listenerList = _elementListChangedListeners[typeId];
-            listenerList.Add(listener);
+            _elementListChangedListeners[typeId].Add(listener);
         }
 
         public void UnregisterElementListChangedListener(NotifyCollectionChangedEventHandler listener)
@@ -148,8 +147,7 @@ namespace TorteDex.SensorExplorer.Model
                 throw new InvalidOperationException("The listener is not registered.");
             }
 
-            var listenerList = matchingListeners.Single().Value;
-            listenerList.Remove(listener);
+            matchingListeners.Single().Value.Remove(listener);
         }
 
         public IEnumerable<object> RetrieveElementList(Guid typeId)
