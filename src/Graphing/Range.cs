@@ -41,7 +41,7 @@ namespace TorteDex.SensorExplorer.Model.Graphing
         }
 
         /// <summary>
-        /// Sets Minimum before Maximum, so listeners get two notifications, with Minimum first.
+        /// Sets Minimum before Maximum; no listener can be attached yet, so neither change is heard.
         /// </summary>
         public Range(double minium, double maximum)
         {
