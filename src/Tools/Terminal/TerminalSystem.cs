@@ -54,8 +54,8 @@ namespace TorteDex.SensorExplorer.Model.Tools.Terminal
         /// Gets a printable version of a byte which might be a control character.
         /// </summary>
         /// <param name="c">Value to convert into a printable representation.</param>
-        /// <returns>If input is a control character, returns a hex code preceeding by "0x" with tags on either
-        /// side.  Otherwise returns the printable character.</returns>
+        /// <returns>If input is not printable ASCII, returns a hex code preceeding by "0x" with tags on either
+        /// side, or for LF and CR their tagged names.  Otherwise returns the printable character.</returns>
         public static string GetDisplayableRepresentation(char c)
         {
             // Only 7-bit printable characters pass through unchanged; every other byte, including
@@ -79,7 +79,7 @@ namespace TorteDex.SensorExplorer.Model.Tools.Terminal
         }
 
         /// <summary>
-        /// Gets a boolean value which indicates if a character is either a printable character or escaped printable (i.e. "\n").
+        /// Gets a boolean value which indicates if a character is a printable ASCII character.
         /// </summary>
         /// <param name="c">Character to inspect.</param>
         /// <returns><c>True</c> if the character is a printable character, <c>False</c> otherwise.</returns>
