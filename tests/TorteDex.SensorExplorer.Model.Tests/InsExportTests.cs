@@ -15,7 +15,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
 {
     public class InsExportTests
     {
-        private const string A = "Vn200.0100", B = "Vn200.0200";
+        private const string SensorA = "Vn200.0100", SensorB = "Vn200.0200";
         private const double Tow = 396000.25;
         private const ushort Week = 2408;
         private static readonly DateTime T0 = new DateTime(2026, 3, 2, 14, 5, 9);
@@ -167,7 +167,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
         {
             using (var folder = new TempFolder())
             {
-                var set = Record(folder.File("run.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, Ins(975000)), (A, Imu(25000)));
+                var set = Record(folder.File("run.dat"), (SensorA, Imu(900000)), (SensorA, Gpe(950000)), (SensorA, Ins(975000)), (SensorA, Imu(25000)));
                 try
                 {
                     // The longer flattened tables written first are replaced, not overwritten in place.
@@ -193,7 +193,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
         {
             using (var folder = new TempFolder())
             {
-                var set = Record(folder.File("run.dat"), (A, Imu(900000)), (A, Gpe(950000)), (A, InsState(975000)), (A, Imu(25000)));
+                var set = Record(folder.File("run.dat"), (SensorA, Imu(900000)), (SensorA, Gpe(950000)), (SensorA, InsState(975000)), (SensorA, Imu(25000)));
                 try
                 {
                     var tables = Export(new InsStateImuGpeDataExporter(folder.Path), "InsStateSaveLocation", set, folder, false, false);
@@ -215,8 +215,8 @@ namespace TorteDex.SensorExplorer.Model.Tests
         {
             using (var folder = new TempFolder())
             {
-                var debugSet = Record(folder.File("debug.dat"), (A, Imu(900000)), (A, Ins(975000)), (A, Gpe(950000)), (A, Imu(25000)), (A, Ins(50000)));
-                var stateSet = Record(folder.File("state.dat"), (A, Imu(900000)), (A, InsState(975000)), (A, Gpe(950000)), (A, Imu(25000)), (A, InsState(50000)));
+                var debugSet = Record(folder.File("debug.dat"), (SensorA, Imu(900000)), (SensorA, Ins(975000)), (SensorA, Gpe(950000)), (SensorA, Imu(25000)), (SensorA, Ins(50000)));
+                var stateSet = Record(folder.File("state.dat"), (SensorA, Imu(900000)), (SensorA, InsState(975000)), (SensorA, Gpe(950000)), (SensorA, Imu(25000)), (SensorA, InsState(50000)));
                 try
                 {
                     // Each motion record gives a row, the last one too, and the second record is merged.
@@ -234,7 +234,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
                         ("Acceleration.X", "+1.250000E-01"), ("AngularRate.X", "+9.000000E+01"), ("Attitude.YawPitchRoll.Yaw", "+1.050000E+01"),
                         ("GpsFix", ""), ("OnBoardTimer", "900000"));
                     // A set with no records previews as its headers alone.
-                    var empty = new MemoryBackedDataSet(Kinds.Select(k => new DataStream(k.Name, k.Type, k.Units, A, 0)).ToArray());
+                    var empty = new MemoryBackedDataSet(Kinds.Select(k => new DataStream(k.Name, k.Type, k.Units, SensorA, 0)).ToArray());
                     Assert.Equal(new[] { 1, 1 }, new DataExporter[] { new InsDebugDataExporter(folder.Path), new InsStateImuGpeDataExporter(folder.Path) }
                         .Select(exporter => Preview(exporter, empty, folder).Length));
                 }
@@ -254,8 +254,8 @@ namespace TorteDex.SensorExplorer.Model.Tests
             using (var folder = new TempFolder())
             {
                 Func<int, Dictionary<string, object>> navigation = insState ? (Func<int, Dictionary<string, object>>)InsState : Ins;
-                var set = Record(folder.File("run.dat"), (A, Imu(900000)), (A, Gpe(950000)), (B, Imu(100000)), (B, Gpe(150000)),
-                    (A, navigation(975000)), (B, navigation(175000)), (A, Imu(25000)));
+                var set = Record(folder.File("run.dat"), (SensorA, Imu(900000)), (SensorA, Gpe(950000)), (SensorB, Imu(100000)), (SensorB, Gpe(150000)),
+                    (SensorA, navigation(975000)), (SensorB, navigation(175000)), (SensorA, Imu(25000)));
                 try
                 {
                     var tables = insState
