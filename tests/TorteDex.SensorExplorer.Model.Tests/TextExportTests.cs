@@ -18,7 +18,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
         private const string TimeFormat = "yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff";
         private static readonly DateTime Start = new DateTime(2026, 3, 2, 14, 5, 9);
 
-        private static DataStream S(string name, Type type, string units, string source)
+        private static DataStream Stream(string name, Type type, string units, string source)
         {
             return new DataStream(name, type, units, source, 0);
         }
@@ -52,8 +52,8 @@ namespace TorteDex.SensorExplorer.Model.Tests
             {
                 var streams = new[]
                 {
-                    S("AngularRate", typeof(Vector3), "degs/s", Imu), S("Temperature", typeof(double), "C", Imu),
-                    S("OnBoardTimer", typeof(int), "n/a", Imu), S("YawPitchRoll", typeof(YawPitchRoll), "degs", Imu),
+                    Stream("AngularRate", typeof(Vector3), "degs/s", Imu), Stream("Temperature", typeof(double), "C", Imu),
+                    Stream("OnBoardTimer", typeof(int), "n/a", Imu), Stream("YawPitchRoll", typeof(YawPitchRoll), "degs", Imu),
                 };
                 var recording = FileBackedDataSet_v0_1_3.CreateNew(streams, folder.File("run.dat"));
                 recording.AppendRecord(new DataRecord(Start, new object[] { new Vector3(1, -2, 0), 298.15, 42, YawPitchRoll.CreateFromDegs(10, -20, 30) }));
@@ -90,7 +90,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
         private static MemoryBackedDataSet TwoSensorSet()
         {
             // The GPS gives a position every other record; its NaN pressure alone is no reading.
-            var streams = new[] { S("Temperature", typeof(double), "C", Imu), S("Pressure", typeof(double), "kPa", Gps), S("Position", typeof(Location), "lla", Gps) };
+            var streams = new[] { Stream("Temperature", typeof(double), "C", Imu), Stream("Pressure", typeof(double), "kPa", Gps), Stream("Position", typeof(Location), "lla", Gps) };
             return Set(streams,
                 new object[] { 290.0, 101.0, Location.CreateFromLla(37.5, -122.25, 10) },
                 new object[] { 291.0, double.NaN, null },
@@ -153,10 +153,10 @@ namespace TorteDex.SensorExplorer.Model.Tests
             // Streams of two sources in mixed order: the table groups them by source.
             var streams = new[]
             {
-                S("AngularRate", typeof(Vector3), "degs/s", Imu), S("GpsTow", typeof(double), "s", Gps),
-                S("Attitude", typeof(Attitude), "degs", Imu), S("GpsWeek", typeof(ushort), "week", Gps),
-                S("InsStatus", typeof(InsStatus), "n/a", Imu), S("GpsFix", typeof(GpsFixType), "n/a", Gps),
-                S("LocalTimeAlignedToGps", typeof(DateTime), "n/a", Imu),
+                Stream("AngularRate", typeof(Vector3), "degs/s", Imu), Stream("GpsTow", typeof(double), "s", Gps),
+                Stream("Attitude", typeof(Attitude), "degs", Imu), Stream("GpsWeek", typeof(ushort), "week", Gps),
+                Stream("InsStatus", typeof(InsStatus), "n/a", Imu), Stream("GpsFix", typeof(GpsFixType), "n/a", Gps),
+                Stream("LocalTimeAlignedToGps", typeof(DateTime), "n/a", Imu),
             };
             var set = Set(streams,
                 new object[]
@@ -205,7 +205,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
         [Fact]
         public void PreviewHoldsTheFirst200Records()
         {
-            var streams = new[] { S("OnBoardTimer", typeof(int), "n/a", Imu) };
+            var streams = new[] { Stream("OnBoardTimer", typeof(int), "n/a", Imu) };
             var set = Set(streams, Enumerable.Range(0, 250).Select(i => new object[] { i }).ToArray());
             var lines = Lines(new IndividualTimeScaleExporter().RetrieveExportedDataLogPreview(set, Options(null), null, Callers.NoSensors()));
             Assert.Equal(201, lines.Length);
@@ -218,7 +218,7 @@ namespace TorteDex.SensorExplorer.Model.Tests
             using (var folder = new TempFolder())
             {
                 var alerts = new List<string>();
-                var set = Set(new[] { S("Temperature", typeof(double), "C", Imu) }, new object[] { 290.0 });
+                var set = Set(new[] { Stream("Temperature", typeof(double), "C", Imu) }, new object[] { 290.0 });
                 using (new FileStream(folder.File("open.txt"), FileMode.Create, FileAccess.ReadWrite, FileShare.None))
                 {
                     new InterleavedDataExporter().ExportDataLog(set, Options(folder.File("open.txt")), Callers.Program(alerts), Callers.NoSensors());
