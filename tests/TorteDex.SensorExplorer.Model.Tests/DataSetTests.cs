@@ -19,18 +19,18 @@ namespace TorteDex.SensorExplorer.Model.Tests
 
         private static DataStream[] AllKindsOfStreams()
         {
-            Func<string, Type, string, DataStream> s = (name, type, units) => new DataStream(name, type, units, "Vn200.0100", 0);
+            Func<string, Type, string, DataStream> stream = (name, type, units) => new DataStream(name, type, units, "Vn200.0100", 0);
             return new[]
             {
-                s("Attitude", typeof(Attitude), "degs"), s("YawPitchRoll", typeof(YawPitchRoll), "degs"),
-                s("Quaternion", typeof(Quaternion), "n/a"), s("DirectionCosineMatrix", typeof(Dcm), "n/a"),
-                s("Acceleration", typeof(Vector3), "m/s^2"), s("Position", typeof(Location), "lla"),
-                s("InsStatus", typeof(InsStatus), "n/a"), s("GpsFix", typeof(GpsFixType), "n/a"),
-                s("SensorSaturation", typeof(SensorSaturation), "n/a"), s("Temperature", typeof(double), "K"),
-                s("DeltaTime", typeof(float), "s"), s("GpsWeek", typeof(ushort), "week"),
-                s("NumberOfSatellites", typeof(byte), "n/a"), s("OnBoardTimer", typeof(int), "n/a"),
-                s("SyncInCount", typeof(uint), "n/a"), s("TimeStartup", typeof(ulong), "ns"),
-                s("TimeUtc", typeof(DateTime), "n/a"), s("Pressure", typeof(double), "kPa"),
+                stream("Attitude", typeof(Attitude), "degs"), stream("YawPitchRoll", typeof(YawPitchRoll), "degs"),
+                stream("Quaternion", typeof(Quaternion), "n/a"), stream("DirectionCosineMatrix", typeof(Dcm), "n/a"),
+                stream("Acceleration", typeof(Vector3), "m/s^2"), stream("Position", typeof(Location), "lla"),
+                stream("InsStatus", typeof(InsStatus), "n/a"), stream("GpsFix", typeof(GpsFixType), "n/a"),
+                stream("SensorSaturation", typeof(SensorSaturation), "n/a"), stream("Temperature", typeof(double), "K"),
+                stream("DeltaTime", typeof(float), "s"), stream("GpsWeek", typeof(ushort), "week"),
+                stream("NumberOfSatellites", typeof(byte), "n/a"), stream("OnBoardTimer", typeof(int), "n/a"),
+                stream("SyncInCount", typeof(uint), "n/a"), stream("TimeStartup", typeof(ulong), "ns"),
+                stream("TimeUtc", typeof(DateTime), "n/a"), stream("Pressure", typeof(double), "kPa"),
             };
         }
 
