@@ -922,8 +922,6 @@ namespace TorteDex.SensorExplorer.Model.Data
 			ThreadPool.QueueUserWorkItem(
 				delegate
 					{
-						// The constant 1000 is used here as a delay in milliseconds, about one
-						// second.
 						Thread.Sleep(1000);
 
 						foreach (BinaryWriter streamToClose in streams)
