@@ -18,7 +18,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
         private const int MaxKnownNumberOfPointsWeCanExportForGoogleEarth = 30000;
 
 
-        #region Overrides of DataFileExporter
+        #region Overrides of DataExporter
 
         /// <summary>
         /// True if the specified exporter supports generating data samples that can be used to

@@ -23,7 +23,7 @@ namespace TorteDex.SensorExplorer.Model.Data.Export
 
         private long _runningOutputFileSize;
 
-        #region Overrides of DataFileExporter
+        #region Overrides of DataExporter
 
         /// <summary>
         /// True if the specified exporter supports generating data samples that can be used to
